@@ -4,12 +4,6 @@ using System.Text.Json.Serialization;
 namespace SysaVan.CameraWorker.Ipc;
 
 /// <summary>
-/// Each command carries its wire name in Cmd, set by the derived record's constructor call, so the
-/// string literals must stay unique and match what the worker dispatches on.
-/// </summary>
-public abstract record IpcCommand(string Cmd);
-
-/// <summary>
 /// ProtocolVersion is 0 when omitted.
 /// </summary>
 public sealed record HelloCommand() : IpcCommand("hello") { public int ProtocolVersion { get; init; } }

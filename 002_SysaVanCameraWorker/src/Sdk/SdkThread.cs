@@ -39,7 +39,7 @@ internal sealed class SdkThread : IDisposable
         };
         // The camera library is called only from this thread, which is set to STA before it
         // starts.
-        _thread.SetApartmentState(ApartmentState.STA);
+        _thread.TrySetApartmentState(ApartmentState.STA);
     }
 
     public event Action<string>? BusyBackOff;

@@ -84,9 +84,8 @@ internal sealed class FakeFrameSource
 
         try
         {
-            // TargetSize lets the decoder scale down while decoding; it may stop short of the
-            // bound, so the resize below finishes the job.
-            using var image = Image.Load(new DecoderOptions { TargetSize = new Size(LiveViewWidth, LiveViewHeight) }, new MemoryStream(jpeg, writable: false));
+            // Decoded at full size, then brought down to the live view bound.
+            using var image = Image.Load(new MemoryStream(jpeg, writable: false));
             if (image.Width > LiveViewWidth || image.Height > LiveViewHeight)
                 image.Mutate(x => x.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(LiveViewWidth, LiveViewHeight) }));
             using var resized = new MemoryStream();
