@@ -38,6 +38,9 @@ internal static class Program
         using var stop = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
 
+        if (options.ProbeFolder is not null)
+            return await CameraProbe.RunAsync(options, AppContext.BaseDirectory, Console.Error, stop.Token).ConfigureAwait(false);
+
         return await RunAsync(options, CreateDriver(options, log), log, stop.Token).ConfigureAwait(false);
     }
 
@@ -52,6 +55,12 @@ internal static class Program
         }
 
         var sdk = EdsdkLoader.TryLoad(AppContext.BaseDirectory);
+        if (sdk.IsInstalled)
+        {
+            log.Info($"Canon camera SDK from '{sdk.Detail}', shots to '{options.StagingFolder}'");
+            return new CanonCameraDriver(new EdsdkLibrary(log), options.StagingFolder, time, log);
+        }
+
         log.Warn($"No camera support ({sdk.Detail}); connect answers driverMissing");
         return new UnavailableCameraDriver();
     }
