@@ -61,7 +61,9 @@ internal sealed partial class CanonCameraDriver : ICameraDriver
         _log = log;
     }
 
+#pragma warning disable CS0067 // in the contract; a Canon connection is answered by Connect itself, as the fake's is
     public event EventHandler<ConnectedEvent>? Connected;
+#pragma warning restore CS0067
     public event EventHandler<DisconnectedEvent>? Disconnected;
     public event EventHandler<ShutterPressedEvent>? ShutterPressed;
     public event EventHandler<CaptureCompleteEvent>? Captured;

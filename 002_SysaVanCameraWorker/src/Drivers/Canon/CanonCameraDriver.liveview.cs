@@ -12,10 +12,11 @@ internal sealed partial class CanonCameraDriver
     {
         if (_connected is null) return DriverResult<LiveViewStartedEvent>.Fail("notConnected", "No camera connected");
 
-        var result = SetUInt(EdsPropertyId.EvfMode, EdsValues.EvfModeOn);
+        // Older bodies have no live view mode switch; only the output decides whether it started.
+        SetUInt(EdsPropertyId.EvfMode, EdsValues.EvfModeOn);
         // A fresh start is at fit; a repeat start while running keeps the zoom.
-        if (result == EdsResult.Ok && !_liveViewRunning) SetUInt(EdsPropertyId.EvfZoom, EdsValues.EvfZoomFit);
-        if (result == EdsResult.Ok) result = SetUInt(EdsPropertyId.EvfOutputDevice, LiveViewOutput);
+        if (!_liveViewRunning) SetUInt(EdsPropertyId.EvfZoom, EdsValues.EvfZoomFit);
+        var result = SetUInt(EdsPropertyId.EvfOutputDevice, LiveViewOutput);
         if (result != EdsResult.Ok) return Answer<LiveViewStartedEvent>(result, "Live view didn't start");
 
         // One writer for the driver's life, so the booth keeps reading the same buffer across stops and starts.
