@@ -25,7 +25,7 @@ public sealed record BoothSettings
     /// Mode goes through a custom converter rather than the default enum handling.
     /// </summary>
     [JsonPropertyName("mode"), JsonConverter(typeof(BoothModeJsonConverter))]
-    public BoothMode Mode { get; init; } = BoothMode.AirStation;
+    public BoothMode Mode { get; init; } = BoothMode.Online;
     [JsonPropertyName("guestScreen")] public GuestScreenSettings GuestScreen { get; init; } = GuestScreenSettings.Defaults;
     [JsonPropertyName("camera")] public CameraSettings Camera { get; init; } = CameraSettings.Defaults;
 

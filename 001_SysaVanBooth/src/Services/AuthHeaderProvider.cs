@@ -1,4 +1,3 @@
-using SysaVan.CameraWorker.CameraConfiguration;
 
 namespace SysaVan.Booth.Services;
 

@@ -208,10 +208,10 @@ public sealed class DeviceEventsApiClient : IDeviceEventsApiClient
         }
 
         // Type is open-ended (string). Recognise "capture"; everything else
-        // maps to Ride.
+        // maps to Share.
         var type = string.Equals(dto.Type, "capture", StringComparison.OrdinalIgnoreCase)
             ? EventType.Capture
-            : EventType.Ride;
+            : EventType.Share;
 
         DateTimeOffset? lastSyncedAt = null;
         // An absent or unparseable sync time leaves lastSyncedAt null instead of skipping the row.

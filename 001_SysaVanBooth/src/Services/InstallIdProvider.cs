@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
-using SysaVan.Booth.Abstractions;
 
 namespace SysaVan.Booth.Services;
 

@@ -3,8 +3,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using SysaVan.Booth.Services.Cameras;
-using SysaVan.Booth.Services.Logging;
 
 namespace SysaVan.Booth.Services.Storage;
 
