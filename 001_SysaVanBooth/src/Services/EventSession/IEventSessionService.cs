@@ -1,4 +1,37 @@
+using SysaVan.Booth.Services.Capture;
+using SysaVan.Booth.Services.FileWatcher;
+using SysaVan.Booth.Services.Network.Models;
+
 namespace SysaVan.Booth.Services.EventSession;
+
+/// <summary>The running event: its watch folder, start, stop, pause and resume (EventSessionService).</summary>
+public interface IEventSessionService
+{
+    string? CurrentEventId { get; }
+    string? CurrentRunSessionId { get; }
+    string? CurrentWatchFolder { get; }
+    bool IsWatchFolderMissing { get; }
+    IReadOnlyList<CantOpenFile> CantOpenFiles { get; }
+    string? CurrentPrintConfigIds { get; }
+    string? CurrentWatchFolderVersion { get; }
+    bool IsPaused { get; }
+    WifiCredentials? CurrentOfflineWifiCredentials { get; }
+    string? CurrentOfflineEventName { get; }
+
+    event EventHandler? StateChanged;
+
+    Task<EventSessionStartResult> StartAsync(string eventId, string watchFolder, CancellationToken cancellationToken);
+    Task<EventSessionStartResult> StartAsync(string eventId, string watchFolder, string? printConfigIds, CancellationToken cancellationToken);
+    Task<EventSessionStartResult> StartAsync(string eventId, string watchFolder, string? printConfigIds,
+        CaptureEventPrinting? printingChoices, CancellationToken cancellationToken);
+    Task<EventSessionStartResult> StartOfflineAsync(string eventName, string watchFolder, WifiCredentials wifiCredentials,
+        CancellationToken cancellationToken);
+    Task StopAsync(TimeSpan? drainBudget, CancellationToken cancellationToken);
+    Task<string?> EndLeftRunningAsync(CancellationToken cancellationToken);
+    Task<EventSessionResumeResult> ResumeIfActiveAsync(CancellationToken cancellationToken);
+    Task PauseAsync(CancellationToken cancellationToken);
+    Task ResumeAsync(CancellationToken cancellationToken);
+}
 
 /// <summary>
 /// Closed set of start outcomes; callers switch on the nested case instead of catching exceptions.
