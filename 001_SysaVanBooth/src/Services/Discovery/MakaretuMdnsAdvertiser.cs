@@ -64,7 +64,7 @@ public sealed class MakaretuMdnsAdvertiser : IMdnsAdvertiser, IDisposable
             DomainName = _profile.FullyQualifiedName,
         });
         announcement.Answers.AddRange(_profile.Resources);
-        _sd.Mdns.SendAnswer(announcement, flush: false);
+        _sd.Mdns.SendAnswer(announcement, checkDuplicate: false);
     }
 
     /// <summary>

@@ -759,7 +759,7 @@ public sealed class EventSessionService : IEventSessionService, IUploadEngineGat
         try
         {
             _mediaFeedSignal.RaiseWatchFolderChanged(new WatchFolderChangedEvent(
-                SessionId: eventId,
+                EventId: eventId,
                 WatchFolderVersion: version));
         }
         catch (Exception ex)

@@ -92,6 +92,23 @@ public sealed class WatchFolderService : IWatchFolderService, IAsyncDisposable
     private readonly ConcurrentDictionary<string, HeldFile> _cantOpen =
         new(StringComparer.OrdinalIgnoreCase);
 
+    public WatchFolderService(
+        IUploadQueueRepository uploadQueue,
+        ILocalMediaKeyComputer keyComputer,
+        IUploadQueuePublisher publisher,
+        IUploadEngineWaker waker,
+        IMediaFeedSignal mediaFeed,
+        IBlurhashEncoder blurhashEncoder,
+        ICaptureOutputRepository captureOutputs,
+        ILogger<WatchFolderService> log,
+        TimeProvider time)
+        : this(uploadQueue, keyComputer, publisher, waker, mediaFeed, blurhashEncoder, captureOutputs, log, time,
+            TimeSpan.FromSeconds(DefaultPeriodicScanSeconds), TimeSpan.FromMilliseconds(DefaultStableWindowMs),
+            TimeSpan.FromMilliseconds(DefaultStableTimeoutMs), TimeSpan.FromMilliseconds(DefaultStableSamplingMs),
+            DefaultMinFileBytes)
+    {
+    }
+
     internal WatchFolderService(
         IUploadQueueRepository uploadQueue,
         ILocalMediaKeyComputer keyComputer,
@@ -158,7 +175,7 @@ public sealed class WatchFolderService : IWatchFolderService, IAsyncDisposable
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(eventId);
         ArgumentException.ThrowIfNullOrWhiteSpace(folder);
-        if (!Directory.Exists(folder)) return new WatchFolderStartResult.DirectoryNotFound(folder);
+        if (!Directory.Exists(folder)) return new WatchFolderStartResult.FolderMissing(folder);
 
         cancellationToken.ThrowIfCancellationRequested();
 
@@ -166,7 +183,7 @@ public sealed class WatchFolderService : IWatchFolderService, IAsyncDisposable
         {
             // The running check and the state publication below are separate lock sections. Two
             // concurrent StartAsync calls can both pass this check.
-            if (_isRunning) return new WatchFolderStartResult.AlreadyRunning(eventId, folder);
+            if (_isRunning) return new WatchFolderStartResult.AlreadyRunning();
         }
 
         // 1. Channel FIRST, bounded so that a giant dump cannot blow up memory.
@@ -225,7 +242,7 @@ public sealed class WatchFolderService : IWatchFolderService, IAsyncDisposable
         _log.LogInformation(
             "WatchFolderService started for event {EventId} folder {Folder} maxConcurrentHashes {Workers} periodicScan {CadenceSeconds}s",
             eventId, folder, _maxConcurrentHashes, _periodicScanInterval.TotalSeconds);
-        return new WatchFolderStartResult.Started(eventId, folder);
+        return new WatchFolderStartResult.Ok();
     }
 
     public async Task StopAsync(CancellationToken cancellationToken)

@@ -35,7 +35,7 @@ public sealed class SystemNetworkInterfaceEnumerator : INetworkInterfaceEnumerat
 
                 results.Add(new NetworkInterfaceSnapshot(
                     Address: ua.Address,
-                    Type: nic.NetworkInterfaceType,
+                    InterfaceType: nic.NetworkInterfaceType,
                     OperationalStatus: nic.OperationalStatus,
                     IsLoopback: nic.NetworkInterfaceType == NetworkInterfaceType.Loopback,
                     HasIpv4Gateway: hasGateway));

@@ -12,6 +12,11 @@ public interface IEventSessionRepository
     void AttachRunSessionId(string runSessionId);
     void RemoveCarryoverKind(string eventId, CarryoverKind kind);
     IReadOnlyList<string> ListCarryoverEvents(CarryoverKind kind, string? companyId);
+    void SetCarryoverContinue(string eventId, IReadOnlyCollection<CarryoverKind> kinds);
+    void DismissCarryover(string eventId);
+    string? GetCarryoverState(string eventId);
+    IReadOnlyList<CarryoverKind> GetCarryoverKinds(string eventId);
+    IReadOnlyList<string> ListStoppedEvents(int max, string? companyId);
     EventAutoPrint? GetAutoPrint(string eventId);
     bool SetAutoPrint(string eventId, string? autoPrint, string? autoPrintSynced);
 }
