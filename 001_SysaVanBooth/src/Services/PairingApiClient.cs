@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
-using SysaVan.Booth.Abstractions;
 using SysaVan.Booth.Models;
 
 namespace SysaVan.Booth.Services;

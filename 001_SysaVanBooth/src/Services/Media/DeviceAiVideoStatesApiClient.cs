@@ -8,7 +8,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 
 using SysaVan.Booth.Models;
-using SysaVan.Booth.Sync;
+using SysaVan.Booth.Services.Capture.Share;
 
 namespace SysaVan.Booth.Services.Media;
 

@@ -433,12 +433,13 @@ public sealed class MediaVariantsPollingService : IHostedService, IAsyncDisposab
             _feed.RaiseAdded(new MediaAddedEvent(
                 EventId: eventId,
                 LocalMediaKey: variant.LocalMediaKey,
-                CachePath: cachePath,
-                FileSize: bytesWritten,
+                FilePath: cachePath,
+                FileSizeBytes: bytesWritten,
                 ContentType: variant.ContentType,
-                AddedAt: _time.GetUtcNow(),
+                Timestamp: _time.GetUtcNow(),
                 Width: variant.Width ?? 0,
-                Height: variant.Height ?? 0));
+                Height: variant.Height ?? 0,
+                Blurhash: string.Empty));
         }
         catch (Exception ex)
         {
