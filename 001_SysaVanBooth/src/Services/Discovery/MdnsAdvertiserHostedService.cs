@@ -375,7 +375,7 @@ public sealed class MdnsAdvertiserHostedService : IHostedService
     {
         try
         {
-            ManifestSnapshot? snap = await _manifestStore
+            Models.SyncManifest? snap = await _manifestStore
                 .ReadAsync(eventId, cancellationToken)
                 .ConfigureAwait(false);
             // A missing manifest or name gives an empty string, and the TXT record then omits
