@@ -200,6 +200,28 @@ internal static partial class LogScrubber
         return local.Length > 2 ? $"{first}***@{domain}" : $"{first}*@{domain}";
     }
 
+    /// <summary>Masks a phone number for logging, keeping its punctuation and last two digits:
+    /// "+15551234567" -&gt; "+*********67"; fewer than four digits are fully redacted.</summary>
+    public static string MaskPhone(string value)
+    {
+        if (value.Count(char.IsAsciiDigit) < 4)
+        {
+            return Redacted;
+        }
+
+        var chars = value.ToCharArray();
+        var kept = 0;
+        for (var i = chars.Length - 1; i >= 0; i--)
+        {
+            if (char.IsAsciiDigit(chars[i]) && kept++ >= 2)
+            {
+                chars[i] = '*';
+            }
+        }
+
+        return new string(chars);
+    }
+
     /// <summary>Masks a recipient that is either an email address or a phone number.</summary>
     public static string MaskRecipient(string recipient)
     {

@@ -141,7 +141,7 @@ public sealed class PrintRequestEnqueuer : IPrintRequestEnqueuer
                 foreach (var slice in PrintPieces.SplitCopies(request.Copies, request.Pieces))
                 {
                     jobIds.Add(_printQueue.Enqueue(
-                        eventId, request.LocalMediaKey, slice, request.RequestedClass, now, checkActivity: false));
+                        eventId, request.LocalMediaKey, slice, request.RequestedClass, now, autoQueued: false));
                 }
             }
 

@@ -14,4 +14,6 @@ public interface IEventSessionRepository
     IReadOnlyList<string> ListCarryoverEvents(CarryoverKind kind, string? companyId);
     EventAutoPrint? GetAutoPrint(string eventId);
     bool SetAutoPrint(string eventId, string? autoPrint, string? autoPrintSynced);
+    void MarkPrintsReported(string eventId, int printed);
+    IReadOnlyList<EventPrintCount> ListPrintCountsToReport(int max, string? companyId);
 }

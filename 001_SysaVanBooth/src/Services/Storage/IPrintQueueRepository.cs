@@ -27,4 +27,5 @@ public interface IPrintQueueRepository
     PrintQueueRow? GetById(long id);
     int SumCountedCopies(string eventId);
     int CountLimitSkips(string eventId);
+    PrintQueueWrite EnqueueWithinLimit(string eventId, IReadOnlyList<PrintQueueRequest> rows, int? limit, bool recordSkip, DateTimeOffset now);
 }

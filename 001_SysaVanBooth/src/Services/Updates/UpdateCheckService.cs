@@ -193,8 +193,8 @@ public sealed class UpdateCheckService : IHostedService, IAsyncDisposable
             // from an exact one.
             var buffer = new byte[MaxFeedBytes + 1];
             var read = 0;
-            await using (var body = (await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-                .ConfigureAwait(false))
+            var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            await using (body.ConfigureAwait(false))
             {
                 int chunk;
                 // The loop stops at MaxFeedBytes + 1 bytes (16385) even when the stream has more,

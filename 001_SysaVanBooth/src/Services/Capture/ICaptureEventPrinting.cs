@@ -1,0 +1,10 @@
+namespace SysaVan.Booth.Services.Capture;
+
+/// <summary>An event's stored print choices (CaptureEventPrintingService).</summary>
+public interface ICaptureEventPrinting
+{
+    CaptureEventPrintingApplied? GetApplied(string eventId);
+    Task<CaptureEventPrinting?> PreviewAsync(string eventId, CancellationToken ct = default);
+    Task ApplyAsync(string eventId, CaptureEventPrinting? stepChoices, CancellationToken ct = default);
+    Task<bool> ChangeAsync(string eventId, CaptureEventPrinting choices, CancellationToken ct = default);
+}

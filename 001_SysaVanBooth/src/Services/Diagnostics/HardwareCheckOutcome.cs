@@ -1,0 +1,8 @@
+namespace SysaVan.Booth.Services.Diagnostics;
+
+public enum HardwareCheckOutcome
+{
+    Pass,
+    Fail,
+    Skipped,
+}
