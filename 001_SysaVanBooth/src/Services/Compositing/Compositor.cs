@@ -54,10 +54,8 @@ public static class Compositor
     // EXIF resolution unit: inches.
     private const ushort ExifInches = 2;
 
-    private static readonly DecoderOptions _decode = new()
-    {
-        ColorProfileHandling = ColorProfileHandling.Convert,
-    };
+    // ImageSharp 2.1 decodes with a configuration; it has no colour-profile conversion.
+    private static readonly Configuration _decode = Configuration.Default;
 
     private static readonly JpegEncoder _jpeg = new()
     {
@@ -68,7 +66,7 @@ public static class Compositor
     private static readonly GifEncoder _gif = new()
     {
         Quantizer = new WuQuantizer(new QuantizerOptions { Dither = KnownDitherings.FloydSteinberg }),
-        ColorTableMode = FrameColorTableMode.Local,
+        ColorTableMode = GifColorTableMode.Local,
     };
 
     // ----------------------------------------------------------------- prints
@@ -145,12 +143,12 @@ public static class Compositor
                 if (template != null)
                 {
                     // Transparent windows alpha-composite over the shots beneath them.
-                    drawing.DrawImage(template, template.Bounds, new RectangleF(0, 0, template.Width, template.Height), null);
+                    drawing.DrawImage(template, template.Bounds(), new RectangleF(0, 0, template.Width, template.Height), null);
                 }
 
                 if (logo != null)
                 {
-                    drawing.DrawImage(logo, logo.Bounds, logoRect, null);
+                    drawing.DrawImage(logo, logo.Bounds(), logoRect, null);
                 }
             }));
 
@@ -248,7 +246,7 @@ public static class Compositor
             {
                 if (background != null)
                 {
-                    drawing.DrawImage(background, background.Bounds, new RectangleF(0, 0, page.Width, page.Height), null);
+                    drawing.DrawImage(background, background.Bounds(), new RectangleF(0, 0, page.Width, page.Height), null);
                 }
 
                 // The last layer is drawn first: what is listed first ends up on top.
@@ -343,7 +341,7 @@ public static class Compositor
             if (layer is PictureLayer)
             {
                 // Pictures fill their box exactly.
-                if (art.Size != size)
+                if (art.Size() != size)
                 {
                     // This is an exact stretch, and the picture's aspect ratio is not kept.
                     art.Mutate(c => c.Resize(size));
@@ -534,7 +532,7 @@ public static class Compositor
     {
         // This needs at least one frame. All frames share the first frame's size because
         // DrawFramesAsync uses a single size for all of them.
-        Size size = frames[0].Size;
+        Size size = frames[0].Size();
         using var gif = new Image<Rgba32>(size.Width, size.Height);
         foreach (Image<Rgba32> frame in frames)
         {
@@ -570,10 +568,10 @@ public static class Compositor
             frame.Mutate(c => c.Paint(drawing =>
             {
                 // Exact stretch over the whole frame.
-                drawing.DrawImage(shot, shot.Bounds, whole, null);
+                drawing.DrawImage(shot, shot.Bounds(), whole, null);
                 if (overlay != null)
                 {
-                    drawing.DrawImage(overlay, overlay.Bounds, whole, null);
+                    drawing.DrawImage(overlay, overlay.Bounds(), whole, null);
                 }
             }));
             return frame;
@@ -613,7 +611,7 @@ public static class Compositor
             ct).ConfigureAwait(false);
 
         // Exactly the frame's own size, so the stretch over the photo is an exact fit.
-        if (overlay != null && overlay.Size != frame)
+        if (overlay != null && overlay.Size() != frame)
         {
             // The single-print and animation sizes are both 3:2, so shrinking 1800x1200 to
             // 1080x720 keeps the proportions.
@@ -701,7 +699,7 @@ public static class Compositor
         bool rotated = rotation % 360 != 0;
         if (!rotated && opacity >= 1)
         {
-            drawing.DrawImage(art, art.Bounds, target, null);
+            drawing.DrawImage(art, art.Bounds(), target, null);
             return;
         }
 
@@ -718,7 +716,7 @@ public static class Compositor
         // Save and Restore limit the transform and the opacity to this one draw, so later tiles
         // and layers are not affected.
         drawing.Save(options);
-        drawing.DrawImage(art, art.Bounds, target, null);
+        drawing.DrawImage(art, art.Bounds(), target, null);
         drawing.Restore();
     }
 
@@ -755,20 +753,9 @@ public static class Compositor
             // with orientation 6 is upright 4000x6000. With a 1200x1800 cover the scale is 0.3,
             // the upright target is 1200x1800 and the decode target is 1800x1200.
             var decodeSize = shot.QuarterTurn ? new Size(scaledHeight, scaledWidth) : new Size(scaledWidth, scaledHeight);
-            var options = new JpegDecoderOptions
-            {
-                GeneralOptions = new DecoderOptions
-                {
-                    TargetSize = decodeSize,
-                    ColorProfileHandling = ColorProfileHandling.Convert,
-                },
-                ResizeMode = JpegDecoderResizeMode.IdctOnly,
-            };
-            FileStream input = File.OpenRead(path);
-            await using (input.ConfigureAwait(false))
-            {
-                image = await JpegDecoder.Instance.DecodeAsync<Rgba32>(options, input, ct).ConfigureAwait(false);
-            }
+            // ImageSharp 2.1's decoder can't scale, so the full decode is scaled to the target.
+            image = await Image.LoadAsync<Rgba32>(_decode, path, ct).ConfigureAwait(false);
+            image.Mutate(c => c.Resize(decodeSize));
         }
         else
         {
@@ -785,12 +772,12 @@ public static class Compositor
     /// </summary>
     private static async Task<ShotInfo> IdentifyAsync(string path, CancellationToken ct)
     {
-        ImageInfo info = await Image.IdentifyAsync(_decode, path, ct).ConfigureAwait(false);
+        IImageInfo info = await Image.IdentifyAsync(_decode, path, ct).ConfigureAwait(false);
         ExifProfile? exif = info.Metadata.ExifProfile;
         bool quarterTurn = exif != null
-            && exif.TryGetValue(ExifTag.Orientation, out IExifValue<ushort>? orientation)
+            && exif.GetValue(ExifTag.Orientation) is { } orientation
             && orientation.Value is >= 5 and <= 8;
-        bool isJpeg = info.Metadata.DecodedImageFormat is JpegFormat;
+        bool isJpeg = Image.DetectFormat(_decode, path) is JpegFormat;
         // For orientations 5..8 the stored width and height are swapped, so the sizes recorded
         // here are the upright ones.
         return quarterTurn
@@ -809,7 +796,7 @@ public static class Compositor
         {
             if (checkSize != null)
             {
-                ImageInfo info = await Image.IdentifyAsync(_decode, path, ct).ConfigureAwait(false);
+                IImageInfo info = await Image.IdentifyAsync(_decode, path, ct).ConfigureAwait(false);
                 string? problem = checkSize(info.Width, info.Height);
                 if (problem != null)
                 {

@@ -465,7 +465,7 @@ public sealed class VideoClipComposer : IVideoClipComposer, IDisposable
         _log.LogWarning("CAPTURE_CLIP_FAILED {Failure} ({Path})", failure, outputPath);
         // A failed result always has zero size and length, a slowdown of 1 and no sound; the frame
         // rate is kept when the probe got that far.
-        return new VideoClipResult(0, 0, TimeSpan.Zero, Fps: probe?.Rate?.Fps ?? 0,
+        return new VideoClipResult(0, 0, TimeSpan.Zero, CameraFps: probe?.Rate?.Fps ?? 0,
             Slowdown: 1, Sound: false, OverlayProblem: null, Failure: failure);
     }
 

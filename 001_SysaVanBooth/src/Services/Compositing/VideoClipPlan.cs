@@ -51,6 +51,9 @@ internal sealed record VideoClipPlan(
     /// <summary>The boomerang's highest play rate - a file filmed faster is sampled down to it.</summary>
     public const double BoomerangMaxFps = 60;
 
+    /// <summary>The level of the looks' HALD squares (<see cref="HaldLooks"/>): 512 px a side, a 64-step cube.</summary>
+    public const int HaldLevel = 8;
+
     /// <summary>The fewest frames a boomerang cut may keep.</summary>
     public const int BoomerangMinFrames = 3;
 
