@@ -19,4 +19,6 @@ public interface IEventSessionRepository
     IReadOnlyList<string> ListStoppedEvents(int max, string? companyId);
     EventAutoPrint? GetAutoPrint(string eventId);
     bool SetAutoPrint(string eventId, string? autoPrint, string? autoPrintSynced);
+    void MarkPrintsReported(string eventId, int printed);
+    IReadOnlyList<EventPrintCount> ListPrintCountsToReport(int max, string? companyId);
 }
