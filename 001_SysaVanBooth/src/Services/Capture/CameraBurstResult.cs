@@ -59,5 +59,5 @@ public sealed record CameraBurstResult
     /// <summary>
     /// Fps, width and height are zero on failure and carry no meaning there.
     /// </summary>
-    public static CameraBurstResult Failed(string code, bool retryable) => new CameraBurstResult((IReadOnlyList<string>?)null, 0.0, 0, 0, code: code, retryable: retryable);
+    public static CameraBurstResult Failed(string code, bool retryable = false) => new CameraBurstResult((IReadOnlyList<string>?)null, 0.0, 0, 0, code: code, retryable: retryable);
 }

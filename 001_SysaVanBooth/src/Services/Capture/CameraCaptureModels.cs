@@ -5,7 +5,7 @@ namespace SysaVan.Booth.Services.Capture
 {
     /// <summary>
     /// One guest display: its device name, whether it is the primary display, its bounds and the
-    /// <see cref="SysaVan.CameraWorker.GuestDisplayInfo"/> that belongs to it.
+    /// <see cref="GuestDisplayInfo"/> that belongs to it.
     /// </summary>
     public sealed record GuestMonitor(
         string DeviceName,
@@ -14,7 +14,7 @@ namespace SysaVan.Booth.Services.Capture
         int Top,
         int Width,
         int Height,
-        SysaVan.CameraWorker.GuestDisplayInfo Display);
+        GuestDisplayInfo Display);
 
     /// <summary>
     /// Host → camera worker shutter: the session, the shot's index and the time at which it fires.

@@ -48,5 +48,5 @@ public sealed record CameraCaptureResult
     /// On refusal both the path and the instant stay null, and only Code and Retryable are
     /// meaningful.
     /// </summary>
-    public static CameraCaptureResult Failed(string code, bool retryable) => new CameraCaptureResult((string?)null, default(DateTimeOffset?), code, retryable);
+    public static CameraCaptureResult Failed(string code, bool retryable = false) => new CameraCaptureResult((string?)null, default(DateTimeOffset?), code, retryable);
 }

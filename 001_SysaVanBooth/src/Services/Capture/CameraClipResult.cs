@@ -47,5 +47,5 @@ public sealed record CameraClipResult
     /// </summary>
     public static CameraClipResult Recorded(string stagingPath, long bytes, int recordedMs) => new CameraClipResult(stagingPath, bytes, recordedMs, (string?)null, retryable: false);
 
-    public static CameraClipResult Failed(string code, bool retryable) => new CameraClipResult((string?)null, 0L, 0, code, retryable);
+    public static CameraClipResult Failed(string code, bool retryable = false) => new CameraClipResult((string?)null, 0L, 0, code, retryable);
 }

@@ -42,6 +42,6 @@ public sealed record CameraPrepareResult
         new(true, width, height, fps, null, false, recordLeadMs);
 
     /// <summary>The preparation failed with <paramref name="code"/>.</summary>
-    public static CameraPrepareResult Failed(string code, bool retryable) =>
+    public static CameraPrepareResult Failed(string code, bool retryable = false) =>
         new(false, 0, 0, 0, code, retryable);
 }

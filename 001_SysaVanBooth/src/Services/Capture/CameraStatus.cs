@@ -25,8 +25,8 @@ namespace SysaVan.Booth.Services.Capture;
 public sealed record CameraStatus(
     // `HasAttentionAlert` and `StatusChipKind` are derived from `Problem`
     // (architecture §D17.2, §D21) — see `CameraStatusPresentation`.
-    CameraState State, CameraIdentity? Camera,
-    LiveViewSource? LiveView, string? Problem = null,
+    CameraState State, CameraIdentity? Camera = null,
+    LiveViewSource? LiveView = null, string? Problem = null,
     CameraMovieState? Movie = null)
 {
     /// <summary>The movie-recording problem, kept apart from <c>Problem</c>.</summary>

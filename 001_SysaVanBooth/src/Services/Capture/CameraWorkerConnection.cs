@@ -64,7 +64,7 @@ internal sealed class CameraWorkerConnection : ICameraWorkerConnection, IAsyncDi
             {
                 case IpcLineStatus.EndOfStream:
                     return null;
-                case IpcLineStatus.Oversized:
+                case IpcLineStatus.TooLong:
                     _log.LogWarning("Skipped a camera worker line over {Max} bytes", MaxLineLength);
                     continue;
             }

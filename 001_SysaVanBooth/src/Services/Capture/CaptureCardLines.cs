@@ -173,7 +173,7 @@ public static class CaptureCardLines
 
         // Mode rules come from the status with no accessory, so a mode offered here still shows
         // only if that status alone lets it run.
-        CameraModes can = CameraModeRules.For(status, accessory: false);
+        CameraModes can = CameraModeRules.For(status, videoClips: false);
         if (modes.Contains("video") && CameraModeRules.Runs(can, "video"))
         {
             yield return VideoReady;

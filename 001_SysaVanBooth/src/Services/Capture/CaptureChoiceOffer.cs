@@ -1,4 +1,5 @@
 using SysaVan.Booth.Models;
+using SysaVan.Booth.Services.Capture.Session;
 using SysaVan.Booth.Services.Capture.Studio;
 
 namespace SysaVan.Booth.Services.Capture;

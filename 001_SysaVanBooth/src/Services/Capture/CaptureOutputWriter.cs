@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using Microsoft.Extensions.Logging;
+using SysaVan.Booth.Services.Capture.Session;
 
 namespace SysaVan.Booth.Services.Capture;
 

@@ -1,5 +1,4 @@
 using SysaVan.Booth.Services.Capture.Studio;
-using SysaVan.Booth.Services.Compositing;
 
 namespace SysaVan.Booth.Services.Capture;
 

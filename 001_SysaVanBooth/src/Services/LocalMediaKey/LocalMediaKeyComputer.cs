@@ -195,7 +195,7 @@ public sealed class LocalMediaKeyComputer : ILocalMediaKeyComputer
         {
             // Identify reads headers from the in-memory head only, so formats whose size data lies
             // beyond 64 KiB report 0×0.
-            var info = Image.Identify(buffer.AsSpan(0, bytesRead));
+            var info = Image.Identify(buffer.AsSpan(0, bytesRead).ToArray());
             if (info is null)
                 return (0, 0, null);
 
@@ -217,13 +217,13 @@ public sealed class LocalMediaKeyComputer : ILocalMediaKeyComputer
         }
     }
 
-    private static bool IsRotated90(ImageInfo info)
+    private static bool IsRotated90(IImageInfo info)
     {
         try
         {
             var profile = info.Metadata.ExifProfile;
             if (profile is not null
-                && profile.TryGetValue(ExifTag.Orientation, out var tagValue))
+                && profile.GetValue(ExifTag.Orientation) is { } tagValue)
             {
                 var orientation = tagValue.Value;
                 // EXIF values 5 to 8 transpose the image, so a 4000×3000 sensor frame with

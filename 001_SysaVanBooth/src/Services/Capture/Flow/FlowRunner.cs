@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Microsoft.Extensions.Logging;
 using SysaVan.Booth.Models;
+using SysaVan.Booth.Services.Capture.Session;
 using SysaVan.Booth.Services.Capture.Studio;
 
 namespace SysaVan.Booth.Services.Capture.Flow;

@@ -1,6 +1,3 @@
-using SysaVan.Booth.Entities;
-using SysaVan.Booth.Services.Payments;
-using SysaVan.Booth.Services.Capture.Authoring;
 using SysaVan.Booth.Services.Capture.Studio;
 
 namespace SysaVan.Booth.Services.Capture.Flow;

@@ -1,0 +1,8 @@
+namespace SysaVan.Booth.Services.Capture;
+
+/// <summary>Which way the camera is mounted.</summary>
+public enum CameraOrientation
+{
+    Landscape,
+    Portrait,
+}

@@ -1,0 +1,7 @@
+namespace SysaVan.Booth.Services.Capture.Studio;
+
+/// <summary>The guest's display as it measures now; null when there is none to read.</summary>
+public interface IGuestDisplay
+{
+    GuestDisplayInfo? Read();
+}
