@@ -50,7 +50,7 @@ public static class SessionComposing
         {
             "color" => new PrintBackground(design.Background.Color),
             "image" => Picture(StudioFiles.AssetName(design.Background.AssetId ?? ""), "background") is { } picture
-                ? new PrintBackground(Image: picture)
+                ? new PrintBackground(ImagePath: picture)
                 : PrintBackground.Paper,
 
             _ => PrintBackground.Paper,                          // "paper"
