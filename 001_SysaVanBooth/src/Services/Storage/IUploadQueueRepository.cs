@@ -35,8 +35,12 @@ public interface IUploadQueueRepository
 
     int CountByEventScopedToWatchFolder(string eventId, string watchFolder);
     IReadOnlyList<UploadQueueRow> ListByEventPagedScopedToWatchFolder(string eventId, string watchFolder, int skip, int take);
+    int CountByEventScopedToWatchFolder(string eventId, string watchFolder, Capture.CaptureKindFilter filter);
+    IReadOnlyList<UploadQueueRow> ListByEventPagedScopedToWatchFolder(string eventId, string watchFolder, int skip, int take,
+        Capture.CaptureKindFilter filter);
     IReadOnlyList<UploadQueueRow> ListUnprintedImagesInWatchFolder(string eventId, string watchFolder);
     IReadOnlyList<CaptureFileSessionMode> ListCaptureSessionModesInWatchFolder(string eventId, string watchFolder);
     IReadOnlyList<SucceededImageUpload> ListSucceededImageRows(string eventId);
+    IReadOnlyList<SucceededImageUpload> ListSucceededImageRows(string eventId, Capture.CaptureKindFilter filter);
     IReadOnlyList<ExportableFile> ListForExport(string eventId);
 }

@@ -273,6 +273,18 @@ public sealed class UploadQueueRepository : IUploadQueueRepository
         => Query($"{SelectAllColumns} WHERE {InWatchFolder} ORDER BY created_at DESC, id DESC LIMIT $take OFFSET $skip;",
             ("$eventId", eventId), ("$prefix", NormalizePrefix(watchFolder)), ("$take", take), ("$skip", skip));
 
+    /// <summary>The watch folder's rows of the kinds <paramref name="filter"/> lets through.</summary>
+    public int CountByEventScopedToWatchFolder(string eventId, string watchFolder, Capture.CaptureKindFilter filter)
+        => Query($"{SelectAllColumns} WHERE {InWatchFolder};", ("$eventId", eventId), ("$prefix", NormalizePrefix(watchFolder)))
+            .Count(row => filter.Allows(row.CaptureKind, row.AiStyle));
+
+    /// <summary>A page of those rows, newest first.</summary>
+    public IReadOnlyList<UploadQueueRow> ListByEventPagedScopedToWatchFolder(string eventId, string watchFolder, int skip, int take,
+        Capture.CaptureKindFilter filter)
+        => Query($"{SelectAllColumns} WHERE {InWatchFolder} ORDER BY created_at DESC, id DESC;",
+                ("$eventId", eventId), ("$prefix", NormalizePrefix(watchFolder)))
+            .Where(row => filter.Allows(row.CaptureKind, row.AiStyle)).Skip(skip).Take(take).ToList();
+
     /// <summary>The watch folder's images no print_queue row names yet.</summary>
     public IReadOnlyList<UploadQueueRow> ListUnprintedImagesInWatchFolder(string eventId, string watchFolder)
         => Query($"""
@@ -320,6 +332,29 @@ public sealed class UploadQueueRepository : IUploadQueueRepository
         var rows = new List<SucceededImageUpload>();
         using var r = c.ExecuteReader();
         while (r.Read()) rows.Add(new SucceededImageUpload(r.GetString(0), r.GetString(1), ParseIso(r.GetString(2))));
+        return rows;
+    }
+
+    /// <summary>The succeeded images of the kinds <paramref name="filter"/> lets through.</summary>
+    public IReadOnlyList<SucceededImageUpload> ListSucceededImageRows(string eventId, Capture.CaptureKindFilter filter)
+    {
+        using var s = _db.OpenConnection();
+        using var c = s.CreateCommand();
+        c.CommandText = $"""
+            SELECT cloud_media_id, file_path, updated_at, capture_kind, ai_style FROM upload_queue
+            WHERE event_id = $eventId AND status = 'succeeded' AND cloud_media_id IS NOT NULL
+              AND content_type LIKE 'image/%'
+              AND {RemovedMediaRepository.NotRemoved("upload_queue.event_id", "upload_queue.local_media_key")}
+            ORDER BY updated_at ASC, id ASC;
+            """;
+        c.Parameters.AddWithValue("$eventId", eventId);
+        var rows = new List<SucceededImageUpload>();
+        using var r = c.ExecuteReader();
+        while (r.Read())
+        {
+            if (filter.Allows(r.IsDBNull(3) ? null : r.GetString(3), r.IsDBNull(4) ? null : r.GetString(4)))
+                rows.Add(new SucceededImageUpload(r.GetString(0), r.GetString(1), ParseIso(r.GetString(2))));
+        }
         return rows;
     }
 
