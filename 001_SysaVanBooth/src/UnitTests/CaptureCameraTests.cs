@@ -34,6 +34,9 @@ public sealed class CaptureCameraTests
         await ReadyAsync(signal, ct);
         var shot = await ((ICameraControl)signal).CaptureAsync("session1", 1, cancellationToken: ct);
         Assert.That(shot.Succeeded && File.Exists(shot.StagingPath), Is.True, shot.Code);
+        // A boomerang's burst is made of live view frames, which need named shared memory: none here.
+        var burst = await signal.BurstAsync("session1", 1000, ct);
+        Assert.That((burst.Frames, burst.Code, burst.Retryable), Is.EqualTo(((IReadOnlyList<string>?)null, "liveViewOff", false)));
         var set = await signal.SetPropertyAsync("aperture", "f/8.0", ct);
         Assert.That(set.Single(p => p.Name == "aperture").Value, Is.EqualTo("f/8.0"));
 
