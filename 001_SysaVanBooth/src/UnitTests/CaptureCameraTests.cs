@@ -62,7 +62,7 @@ public sealed class CaptureCameraTests
         var late = Assert.ThrowsAsync<TimeoutException>(() => silent.LaunchAsync(ct));
         Assert.That(late!.Message, Is.EqualTo("The camera worker didn't connect within 10 s"));
 
-        // Without --fake and with a bad argument the worker exits 2 at once.
+        // A worker that exits before it connects says so.
         var failing = new CameraWorkerLauncher(new CameraWorkerOptions("/bin/false", null, null), TimeProvider.System, NullLogger<CameraWorkerLauncher>.Instance);
         var gone = Assert.ThrowsAsync<IOException>(() => failing.LaunchAsync(ct));
         Assert.That(gone!.Message, Does.StartWith("The camera worker exited with code 1"));
