@@ -86,7 +86,7 @@ public sealed class ConnectionTestService : IConnectionTestService
                     return new ConnectionTestResult(false, null, validation.Message ?? $"bad request ({validation.StatusCode})");
                 case SpeedTestPresignResult.NetworkError network:
                     return new ConnectionTestResult(false, null,
-                        network.Kind == DesktopApiNetworkErrorKind.Offline ? "offline" : "network error");
+                        network.Kind == NetworkErrorKind.NoInternet ? "offline" : "network error");
                 case SpeedTestPresignResult.ServerError serverError:
                     return new ConnectionTestResult(false, null, $"server error ({serverError.StatusCode})");
                 default:

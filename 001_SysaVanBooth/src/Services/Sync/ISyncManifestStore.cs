@@ -6,7 +6,7 @@ namespace SysaVan.Booth.Services.Sync;
 public interface ISyncManifestStore
 {
     /// <summary>Null when the event has no saved sync, or when reading it failed (see <see cref="ReadFailed"/>).</summary>
-    Task<SyncManifest?> ReadAsync(string eventId, CancellationToken cancellationToken);
+    Task<SyncManifest?> ReadAsync(string eventId, CancellationToken cancellationToken = default);
 
     /// <summary>Whether the last read of this event's manifest raised rather than found nothing.</summary>
     bool ReadFailed(string eventId);

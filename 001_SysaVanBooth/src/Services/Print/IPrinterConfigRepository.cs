@@ -1,6 +1,5 @@
-using SysaVan.Booth.Services.Print;
 
-namespace SysaVan.Booth.Services.Storage;
+namespace SysaVan.Booth.Services.Print;
 
 /// <summary>The <c>printer_configs</c> table; see <see cref="PrinterConfigRepository"/>.</summary>
 public interface IPrinterConfigRepository

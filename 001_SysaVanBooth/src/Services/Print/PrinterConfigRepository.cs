@@ -1,8 +1,8 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
-using SysaVan.Booth.Services.Print;
+using SysaVan.Booth.Services.Storage;
 
-namespace SysaVan.Booth.Services.Storage;
+namespace SysaVan.Booth.Services.Print;
 
 /// <summary>SQLite-backed persistence for the <c>printer_configs</c> table, in id order.</summary>
 public sealed class PrinterConfigRepository : IPrinterConfigRepository
