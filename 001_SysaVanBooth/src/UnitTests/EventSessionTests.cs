@@ -17,54 +17,56 @@ using SysaVan.Booth.Services.Upload;
 
 namespace SysaVan.Booth.UnitTests;
 
+/// <summary>A cloud that always answers.</summary>
+internal sealed class Online : IConnectivityProvider
+{
+    public bool IsOnline => true;
+    public event EventHandler? Changed { add { } remove { } }
+    public Task<bool> ProbeNowAsync(CancellationToken cancellationToken) => Task.FromResult(true);
+}
+
+/// <summary>The event session as the app wires it: its watcher, queues and mode store.</summary>
+internal sealed class EventBooth : IAsyncDisposable
+{
+    public readonly TestData Data;
+    public readonly EventSessionRepository Sessions;
+    public readonly UploadQueueRepository Uploads;
+    public readonly MediaFeedSignal Feed = new();
+    public readonly EventSessionService Service;
+
+    public EventBooth(TestData data)
+    {
+        Data = data;
+        var db = Data.OpenDatabase();
+        Sessions = new EventSessionRepository(db);
+        Uploads = new UploadQueueRepository(db);
+        var publisher = new UploadQueuePublisher(Uploads, new ShareQueueRepository(db),
+            new UploadQueueObserver(NullLogger<UploadQueueObserver>.Instance, TimeProvider.System));
+        var watcher = new WatchFolderService(Uploads,
+            new LocalMediaKeyComputer(new FfprobeDimensionExtractor("ffprobe", NullLogger<FfprobeDimensionExtractor>.Instance),
+                NullLogger<LocalMediaKeyComputer>.Instance),
+            publisher, new UploadEngineWakeSignal(), Feed, new BlurhashEncoder(), new CaptureOutputRepository(db),
+            NullLogger<WatchFolderService>.Instance, TimeProvider.System, TimeSpan.FromSeconds(30),
+            TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(50), minFileBytes: 1);
+        BoothModeStore? modes = null;
+        Service = new EventSessionService(Sessions, watcher, publisher, new DpapiTokenStore(Data.Paths, NullLogger<DpapiTokenStore>.Instance),
+            new SubscriptionStatusService(new BoothNotificationBus()), new Online(), () => modes!, Feed,
+            NullLogger<EventSessionService>.Instance, TimeProvider.System);
+        modes = new BoothModeStore(new JsonFileSettingsStore(Data.Paths, NullLogger<JsonFileSettingsStore>.Instance),
+            Service, BoothMode.Online, NullLogger<BoothModeStore>.Instance);
+    }
+
+    public ValueTask DisposeAsync() => Service.DisposeAsync();
+}
+
 /// <summary>Running an event through EventSessionService, its watcher and queues as the app wires them.</summary>
 public class EventSessionTests
 {
-    private sealed class Online : IConnectivityProvider
-    {
-        public bool IsOnline => true;
-        public event EventHandler? Changed { add { } remove { } }
-        public Task<bool> ProbeNowAsync(CancellationToken cancellationToken) => Task.FromResult(true);
-    }
-
-    private sealed class Booth : IAsyncDisposable
-    {
-        public readonly TestData Data;
-        public readonly EventSessionRepository Sessions;
-        public readonly UploadQueueRepository Uploads;
-        public readonly MediaFeedSignal Feed = new();
-        public readonly EventSessionService Service;
-
-        public Booth(TestData data)
-        {
-            Data = data;
-            var db = Data.OpenDatabase();
-            Sessions = new EventSessionRepository(db);
-            Uploads = new UploadQueueRepository(db);
-            var publisher = new UploadQueuePublisher(Uploads, new ShareQueueRepository(db),
-                new UploadQueueObserver(NullLogger<UploadQueueObserver>.Instance, TimeProvider.System));
-            var watcher = new WatchFolderService(Uploads,
-                new LocalMediaKeyComputer(new FfprobeDimensionExtractor("ffprobe", NullLogger<FfprobeDimensionExtractor>.Instance),
-                    NullLogger<LocalMediaKeyComputer>.Instance),
-                publisher, new UploadEngineWakeSignal(), Feed, new BlurhashEncoder(), new CaptureOutputRepository(db),
-                NullLogger<WatchFolderService>.Instance, TimeProvider.System, TimeSpan.FromSeconds(30),
-                TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(50), minFileBytes: 1);
-            BoothModeStore? modes = null;
-            Service = new EventSessionService(Sessions, watcher, publisher, new DpapiTokenStore(Data.Paths, NullLogger<DpapiTokenStore>.Instance),
-                new SubscriptionStatusService(new BoothNotificationBus()), new Online(), () => modes!, Feed,
-                NullLogger<EventSessionService>.Instance, TimeProvider.System);
-            modes = new BoothModeStore(new JsonFileSettingsStore(Data.Paths, NullLogger<JsonFileSettingsStore>.Instance),
-                Service, BoothMode.Online, NullLogger<BoothModeStore>.Instance);
-        }
-
-        public ValueTask DisposeAsync() => Service.DisposeAsync();
-    }
-
     [Test]
     public async Task OnlineEvent_TurnsADroppedJpegIntoAnUploadRow_AndPausesResumesStops()
     {
         using var data = new TestData();
-        await using var booth = new Booth(data);
+        await using var booth = new EventBooth(data);
         var folder = Directory.CreateDirectory(Path.Combine(booth.Data.Root, "photos")).FullName;
         var added = new TaskCompletionSource<MediaAddedEvent>(TaskCreationOptions.RunContinuationsAsynchronously);
         booth.Feed.Added += e => added.TrySetResult(e);
@@ -90,7 +92,7 @@ public class EventSessionTests
     public async Task MissingFolder_IsRefused_AndARunningEventRefusesASecond()
     {
         using var data = new TestData();
-        await using var booth = new Booth(data);
+        await using var booth = new EventBooth(data);
         var missing = Path.Combine(booth.Data.Root, "nowhere");
         Assert.That(await booth.Service.StartAsync("ev-1", missing, CancellationToken.None),
             Is.EqualTo(new EventSessionStartResult.FolderMissing(missing)));
@@ -106,14 +108,14 @@ public class EventSessionTests
     {
         using var data = new TestData();
         var folder = Directory.CreateDirectory(Path.Combine(data.Root, "photos")).FullName;
-        var first = new Booth(data);
+        var first = new EventBooth(data);
         var started = await first.Service.StartOfflineAsync("Party", folder,
             new WifiCredentials("BoothNet", WifiSecurity.Wpa2, "secret123"), CancellationToken.None);
         Assert.That((started is EventSessionStartResult.Ok, first.Service.CurrentOfflineEventName), Is.EqualTo((true, "Party")));
         // Shutting down leaves the row active, as a crash would.
         await first.DisposeAsync();
 
-        await using var next = new Booth(data);
+        await using var next = new EventBooth(data);
         var ended = await next.Service.EndLeftRunningAsync(CancellationToken.None);
         Assert.That((ended, next.Sessions.GetActive()), Is.EqualTo((started is EventSessionStartResult.Ok ok ? ok.EventId : null, (EventSessionRow?)null)));
     }
