@@ -652,7 +652,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
                     LocalMediaKey: e.LocalMediaKey,
                     ContentType: e.ContentType,
                     FileSizeBytes: e.FileSizeBytes,
-                    CreatedUtc: e.Timestamp,
+                    CreatedAt: e.Timestamp,
                     Status: "queued",
                     Width: e.Width,
                     Height: e.Height,

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using SysaVan.Booth.Services.Imaging;
 using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Variants;
 

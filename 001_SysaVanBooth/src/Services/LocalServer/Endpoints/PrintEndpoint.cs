@@ -105,15 +105,14 @@ internal static class PrintEndpoint
 
         var enqueuer = new PrintRequestEnqueuer(
             printQueue, uploadRepo, variantRepo, spooler, printWaker, time, budget, null);
-        // queueWhenPrinterOffline keeps a guest's request queued for later instead of failing
-        // while the printer is down.
+        // A guest's prints are queued within the event's print budget (EventLimit when it is spent).
         var result = enqueuer.Enqueue(
             eventId,
             configs,
             request.LocalMediaKeys,
             request.Copies,
             settings.Print.SpreadCopiesAcrossPrinters,
-            queueWhenPrinterOffline: true);
+            withinEventLimit: true);
 
         if (!result.Queued)
         {

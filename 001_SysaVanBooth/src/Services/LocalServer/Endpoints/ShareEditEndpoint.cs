@@ -212,7 +212,7 @@ internal static partial class ShareEditEndpoint
 
         // Reads the dimensions of the file at rest; an unreadable file is refused like any
         // other non-JPEG (400 not_jpeg).
-        ImageInfo? info;
+        IImageInfo? info;
         try
         {
             // Identify reads only the header, so dimensions come without decoding the whole image.

@@ -73,6 +73,6 @@ internal static class ShareSmsEndpoint
         publisher.Publish(eventId);
         shareWaker.Wake();
         // 202 means queued, not sent; delivery outcome is tracked by queueId.
-        return Results.Json(new LocalShareEnqueueResponse(Accepted: true, QueueId: queueId), LocalServerJsonOptions.Default, statusCode: 202);
+        return Results.Json(new LocalShareEnqueueResponse(Queued: true, ShareQueueRowId: queueId), LocalServerJsonOptions.Default, statusCode: 202);
     }
 }
