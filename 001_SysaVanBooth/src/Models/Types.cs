@@ -27,6 +27,9 @@ public enum UnpairReason
 /// <summary>State of a gallery item's AI video.</summary>
 public enum AiVideoState
 {
+    /// <summary>No video for the item yet; also what an item absent from an answer counts as.</summary>
+    None,
+
     /// <summary>
     /// Video is still being generated.
     /// </summary>

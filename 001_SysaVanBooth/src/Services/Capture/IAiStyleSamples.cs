@@ -1,10 +1,13 @@
+using SysaVan.Booth.Models;
+
 namespace SysaVan.Booth.Services.Capture;
 
 /// <summary>
-/// The AI style sample pictures of a capture event (AiStyleSamples, not in the repository yet).
-/// Only its name is used so far, as an optional dependency of RealSyncService; its members come
-/// with its implementation.
+/// The AI style sample pictures of a capture event, fetched by the sync once the event is
+/// committed (RealSyncService, optional).
 /// </summary>
 public interface IAiStyleSamples
 {
+    /// <summary>Fetches each style's sample picture; one that won't download is left out.</summary>
+    Task FetchAsync(string eventId, IReadOnlyList<SyncAiStyle>? styles, CancellationToken ct);
 }

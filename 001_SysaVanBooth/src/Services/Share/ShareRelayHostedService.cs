@@ -698,7 +698,7 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
             case ShareSendResult.Ok ok:
                 _log.LogInformation(
                     "Relay: sent row {RowId} -> {LogIdCount} cloud log id(s)", row.Id, ok.LogIds.Count);
-                _shareQueue.MarkSent(row.Id, ok.LogIds, sentAtUtc: _time.GetUtcNow(), updatedAtUtc: _time.GetUtcNow());
+                _shareQueue.MarkSent(row.Id, ok.LogIds, sentAt: _time.GetUtcNow(), now: _time.GetUtcNow());
                 break;
 
             // This case must stay above the general PermanentFailure case, because switch arms are

@@ -99,6 +99,11 @@ public sealed partial class RealSyncService
             try { await _trialWatermark.SetAsync(envelope.TrialWatermark).ConfigureAwait(false); }
             catch (Exception ex) { _log.LogWarning(ex, "Sync for {EventId}: trial watermark not applied", eventId); }
         }
+        if (_aiStyleSamples is not null && envelope.Capture?.AiStyles is { } styles)
+        {
+            try { await _aiStyleSamples.FetchAsync(eventId, styles, ct).ConfigureAwait(false); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { _log.LogWarning(ex, "Sync for {EventId}: AI style samples not fetched", eventId); }
+        }
         await ApplyCapturePrintingAsync(eventId, ct).ConfigureAwait(false);
         return new SyncResult.Ok(syncedAt);
     }

@@ -483,8 +483,8 @@ public sealed class CaptureAiPrintMaker : IHostedService, IAsyncDisposable
             CaptureAiPrint.Key(sessionId),
             1,
             printClass,
-            SessionCount: 1,
-            IsVideo: false);
+            Pieces: 1,
+            AutoQueued: false);
         var write = _budget.Queue(eventId, [request]);
         // An empty job id list is how the budget reports no room.
         return write.JobIds.Count > 0 ? write.JobIds[0] : null;

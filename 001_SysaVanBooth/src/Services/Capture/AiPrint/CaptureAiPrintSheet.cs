@@ -228,9 +228,9 @@ public sealed class CaptureAiPrintSheet
     private async Task<byte[]> ComposeAsync(string sessionId, StudioPreset preset, string printId, IReadOnlyList<string> photos, CancellationToken ct)
     {
         using var composed = new MemoryStream();
-        // Background index 0 is always used here; problems the composer reports leave the sheet
+        // Glam strength 0 is always used here; problems the composer reports leave the sheet
         // incomplete but don't stop it.
-        var composeProblems = await SessionComposing.ComposePrintAsync(preset, photos, CaptureLook.Color, backgroundIndex: 0, composed, printId, ct).ConfigureAwait(false);
+        var composeProblems = await SessionComposing.ComposePrintAsync(preset, photos, CaptureLook.Color, glamStrength: 0, composed, printId, ct).ConfigureAwait(false);
         if (composeProblems.Count > 0)
         {
             _log.LogWarning(

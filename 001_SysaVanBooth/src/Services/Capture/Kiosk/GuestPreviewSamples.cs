@@ -82,9 +82,9 @@ public sealed record GuestPreviewSamples(string Folder, IReadOnlyDictionary<int,
         // FileMode.Create truncates a print left over from an earlier preview in the same folder.
         await using (var stream = new FileStream(print, FileMode.Create, FileAccess.Write, FileShare.None))
         {
-            // Copies is zero here, and the print is written straight into the open stream.
+            // Glam strength is zero here, and the print is written straight into the open stream.
             problems = await SessionComposing.ComposePrintAsync(preset, frames,
-                CaptureLooks.FromWire(settings.Look), copies: 0, stream, cancel: default).ConfigureAwait(false);
+                CaptureLooks.FromWire(settings.Look), glamStrength: 0, stream, ct: default).ConfigureAwait(false);
         }
         // Missing parts only warn; the preview still returns a print with whatever was composed.
         if (problems.Count > 0)

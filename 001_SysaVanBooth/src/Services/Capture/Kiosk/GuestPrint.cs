@@ -337,7 +337,7 @@ public sealed class GuestPrint : IDisposable
             var granted = Math.Min(50, _capturePrinting?.GetApplied(eventId)?.Choices.GuestPrints ?? 50);
             return _enqueuer.Enqueue(eventId, EffectiveConfigs(),
                 new[] { key }, Math.Clamp(copies, 1, Math.Max(1, granted)),
-                settings.Print.SpreadCopiesAcrossPrinters, allowDuplicate: true);
+                settings.Print.SpreadCopiesAcrossPrinters, withinEventLimit: true);
         }
         catch (DbException ex)
         {

@@ -182,7 +182,7 @@ public sealed class GuestShare(
         {
             try
             {
-                return queue.Enqueue(eventId, channel, recipient, localMediaKeys, sending: true, consentText, time.GetUtcNow(), aiCall, aiVideo);
+                return queue.Enqueue(eventId, channel, recipient, localMediaKeys, consentGiven: true, consentText, time.GetUtcNow(), aiCall, aiVideo);
             }
             catch (DbException error) when (time.GetUtcNow() < until)
             {

@@ -1,6 +1,4 @@
 using SysaVan.Booth.Models;
-using SysaVan.Booth.Services.Capture.Photo;
-using SysaVan.Booth.Services.LivePhoto;
 
 namespace SysaVan.Booth.Services.Capture.Kiosk;
 

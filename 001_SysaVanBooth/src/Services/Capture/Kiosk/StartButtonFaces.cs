@@ -259,7 +259,7 @@ public static class StartButtonFaces
         var drawn = CaptureLooks.FromWire(look);
         // The strength goes into the key only where it changes the picture. Looks that ignore it
         // share one file whatever the preset's strength is.
-        var strength = drawn is CaptureLook.Watercolor_And_Ink or CaptureLook.Pastel ? glamStrength : 0;
+        var strength = drawn is CaptureLook.Glam or CaptureLook.BlackAndWhiteGlam ? glamStrength : 0;
         var tile = Path.Combine(folder, Key($"look-tile|{CaptureLooks.ToWire(drawn)}|{strength}|{color.AssetId}") + ".jpg");
         if (File.Exists(tile)) return tile;
         // A missing sample person throws here, and the caller logs it and leaves this look out.

@@ -84,7 +84,7 @@ public static partial class NewDesign
     /// A capture's role (<c>print</c> or <c>single</c>) and its number in a burst, if it has one;
     /// or null for a name that isn't a capture's.
     /// </summary>
-    public static (string VC, int? PhotoNumber)? SourceOf(string fileName)
+    public static (string Role, int? Number)? SourceOf(string fileName)
     {
         var match = SourceName().Match(fileName);
         return match.Success
