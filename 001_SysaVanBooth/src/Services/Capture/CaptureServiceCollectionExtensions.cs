@@ -7,6 +7,7 @@ using SysaVan.Booth.Services.Capture.Session;
 using SysaVan.Booth.Services.Capture.Share;
 using SysaVan.Booth.Services.Capture.Studio;
 using SysaVan.Booth.Services.Compositing;
+using SysaVan.Booth.Services.Upload;
 using SysaVan.Booth.ViewModels.Capture;
 using SysaVan.Booth.Views.Capture;
 
