@@ -536,9 +536,9 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
                 : null;
 
             // Non-AI rows, and AI rows with no capture pass, advance only when every key resolves.
-            // AI rows with a pass follow the pass's verdict. A row that neither advances nor is
-            // gone stays waiting for a later tick.
-            if (bridge is null ? TryResolveAllCloudMediaIds(row, out _) : bridge == CaptureShareBridge.Advance)
+            // AI rows with a pass follow the pass's verdict; one that gave up is released so its
+            // claim fails it. A row that neither advances nor is gone stays waiting for a later tick.
+            if (bridge is null ? TryResolveAllCloudMediaIds(row, out _) : bridge is CaptureShareBridge.Advance or CaptureShareBridge.GiveUp)
             {
                 // MarkQueuedFromWaiting can return false, for example when the row has changed
                 // state in the meantime. Such rows are not counted as advanced.
@@ -547,7 +547,7 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
                     advanced++;
                 }
             }
-            else if (bridge is null ? IsAnyMediaPermanentlyGone(row) : bridge == CaptureShareBridge.Gone)
+            else if (bridge is null ? IsAnyMediaPermanentlyGone(row) : bridge == CaptureShareBridge.FailDead)
             {
                 // A row reaches this point only if no key is both unresolved and still pending. A
                 // single permanently missing direct key fails the whole row.
