@@ -175,7 +175,7 @@ internal static class HardwareCheckRunner
         var printer = new PrinterCheck(
             printers,
             new SystemPrintingSpoolerGateway(loggers.CreateLogger<SystemPrintingSpoolerGateway>()),
-            new GdiPrintJobSubmitter(loggers.CreateLogger<GdiPrintJobSubmitter>()),
+            new GdiPrintJobSubmitter(),
             static config => TestGridGenerator.Render(config, 300),
             TimeProvider.System);
         report.Add(printer.Status());
