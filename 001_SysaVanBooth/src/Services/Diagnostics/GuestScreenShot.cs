@@ -44,9 +44,10 @@ internal static class GuestScreenShot
             catch (Exception e)
             {
                 // Screens and their pixels come from user32 and GDI: a machine without them, or a
-                // desktop that can't be read (locked, no session), fails the step, not the check.
+                // desktop that can't be read (locked, no session), fails the step, not the check. The
+                // message goes on one line, so it stays in its table cell.
                 log.LogWarning(e, "Hardware check: the guest screen couldn't be shot");
-                return HardwareCheckStep.Failed(Step, "The guest screen couldn't be shot: " + e.Message);
+                return HardwareCheckStep.Failed(Step, "The guest screen couldn't be shot: " + e.Message.ReplaceLineEndings(" "));
             }
         });
 }
