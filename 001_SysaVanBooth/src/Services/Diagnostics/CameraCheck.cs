@@ -79,7 +79,7 @@ internal sealed class CameraCheck
         var now = _camera.Status;
         return HardwareCheckStep.Failed(FindStep, now.State switch
         {
-            CameraState.NoCamera => "No camera answered" + (now.Problem is { } problem ? $" ({problem})" : "") + ": check it is on, in photo mode and plugged in by USB",
+            CameraState.NoCamera => "No camera answered" + (now.Problem is { } problem ? $" ({problem})" : "") + ": check it is on and plugged in by USB",
             CameraState.CrashLoop => "The camera program keeps stopping; the log says why",
             CameraState.VersionMismatch => "The camera program is another version than SysaVan: install SysaVan again",
             _ => $"The camera program didn't get ready within {FindWithin.TotalSeconds:0} s ({now.State})",
