@@ -20,6 +20,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
     /// check that refuses, stops the re-arm with a message for the staff.
     /// </para>
     /// </summary>
+    [RelayCommand(CanExecute = nameof(CanStartEvent))]
     private async Task StartEventAsync()
     {
         // Both halves of the cached pair are required; a stopped event without its watch folder

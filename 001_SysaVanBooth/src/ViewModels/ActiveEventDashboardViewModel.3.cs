@@ -851,5 +851,62 @@ namespace SysaVan.Booth.ViewModels
             // A printer that is printing now stays visible even if it was not seen this event.
             return projections.Where(p => seen.Contains(p.WindowsPrinterName) || p.NowPrinting is not null).ToList();
         }
+
+    /// <summary>
+    /// Exactly one of these flags is true while the panel is open in that state; all three are
+    /// false when the window is Closed.
+    /// </summary>
+    public bool IsSpeedTestTesting => SpeedTestWindow == SpeedTestWindow.Testing;
+    public bool IsSpeedTestResult => SpeedTestWindow == SpeedTestWindow.Result;
+    public bool IsSpeedTestFailed => SpeedTestWindow == SpeedTestWindow.Failed;
+
+    [RelayCommand]
+    private void CloseSpeedTest()
+    {
+        // The close button does nothing during a running test, so the operator must use cancel to
+        // stop it.
+        if (SpeedTestWindow != SpeedTestWindow.Testing)
+        {
+            SpeedTestWindow = SpeedTestWindow.Closed;
+        }
+    }
+
+    [RelayCommand]
+    private void CancelSpeedTest()
+    {
+        // The window is closed before the command is cancelled, so a result or failure that
+        // arrives late finds the window no longer in Testing and leaves it closed.
+        SpeedTestWindow = SpeedTestWindow.Closed;
+        TestUploadSpeedCommand.Cancel();
+    }
+
+    private void ShowSpeedTestResult(double mbps)
+    {
+        SpeedTestMbps = MbpsDisplay(mbps);
+        // The time comes from the injected clock, converted to its local zone, so a test shows for
+        // example "Tested at 3:07 PM" in invariant culture.
+        var localTest = TimeZoneInfo.ConvertTime(_time.GetUtcNow(), _time.LocalTimeZone);
+        SpeedTestTestedAt = $"Tested at {localTest.ToString("h:mm tt", CultureInfo.InvariantCulture)}";
+        // The state moves to Result only from Testing; if the operator cancelled meanwhile, the
+        // values are still stored but the panel stays closed.
+        if (SpeedTestWindow == SpeedTestWindow.Testing) SpeedTestWindow = SpeedTestWindow.Result;
+
+    }
+
+    private void ShowSpeedTestFailure(string failureReason)
+    {
+        SpeedTestProblem = ConnectionTestReason(failureReason);
+        // As with the result, a failure only shows if the test is still on screen.
+        if (SpeedTestWindow == SpeedTestWindow.Testing) SpeedTestWindow = SpeedTestWindow.Failed;
+
+    }
+
+    private void ResetSpeedTest()
+    {
+        SpeedTestWindow = SpeedTestWindow.Closed;
+        // The cancel is only sent while a connection test is in progress.
+        if (IsTestingConnection) TestUploadSpeedCommand.Cancel();
+
+    }
     }
 }

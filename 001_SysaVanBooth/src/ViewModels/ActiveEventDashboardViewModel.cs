@@ -330,4 +330,106 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
         AnyUploaded ? "All photos uploaded." : "No active uploads. Drop a photo into the watch folder to start.";
 
     public event EventHandler? BackToEventsRequested;
+
+    /// <summary>
+    /// A null context, or one with no selected event, keeps the previously picked event instead of
+    /// clearing it.
+    /// </summary>
+    partial void OnContextChanged(ContinueContext? value)
+    {
+        UpdateEventNameDisplay();
+        var pick = value?.SelectedEvent;
+        if (pick is not null)
+            _picked = pick;
+    }
+
+    /// <summary>
+    /// Most dashboard commands gate on IsRunning, so each one must re-query CanExecute here or its
+    /// button keeps a stale enabled state.
+    /// </summary>
+    partial void OnIsRunningChanged(bool value)
+    {
+        OnPropertyChanged(nameof(StatusHeaderLabel));
+        OnPropertyChanged(nameof(ShouldPulseStatusDot));
+        StopEventCommand.NotifyCanExecuteChanged();
+        RetryAllFailedCommand.NotifyCanExecuteChanged();
+        RetryAllFailedSharesCommand.NotifyCanExecuteChanged();
+        RetryFailedTransformsCommand.NotifyCanExecuteChanged();
+        PauseEventCommand.NotifyCanExecuteChanged();
+        ResumeEventCommand.NotifyCanExecuteChanged();
+        BackToEventsCommand.NotifyCanExecuteChanged();
+        StartEventCommand.NotifyCanExecuteChanged();
+    }
+
+    partial void OnHasActiveEventSessionChanged(bool value)
+    {
+        RaiseDashboardHeaderChromeBindings();
+        OnPropertyChanged(nameof(StatusHeaderLabel));
+        OnPropertyChanged(nameof(ShouldPulseStatusDot));
+    }
+
+    partial void OnIsEventPausedChanged(bool value)
+    {
+        OnPropertyChanged(nameof(StatusHeaderLabel));
+        OnPropertyChanged(nameof(ShouldPulseStatusDot));
+        RaiseDashboardHeaderChromeBindings();
+    }
+
+    partial void OnFailedCountChanged(int value)
+    {
+        OnPropertyChanged(nameof(HasFailures));
+        RetryAllFailedCommand.NotifyCanExecuteChanged();
+    }
+
+    partial void OnShareFailedCountChanged(int value)
+    {
+        OnPropertyChanged(nameof(HasShareFailures));
+        RetryAllFailedSharesCommand.NotifyCanExecuteChanged();
+    }
+
+    /// <summary>
+    /// Picking a printer deselects the waiting pane; SelectWaitingPane does the reverse, so only
+    /// one detail view is active at a time.
+    /// </summary>
+    partial void OnSelectedPrinterRowChanged(PrintPrinterRowViewModel? value)
+    {
+        if (value is not null)
+            IsWaitingPaneSelected = false;
+    }
+
+    partial void OnUploadSpeedMbpsChanged(double value)
+    {
+        // Zero, negative or stale readings show a dash rather than a number.
+        if (_isUploadSpeedStale || value <= 0)
+        {
+            UploadSpeedMbpsDisplay = "—";
+            return;
+        }
+
+        UploadSpeedMbpsDisplay = MbpsDisplay(value);
+    }
+
+    partial void OnIsOfflineChanged(bool value)
+    {
+        // The start notice is rebuilt only when a sync time is known; going offline switches it to
+        // the saved-notice text, and coming back online switches it to the started-offline text.
+        if (_startNoticeSyncedAt is { } syncedAt)
+            StartNotice = value
+                ? SyncResult.UsingSavedNotice(syncedAt, _time.LocalTimeZone)
+                : SyncResult.StartedOfflineNotice(syncedAt, _time.LocalTimeZone);
+
+        OnPropertyChanged(nameof(StatusHeaderLabel));
+        OnPropertyChanged(nameof(ShouldPulseStatusDot));
+    }
+
+    partial void OnStartNoticeChanged(string? value)
+    {
+        // Clearing the notice also forgets its sync time, so a later offline change does not bring
+        // it back.
+        if (value is null)
+            _startNoticeSyncedAt = null;
+    }
+
+    partial void OnIsWatchFolderMissingChanged(bool value) =>
+        OnPropertyChanged(nameof(WatchFolderPath));
 }
