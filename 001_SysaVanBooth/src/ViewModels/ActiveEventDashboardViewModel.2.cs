@@ -22,8 +22,6 @@ using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Sync;
 using SysaVan.Booth.Services.Upload;
 using SysaVan.Booth.Services.Variants;
-using SysaVan.Booth.Services.Video;
-using SysaVan.Booth.ViewModels.Capture;
 
 namespace SysaVan.Booth.ViewModels;
 

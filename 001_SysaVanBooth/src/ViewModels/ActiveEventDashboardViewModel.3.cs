@@ -11,31 +11,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using SysaVan.Booth.Printing;
-using SysaVan.Booth.Resources;
 using SysaVan.Booth.Services;
-using SysaVan.Booth.Services.BoothIdentity;
-using SysaVan.Booth.Services.Auth;
 using SysaVan.Booth.Services.Diagnostics;
-using SysaVan.Booth.Services.Events;
-using SysaVan.Booth.Services.EventStart;
 using SysaVan.Booth.Services.FileWatcher;
-using SysaVan.Booth.Services.Platform;
-using SysaVan.Booth.Services.Platform.Imaging;
-using SysaVan.Booth.Services.Printing;
-using SysaVan.Booth.Services.Printing.Credits;
-using SysaVan.Booth.Services.Printing.Outbox;
-using SysaVan.Booth.Services.Printing.Sink.Cups;
-using SysaVan.Booth.Services.Printing.Sink.Windows;
-using SysaVan.Booth.Services.Qr;
-using SysaVan.Booth.Services.Status;
 using SysaVan.Booth.Services.Storage;
-using SysaVan.Booth.Services.Subscription;
 using SysaVan.Booth.Services.Sync;
 using SysaVan.Booth.Services.Upload;
 using SysaVan.Booth.Services.Variants;
-using SysaVan.Booth.Services.LiveGallery;
-using SysaVan.Booth.Services.Variants.GenerationState;
 
 namespace SysaVan.Booth.ViewModels
 {

@@ -5,16 +5,12 @@ using System.Linq.Expressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using SysaVan.Booth.Infrastructure.Platform;
 using SysaVan.Booth.Models;
 using SysaVan.Booth.Services;
-using SysaVan.Booth.Services.Backup;
-using SysaVan.Booth.Services.Camera;
 using SysaVan.Booth.Services.Capture;
 using SysaVan.Booth.Services.Capture.AiPrint;
 using SysaVan.Booth.Services.Capture.NewDesigns;
 using SysaVan.Booth.Services.Print;
-using SysaVan.Booth.Services.Security;
 using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Sync;
 

@@ -10,12 +10,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SysaVan.Booth.Models;
 using SysaVan.Booth.Services.Capture;
-using SysaVan.Booth.Services.Http;
-using SysaVan.Booth.Services.Printing;
-using SysaVan.Booth.Services.Protocol;
-using SysaVan.Booth.Services.Session;
-using SysaVan.Booth.Services.Shell;
-using SysaVan.Booth.Services.Source;
 using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Sync;
 using SysaVan.Booth.Services.Upload;
@@ -604,7 +598,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
         SelectPrintingTab(tab ?? PrintingTab.Photos);
     }
 
-    public bool IsSpeedTestOpen => SpeedTestWindow != SpeedTestWindow.Hidden;
+    public bool IsSpeedTestOpen => SpeedTestWindow != SpeedTestWindow.Closed;
 
     public string PrintingWindowTitle => IsPhotosOnly ? "Photos" : "Printing";
 

@@ -6,7 +6,6 @@ using SysaVan.Booth.Models;
 using SysaVan.Booth.Services;
 using SysaVan.Booth.Services.EventSession;
 using SysaVan.Booth.Services.OfflineStation;
-using SysaVan.Booth.ViewModels.Capture;
 
 namespace SysaVan.Booth.ViewModels;
 

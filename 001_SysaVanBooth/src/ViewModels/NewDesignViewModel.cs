@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using SysaVan.Booth.Services;
 using SysaVan.Booth.Services.Capture.NewDesigns;
 using SysaVan.Booth.Services.Export;
-using SysaVan.Booth.Services.Printing;
 
 namespace SysaVan.Booth.ViewModels;
 

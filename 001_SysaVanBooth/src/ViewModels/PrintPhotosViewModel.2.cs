@@ -6,9 +6,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PhoneNumbers;
 using SysaVan.Booth.Models;
-using SysaVan.Booth.Services.Cloud;
-using SysaVan.Booth.Services.Events;
-using SysaVan.Booth.Services.Local;
 using SysaVan.Booth.Services.Print;
 using SysaVan.Booth.Services.Sync;
 

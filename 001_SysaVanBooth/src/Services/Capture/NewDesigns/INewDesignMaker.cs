@@ -1,0 +1,12 @@
+namespace SysaVan.Booth.Services.Capture.NewDesigns;
+
+/// <summary>Makes the new-design copies (see <see cref="NewDesignMaker"/>); the window's first look passes no token.</summary>
+public interface INewDesignMaker
+{
+    NewDesignPhoto PhotoOf(string eventId, string localMediaKey, string filePath);
+    IReadOnlySet<string> RemovedSessions(string eventId);
+    bool IsRemoved(NewDesignPhoto photo, IReadOnlySet<string> removed);
+    Task<NewDesignStyleResult> StyleAsync(string eventId, CancellationToken ct = default);
+    Task<NewDesignComposed> ComposeAsync(string watchFolder, NewDesignPhoto photo, NewDesignStyle style, CancellationToken ct = default);
+    Task<string> SaveAsync(string eventId, string watchFolder, NewDesignPhoto photo, byte[] jpeg, CancellationToken ct);
+}

@@ -1,0 +1,9 @@
+namespace SysaVan.Booth.ViewModels;
+
+/// <summary>The offline start wizard's steps.</summary>
+public enum OfflineWizardStep
+{
+    SelectFolder,
+    ConfigureWifi,
+    Ready,
+}
