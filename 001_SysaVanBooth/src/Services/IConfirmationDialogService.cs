@@ -7,7 +7,7 @@ public interface IConfirmationDialogService
     /// True only when the user chooses the confirm action; destructive marks the action as one that
     /// removes or discards something.
     /// </summary>
-    bool Confirm(string title, string message, string confirmLabel, bool destructive, string? cancelLabel = null);
+    bool Confirm(string title, string message, string confirmLabel, bool destructive = false, string? cancelLabel = null);
 
     void Inform(string title, string message);
 

@@ -22,6 +22,7 @@ using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Sync;
 using SysaVan.Booth.Services.Upload;
 using SysaVan.Booth.Services.Variants;
+using SysaVan.Booth.ViewModels.Capture;
 
 namespace SysaVan.Booth.ViewModels;
 

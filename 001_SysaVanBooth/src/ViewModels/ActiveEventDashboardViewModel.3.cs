@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -406,7 +407,7 @@ namespace SysaVan.Booth.ViewModels
 
             // 10 px/module gives a ~330 px PNG at 33 modules — comfortable for
             // print and screen.
-            var bytes = _qr.RenderPng(url, pixelsPerModule: 10);
+            var bytes = _qr.RenderPng(url, moduleScale: 10);
             // A null or empty render is logged and stops the export before any save dialog is
             // shown.
             if (bytes is null || bytes.Length == 0)
@@ -481,7 +482,7 @@ namespace SysaVan.Booth.ViewModels
             // #252/BUG-721: the dashboard's LapseBanner follows the live
             // subscription status rather than a value read once at Initialize(),
             // so it clears when the lapse clears mid-event.
-            if (e.PropertyName != nameof(SubscriptionStatusObserver.IsLapsed)) return;
+            if (e.PropertyName != nameof(SubscriptionStatusService.IsLapsed)) return;
             _uiInvoke.Invoke(() => IsLapsed = _subscriptionStatus.IsLapsed);
         }
 

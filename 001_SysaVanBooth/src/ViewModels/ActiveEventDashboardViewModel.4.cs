@@ -493,8 +493,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
                 row.LocalMediaKey,
                 copies: 1,
                 jobType,
-                createdAt: now,
-                rollStepLimitApplied: false);
+                now);
             // The press time is recorded only after a successful enqueue, so a failed or skipped
             // attempt can be retried at once.
             _printAgainPressedAt[rowId] = now;

@@ -217,6 +217,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
             ? EventPhotoCount.ToString("N0", CultureInfo.InvariantCulture)
             : "—";
 
+    public bool IsBigQrOpen => BigQr is not null;
     public bool IsBigQrGallery => BigQr is GuestLink.Gallery;
     public bool IsBigQrStation => BigQr is GuestLink.Station;
 
@@ -484,8 +485,8 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
                 r.LocalMediaKey,
                 _latestThumbnails.TryGet(activeId, folder, r.LocalMediaKey),
                 Path.GetFileName(r.FilePath),
-                PictureMotion: PrintPictureViewModel.MotionOf(r.ContentType),
-                PhotoAt: r.CreatedAt))
+                Motion: PrintPictureViewModel.MotionOf(r.ContentType),
+                TakenAt: r.CreatedAt))
             .ToList();
 
         // The orientation is judged over all six newest rows, even when fewer tiles are shown.

@@ -19,6 +19,7 @@ using SysaVan.Booth.Services.Print;
 using SysaVan.Booth.Services.Share;
 using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Upload;
+using SysaVan.Booth.ViewModels.Capture;
 
 namespace SysaVan.Booth.ViewModels;
 

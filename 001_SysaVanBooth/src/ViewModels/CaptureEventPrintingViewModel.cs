@@ -116,6 +116,9 @@ public sealed partial class CaptureEventPrintingViewModel : ObservableObject
         }
     }
 
+    // The strips line under the limit shows only for a strip design and a typed, valid limit.
+    public bool ShowsEventLimitStripsLine => ShowsStripLine && IsEventLimitValid && _eventLimit is not null;
+
     public bool ShowsSingles { get; }
 
     public bool ShowsAi { get; }

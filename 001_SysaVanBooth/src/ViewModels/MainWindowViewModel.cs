@@ -6,6 +6,7 @@ using SysaVan.Booth.Models;
 using SysaVan.Booth.Services;
 using SysaVan.Booth.Services.EventSession;
 using SysaVan.Booth.Services.OfflineStation;
+using SysaVan.Booth.ViewModels.Capture;
 
 namespace SysaVan.Booth.ViewModels;
 
@@ -205,7 +206,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 title: "Quit SysaVan?",
                 message: "An event is running. Quitting ends it.",
                 confirmLabel: "Quit",
-                isDestructive: true);
+                destructive: true);
 
             if (!confirmed)
             {
@@ -660,7 +661,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 _log.LogInformation(
                     "Unpair: stopping the running event {EventId} first",
                     _eventSession.CurrentEventId);
-                await _eventSession.StopAsync().ConfigureAwait(false);
+                await _eventSession.StopAsync(null, CancellationToken.None).ConfigureAwait(false);
             }
 
             // The token is captured before ClearAsync because the cloud sign-out below still needs

@@ -188,7 +188,7 @@ public sealed partial class NewDesignViewModel : ObservableObject
         if (request.IsPastEvent && _sync != null)
         {
             Footer = "Getting the latest design…";
-            var synced = await _sync.SyncAsync(request.EventId).ConfigureAwait(true);
+            var synced = await _sync.SyncAsync(request.EventId, CancellationToken.None).ConfigureAwait(true);
 
             if (generation != _generation)
             {
@@ -541,7 +541,7 @@ public sealed partial class NewDesignViewModel : ObservableObject
             return "Not exported";
         }
 
-        var folder = _picker.PickFolder(parent: null, title: "Select where to export the new designs");
+        var folder = _picker.PickFolder(initialDirectory: null, title: "Select where to export the new designs");
 
         // An empty or null folder means no folder was picked.
         if (string.IsNullOrEmpty(folder))
@@ -561,7 +561,7 @@ public sealed partial class NewDesignViewModel : ObservableObject
         {
             var exported = await Task.Run(() => _exporter.CopyAsync(
                 [.. paths.Select(p => new ExportFile(p, ExportKind.NewDesigns))],
-                destination)).ConfigureAwait(true);
+                destination, null, CancellationToken.None)).ConfigureAwait(true);
 
             return ExportPhotosViewModel.ResultLine(exported, destination);
         }

@@ -23,7 +23,7 @@ public sealed partial class NewPrinterViewModel : ObservableObject
     /// <summary>Row status text built from the detection state and the attention reason.</summary>
     public string StatusLabel =>
         WizardPrinterCardViewModel.StatusLabelFor(
-            isConfigured: true, isDetected: IsDetected, attentionReason: AttentionReason);
+            isInstalled: true, isDetected: IsDetected, attentionReason: AttentionReason);
 
     /// <summary>
     /// Changing either field also raises PropertyChanged for StatusLabel, which is computed and has

@@ -372,7 +372,7 @@ public sealed partial class OfflineActiveDashboardViewModel : ObservableObject, 
             confirmed = _confirm.Confirm(
                 title: "Stop event?",
                 message: "Stopping ends the watch folder for this offline event. Guests on the local gallery will lose access. The same Wi-Fi + gallery QR codes are available next time you start.",
-                confirmText: "Stop event");
+                confirmLabel: "Stop event");
         }
         catch (Exception ex)
         {
@@ -390,7 +390,7 @@ public sealed partial class OfflineActiveDashboardViewModel : ObservableObject, 
             _isStopping = true;
             StopEventCommand.NotifyCanExecuteChanged();
             // A zero grace period stops immediately.
-            await _eventSession.StopAsync(grace: TimeSpan.Zero, ct: CancellationToken.None);
+            await _eventSession.StopAsync(drainBudget: TimeSpan.Zero, cancellationToken: CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -422,10 +422,10 @@ public sealed partial class OfflineActiveDashboardViewModel : ObservableObject, 
             // an event this view still owns.
             if (_eventSession.CurrentEventId is not null)
             {
-                await _eventSession.StopAsync(grace: TimeSpan.Zero, ct: CancellationToken.None);
+                await _eventSession.StopAsync(drainBudget: TimeSpan.Zero, cancellationToken: CancellationToken.None);
             }
 
-            var modeResult = await _modeStore.SetAsync(BoothMode.Online, ct: CancellationToken.None);
+            var modeResult = await _modeStore.SetAsync(BoothMode.Online, cancellationToken: CancellationToken.None);
             // On refusal, the snapshot and fields are kept so the operator can still see and
             // restart the event.
             if (modeResult is BoothModeChangeResult.SessionActive)

@@ -73,6 +73,10 @@ public sealed partial class PairingViewModel : ObservableObject
     public static bool IsAllowedChar(char c) =>
         AllowedChars.Contains(char.ToUpperInvariant(c));
 
+    /// <summary>Upper-cased, with spaces, dashes and other typed extras dropped.</summary>
+    public static string NormalizeCode(string? code) =>
+        new((code ?? string.Empty).Where(IsAllowedChar).Select(char.ToUpperInvariant).ToArray());
+
     [RelayCommand(CanExecute = nameof(CanSubmit))]
     private async Task SubmitAsync(CancellationToken cancellationToken)
     {
@@ -119,7 +123,7 @@ public sealed partial class PairingViewModel : ObservableObject
                         CompanyId: ok.Response.Device.CompanyId,
                         DeviceName: ok.Response.Device.DeviceName,
                         Token: ok.Response.Token,
-                        LinkedAt: _time.GetUtcNow());
+                        PairedAt: _time.GetUtcNow());
                     // The token is saved before the state turns Success, so a failed save lands in
                     // the general catch as an error and the event never fires.
                     await _tokenStore.SaveAsync(info, cts.Token).ConfigureAwait(true);

@@ -72,7 +72,7 @@ public sealed partial class PendingGroupViewModel : ObservableObject
         if (!_confirm.Confirm(
                 "Skip all?",
                 $"Skips {what} for this event. Photos stay on this PC; skipped items don't resume next time you start the event.",
-                confirmText: "Skip all",
+                confirmLabel: "Skip all",
                 destructive: true))
         {
             return;

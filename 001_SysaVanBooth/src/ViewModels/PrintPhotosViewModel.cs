@@ -1061,6 +1061,14 @@ public sealed partial class PrintPhotosViewModel : ObservableObject, IPhotoViewe
 
     private static string Sheets(int count) => $"{count} sheet{(count == 1 ? string.Empty : "s")}";
 
+    /// <summary>
+    /// A new design is made from a guest's own photo or print on this PC: not from an AI photo, an AI
+    /// print sheet or another new design.
+    /// </summary>
+    internal static bool MayRemake(PrintPhotoTileViewModel tile) =>
+        tile.FilePath is not null && tile.Kind != PhotosFilter.Ai
+        && !NewDesign.IsKey(tile.LocalMediaKey) && !SysaVan.Booth.Services.Capture.AiPrint.CaptureAiPrint.IsKey(tile.LocalMediaKey);
+
     private static Func<Action, Task> BuildDispatcherInvoker()
     {
         return action =>

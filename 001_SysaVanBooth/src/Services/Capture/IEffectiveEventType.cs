@@ -7,6 +7,8 @@ public interface IEffectiveEventType
 {
     void SelectOnHome(string? eventId);
 
+    string? SelectedOnHome { get; }
+
     Task<EventType> GetAsync(CancellationToken ct = default);
 
     Task<EventType?> OfSyncedAsync(string eventId, CancellationToken ct = default);

@@ -31,4 +31,5 @@ public interface IShareQueueRepository
     bool MarkWaitingAi(long id, string reason, DateTimeOffset now);
     bool MarkQueuedFromWaitingAi(long id, DateTimeOffset now);
     int SendNow(string eventId, DateTimeOffset now);
+    ShareWaitingAiCount CountUnsentAi(string eventId);
 }
