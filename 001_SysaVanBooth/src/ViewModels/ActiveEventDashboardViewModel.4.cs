@@ -601,6 +601,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
                 }
 
                 _printingManifest = manifest;
+                ApplyManifest(manifest);
             }).ConfigureAwait(false);
         }
         catch (OperationCanceledException)

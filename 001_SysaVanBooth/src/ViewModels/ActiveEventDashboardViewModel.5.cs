@@ -415,7 +415,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
         // DistinctBy keeps only the newest row per key, and Take(4) caps the tile.
         return active.Concat(recent)
             .Where(r => !_hiddenJobs.Contains(r.Id))
-            .OrderByDescending(r => r.PrintedAt ?? r.CreatedAt)
+            .OrderByDescending(r => r.UpdatedAt)
             .ThenByDescending(r => r.Id)
             .DistinctBy(r => RowKey(r), StringComparer.Ordinal)
             .Take(4)

@@ -643,6 +643,24 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _ = ShowSetupGuideAsync(includePairStep: false);
     }
 
+    /// <summary>
+    /// The guide was finished on this PC (its completion time is saved); an unreadable settings
+    /// file counts as not finished, so the guide runs again rather than a half-set-up home.
+    /// </summary>
+    internal async Task<bool> HasCompletedSetupAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            var settings = await _settingsStore.LoadAsync(cancellationToken).ConfigureAwait(false);
+            return settings.Onboarding.CompletedAt is not null;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _log.LogWarning(ex, "Couldn't read the settings to see whether setup was completed");
+            return false;
+        }
+    }
+
     internal async Task UnpairAndReturnToPairingAsync(UnpairReason reason)
     {
         try
