@@ -245,7 +245,8 @@ public sealed class CloudState
 
     public string IssuePairCode()
     {
-        var code = Convert.ToHexString(Guid.NewGuid().ToByteArray())[..6];
+        // The booth's pair screen takes only these characters (no 0/O, 1/I), as the dashboard issues them.
+        var code = new string(Enumerable.Range(0, 6).Select(_ => "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"[Random.Shared.Next(32)]).ToArray());
         PairCodes[code] = 0;
         return code;
     }
