@@ -281,6 +281,9 @@ public sealed partial class CameraCheckViewModel : ObservableObject, IDisposable
     /// <summary>True while the view shows a corner of what the camera took, not all of it.</summary>
     public bool IsZoomed => Zoom != 1;
 
+    /// <summary>The navigator box shows while zoomed in, once the zoomed spot is known.</summary>
+    public bool ShowNavigator => IsZoomed && NavigatorRect is not null;
+
     /// <summary>True while the grid is drawn, the operator's own and never while the view is zoomed in.</summary>
     public bool ShowsGrid => ShowGrid && !IsZoomed;
 
