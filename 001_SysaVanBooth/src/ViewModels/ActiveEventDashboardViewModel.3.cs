@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -11,31 +12,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using SysaVan.Booth.Printing;
-using SysaVan.Booth.Resources;
 using SysaVan.Booth.Services;
-using SysaVan.Booth.Services.BoothIdentity;
-using SysaVan.Booth.Services.Auth;
 using SysaVan.Booth.Services.Diagnostics;
-using SysaVan.Booth.Services.Events;
-using SysaVan.Booth.Services.EventStart;
 using SysaVan.Booth.Services.FileWatcher;
-using SysaVan.Booth.Services.Platform;
-using SysaVan.Booth.Services.Platform.Imaging;
-using SysaVan.Booth.Services.Printing;
-using SysaVan.Booth.Services.Printing.Credits;
-using SysaVan.Booth.Services.Printing.Outbox;
-using SysaVan.Booth.Services.Printing.Sink.Cups;
-using SysaVan.Booth.Services.Printing.Sink.Windows;
-using SysaVan.Booth.Services.Qr;
-using SysaVan.Booth.Services.Status;
 using SysaVan.Booth.Services.Storage;
-using SysaVan.Booth.Services.Subscription;
 using SysaVan.Booth.Services.Sync;
 using SysaVan.Booth.Services.Upload;
 using SysaVan.Booth.Services.Variants;
-using SysaVan.Booth.Services.LiveGallery;
-using SysaVan.Booth.Services.Variants.GenerationState;
 
 namespace SysaVan.Booth.ViewModels
 {
@@ -424,7 +407,7 @@ namespace SysaVan.Booth.ViewModels
 
             // 10 px/module gives a ~330 px PNG at 33 modules — comfortable for
             // print and screen.
-            var bytes = _qr.RenderPng(url, pixelsPerModule: 10);
+            var bytes = _qr.RenderPng(url, moduleScale: 10);
             // A null or empty render is logged and stops the export before any save dialog is
             // shown.
             if (bytes is null || bytes.Length == 0)
@@ -499,7 +482,7 @@ namespace SysaVan.Booth.ViewModels
             // #252/BUG-721: the dashboard's LapseBanner follows the live
             // subscription status rather than a value read once at Initialize(),
             // so it clears when the lapse clears mid-event.
-            if (e.PropertyName != nameof(SubscriptionStatusObserver.IsLapsed)) return;
+            if (e.PropertyName != nameof(SubscriptionStatusService.IsLapsed)) return;
             _uiInvoke.Invoke(() => IsLapsed = _subscriptionStatus.IsLapsed);
         }
 
@@ -851,5 +834,62 @@ namespace SysaVan.Booth.ViewModels
             // A printer that is printing now stays visible even if it was not seen this event.
             return projections.Where(p => seen.Contains(p.WindowsPrinterName) || p.NowPrinting is not null).ToList();
         }
+
+    /// <summary>
+    /// Exactly one of these flags is true while the panel is open in that state; all three are
+    /// false when the window is Closed.
+    /// </summary>
+    public bool IsSpeedTestTesting => SpeedTestWindow == SpeedTestWindow.Testing;
+    public bool IsSpeedTestResult => SpeedTestWindow == SpeedTestWindow.Result;
+    public bool IsSpeedTestFailed => SpeedTestWindow == SpeedTestWindow.Failed;
+
+    [RelayCommand]
+    private void CloseSpeedTest()
+    {
+        // The close button does nothing during a running test, so the operator must use cancel to
+        // stop it.
+        if (SpeedTestWindow != SpeedTestWindow.Testing)
+        {
+            SpeedTestWindow = SpeedTestWindow.Closed;
+        }
+    }
+
+    [RelayCommand]
+    private void CancelSpeedTest()
+    {
+        // The window is closed before the command is cancelled, so a result or failure that
+        // arrives late finds the window no longer in Testing and leaves it closed.
+        SpeedTestWindow = SpeedTestWindow.Closed;
+        TestUploadSpeedCommand.Cancel();
+    }
+
+    private void ShowSpeedTestResult(double mbps)
+    {
+        SpeedTestMbps = MbpsDisplay(mbps);
+        // The time comes from the injected clock, converted to its local zone, so a test shows for
+        // example "Tested at 3:07 PM" in invariant culture.
+        var localTest = TimeZoneInfo.ConvertTime(_time.GetUtcNow(), _time.LocalTimeZone);
+        SpeedTestTestedAt = $"Tested at {localTest.ToString("h:mm tt", CultureInfo.InvariantCulture)}";
+        // The state moves to Result only from Testing; if the operator cancelled meanwhile, the
+        // values are still stored but the panel stays closed.
+        if (SpeedTestWindow == SpeedTestWindow.Testing) SpeedTestWindow = SpeedTestWindow.Result;
+
+    }
+
+    private void ShowSpeedTestFailure(string failureReason)
+    {
+        SpeedTestProblem = ConnectionTestReason(failureReason);
+        // As with the result, a failure only shows if the test is still on screen.
+        if (SpeedTestWindow == SpeedTestWindow.Testing) SpeedTestWindow = SpeedTestWindow.Failed;
+
+    }
+
+    private void ResetSpeedTest()
+    {
+        SpeedTestWindow = SpeedTestWindow.Closed;
+        // The cancel is only sent while a connection test is in progress.
+        if (IsTestingConnection) TestUploadSpeedCommand.Cancel();
+
+    }
     }
 }

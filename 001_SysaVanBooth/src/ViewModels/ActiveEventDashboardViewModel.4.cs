@@ -5,16 +5,12 @@ using System.Linq.Expressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using SysaVan.Booth.Infrastructure.Platform;
 using SysaVan.Booth.Models;
 using SysaVan.Booth.Services;
-using SysaVan.Booth.Services.Backup;
-using SysaVan.Booth.Services.Camera;
 using SysaVan.Booth.Services.Capture;
 using SysaVan.Booth.Services.Capture.AiPrint;
 using SysaVan.Booth.Services.Capture.NewDesigns;
 using SysaVan.Booth.Services.Print;
-using SysaVan.Booth.Services.Security;
 using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Sync;
 
@@ -497,8 +493,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
                 row.LocalMediaKey,
                 copies: 1,
                 jobType,
-                createdAt: now,
-                rollStepLimitApplied: false);
+                now);
             // The press time is recorded only after a successful enqueue, so a failed or skipped
             // attempt can be retried at once.
             _printAgainPressedAt[rowId] = now;
@@ -606,6 +601,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
                 }
 
                 _printingManifest = manifest;
+                ApplyManifest(manifest);
             }).ConfigureAwait(false);
         }
         catch (OperationCanceledException)

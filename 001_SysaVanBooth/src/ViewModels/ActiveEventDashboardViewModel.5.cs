@@ -10,12 +10,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SysaVan.Booth.Models;
 using SysaVan.Booth.Services.Capture;
-using SysaVan.Booth.Services.Http;
-using SysaVan.Booth.Services.Printing;
-using SysaVan.Booth.Services.Protocol;
-using SysaVan.Booth.Services.Session;
-using SysaVan.Booth.Services.Shell;
-using SysaVan.Booth.Services.Source;
 using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Sync;
 using SysaVan.Booth.Services.Upload;
@@ -223,6 +217,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
             ? EventPhotoCount.ToString("N0", CultureInfo.InvariantCulture)
             : "—";
 
+    public bool IsBigQrOpen => BigQr is not null;
     public bool IsBigQrGallery => BigQr is GuestLink.Gallery;
     public bool IsBigQrStation => BigQr is GuestLink.Station;
 
@@ -420,7 +415,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
         // DistinctBy keeps only the newest row per key, and Take(4) caps the tile.
         return active.Concat(recent)
             .Where(r => !_hiddenJobs.Contains(r.Id))
-            .OrderByDescending(r => r.PrintedAt ?? r.CreatedAt)
+            .OrderByDescending(r => r.UpdatedAt)
             .ThenByDescending(r => r.Id)
             .DistinctBy(r => RowKey(r), StringComparer.Ordinal)
             .Take(4)
@@ -490,8 +485,8 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
                 r.LocalMediaKey,
                 _latestThumbnails.TryGet(activeId, folder, r.LocalMediaKey),
                 Path.GetFileName(r.FilePath),
-                PictureMotion: PrintPictureViewModel.MotionOf(r.ContentType),
-                PhotoAt: r.CreatedAt))
+                Motion: PrintPictureViewModel.MotionOf(r.ContentType),
+                TakenAt: r.CreatedAt))
             .ToList();
 
         // The orientation is judged over all six newest rows, even when fewer tiles are shown.
@@ -604,7 +599,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
         SelectPrintingTab(tab ?? PrintingTab.Photos);
     }
 
-    public bool IsSpeedTestOpen => SpeedTestWindow != SpeedTestWindow.Hidden;
+    public bool IsSpeedTestOpen => SpeedTestWindow != SpeedTestWindow.Closed;
 
     public string PrintingWindowTitle => IsPhotosOnly ? "Photos" : "Printing";
 

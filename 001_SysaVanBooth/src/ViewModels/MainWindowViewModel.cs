@@ -206,7 +206,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 title: "Quit SysaVan?",
                 message: "An event is running. Quitting ends it.",
                 confirmLabel: "Quit",
-                isDestructive: true);
+                destructive: true);
 
             if (!confirmed)
             {
@@ -643,6 +643,24 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _ = ShowSetupGuideAsync(includePairStep: false);
     }
 
+    /// <summary>
+    /// The guide was finished on this PC (its completion time is saved); an unreadable settings
+    /// file counts as not finished, so the guide runs again rather than a half-set-up home.
+    /// </summary>
+    internal async Task<bool> HasCompletedSetupAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            var settings = await _settingsStore.LoadAsync(cancellationToken).ConfigureAwait(false);
+            return settings.Onboarding.CompletedAt is not null;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _log.LogWarning(ex, "Couldn't read the settings to see whether setup was completed");
+            return false;
+        }
+    }
+
     internal async Task UnpairAndReturnToPairingAsync(UnpairReason reason)
     {
         try
@@ -661,7 +679,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 _log.LogInformation(
                     "Unpair: stopping the running event {EventId} first",
                     _eventSession.CurrentEventId);
-                await _eventSession.StopAsync().ConfigureAwait(false);
+                await _eventSession.StopAsync(null, CancellationToken.None).ConfigureAwait(false);
             }
 
             // The token is captured before ClearAsync because the cloud sign-out below still needs

@@ -4,7 +4,7 @@ namespace SysaVan.Booth.Services.Capture.NewDesigns;
 public interface INewDesignMaker
 {
     /// <summary>The gallery photo as one of ours, or null when it isn't a capture's print or single.</summary>
-    NewDesignPhoto? PhotoOf(string eventId, string localMediaKey, string filePath);
+    NewDesignPhoto PhotoOf(string eventId, string localMediaKey, string filePath);
 
     IReadOnlySet<string> RemovedSessions(string eventId);
 
