@@ -1,0 +1,41 @@
+using SysaVan.Booth.Services;
+using SysaVan.Booth.Services.Print;
+
+namespace SysaVan.Booth.UnitTests;
+
+/// <summary>The folder dialog: answers the folder the test picked.</summary>
+internal sealed class PicksFolder(string? folder) : IFolderPicker
+{
+    public string? PickFolder(string? initialDirectory, string title) => folder;
+}
+
+/// <summary>The operator's yes to every question; the titles asked are kept.</summary>
+internal sealed class SaysYes : IConfirmationDialogService
+{
+    public readonly List<string> Asked = [];
+    public bool Confirm(string title, string message, string confirmLabel, bool destructive = false, string? cancelLabel = null)
+    {
+        Asked.Add(title);
+        return true;
+    }
+
+    public void Inform(string title, string message) => Asked.Add(title);
+    public bool OfferUpdate(string title, string message) => false;
+}
+
+/// <summary>A spooler whose printers are all ready.</summary>
+internal sealed class ReadySpooler : ISpoolerGateway
+{
+    public SpoolerQueueSnapshot? TryGetQueueSnapshot(string windowsPrinterName) => new(0, PrinterReachability.Ready, null);
+    public string? TryGetPortName(string windowsPrinterName) => "USB001";
+    public bool? IsJobPresent(string windowsPrinterName, string documentName) => false;
+    public bool TryCancelJob(string windowsPrinterName, string documentName) => false;
+}
+
+internal static class ViewModelJob
+{
+    /// <summary>The UI thread, run inline.</summary>
+    public static readonly Func<Action, Task> Inline = a => { a(); return Task.CompletedTask; };
+
+    public static string Folder(TestData data, string name) => Directory.CreateDirectory(Path.Combine(data.Root, name)).FullName;
+}
