@@ -1,4 +1,5 @@
 using SysaVan.Booth.Services;
+using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Print;
 
 namespace SysaVan.Booth.UnitTests;
@@ -38,4 +39,18 @@ internal static class ViewModelJob
     public static readonly Func<Action, Task> Inline = a => { a(); return Task.CompletedTask; };
 
     public static string Folder(TestData data, string name) => Directory.CreateDirectory(Path.Combine(data.Root, name)).FullName;
+
+    /// <summary>An event's photo (a.jpg) and print (b.jpg) in its folder, saved a minute ago, with their upload rows.</summary>
+    public static UploadQueueRepository EventFiles(IDeviceDatabase db, string folder)
+    {
+        var uploads = new UploadQueueRepository(db);
+        foreach (var (name, kind) in new[] { ("a.jpg", (string?)null), ("b.jpg", "print") })
+        {
+            var path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, [1, 2, 3]);
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(-1));
+            uploads.TryEnqueue("ev-1", name, path, 3, "image/jpeg", 600, 400, null, kind, DateTimeOffset.UtcNow);
+        }
+        return uploads;
+    }
 }

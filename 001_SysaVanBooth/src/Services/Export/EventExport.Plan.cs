@@ -111,7 +111,7 @@ public static partial class EventExportPlan
         not null => null,
         null => file.CaptureKind switch
         {
-            null or "single" => ExportKind.Photos,
+            null or "" or "single" => ExportKind.Photos,
             "print" => ExportKind.Prints,
             "gif" or "boomerang" => ExportKind.Gifs,
             "video" or "slowmo" => ExportKind.Videos,
