@@ -1,5 +1,9 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using SysaVan.Booth.Models;
 using SysaVan.Booth.Services;
 using SysaVan.Booth.Services.Storage;
+using SysaVan.Booth.Services.Sync;
+using SysaVan.Booth.ViewModels;
 using SysaVan.Booth.Services.Print;
 
 namespace SysaVan.Booth.UnitTests;
@@ -53,4 +57,16 @@ internal static class ViewModelJob
         }
         return uploads;
     }
+
+    /// <summary>The online wizard for event ev-1 over the booth's session; printers and drivers are Windows' (none here).</summary>
+    public static OnlineWizardViewModel OnlineWizard(EventBooth booth, string pickedFolder) =>
+        new(booth.Service, new PicksFolder(pickedFolder),
+            new JsonFileSettingsStore(booth.Data.Paths, NullLogger<JsonFileSettingsStore>.Instance),
+            new SyncManifestStore(booth.Data.Paths, NullLogger<SyncManifestStore>.Instance), new PrinterConfigRepository(booth.Data.OpenDatabase()),
+            new InstalledPrintersProvider(), new GdiPrintJobSubmitter(), new SaysYes(), booth.Sessions, new ReadySpooler(),
+            new WinspoolPrinterDriverSettings(), new AutoPrintWakeSignal(), new ExternalUrlOpener(), TimeProvider.System,
+            NullLogger<OnlineWizardViewModel>.Instance)
+        {
+            Context = new ContinueContext(HomeMode.Online, new EventSummary("ev-1", "Party", new DateOnly(2025, 5, 1), EventType.Share, null)),
+        };
 }
