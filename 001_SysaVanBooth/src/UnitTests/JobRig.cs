@@ -1,10 +1,27 @@
 using System.Text.Json;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Time.Testing;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using SysaVan.Booth.Models;
 using SysaVan.Booth.Services;
 using SysaVan.Booth.Services.Capture;
+using SysaVan.Booth.Services.Capture.AiPrint;
+using SysaVan.Booth.Services.Capture.NewDesigns;
+using SysaVan.Booth.Services.Capture.Session;
+using SysaVan.Booth.Services.Capture.Share;
+using SysaVan.Booth.Services.Capture.Studio;
+using SysaVan.Booth.Services.EventSession;
+using SysaVan.Booth.Services.Imaging;
+using SysaVan.Booth.Services.LocalMediaKey;
+using SysaVan.Booth.Services.Media;
+using SysaVan.Booth.Services.Print;
+using SysaVan.Booth.Services.Storage;
 using SysaVan.Booth.Services.Sync;
+using SysaVan.Booth.Services.Upload;
+using SysaVan.Booth.Services.Variants;
 
 namespace SysaVan.Booth.UnitTests;
 
@@ -19,6 +36,68 @@ internal static class JobRig
         File.WriteAllText(Path.Combine(store.GetEventDirectory(manifest.EventId), SyncManifestStore.ManifestFileName),
             JsonSerializer.Serialize(manifest, SyncJsonOptions.Default));
         return store;
+    }
+
+    /// <summary>
+    /// The booth's services below the UI on a running event session, registered as
+    /// App.ConfigureBoothServices and AddCaptureServices register them; devices come from <paramref name="more"/>.
+    /// </summary>
+    public static ServiceProvider Services(EventBooth booth, Action<IServiceCollection>? more = null)
+    {
+        var services = new ServiceCollection().AddLogging();
+        services.AddSingleton<IAppPaths>(booth.Data.Paths);
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+        services.AddSingleton(booth.Data.OpenDatabase());
+        services.AddSingleton<IEventSessionService>(booth.Service);
+        services.AddSingleton<IUploadEngineGate>(booth.Service);
+        services.AddSingleton<IEventSessionRepository>(booth.Sessions);
+        services.AddSingleton<IUploadQueueRepository>(booth.Uploads);
+        services.AddSingleton<IMediaFeedSignal>(booth.Feed);
+        services.AddSingleton<IShareQueueRepository, ShareQueueRepository>();
+        services.AddSingleton<IUploadQueueObserver, UploadQueueObserver>();
+        services.AddSingleton<IUploadQueuePublisher, UploadQueuePublisher>();
+        services.AddSingleton<IUploadEngineWaker, UploadEngineWakeSignal>();
+        services.AddSingleton<IFfprobeDimensionExtractor, FfprobeDimensionExtractor>();
+        services.AddSingleton<ILocalMediaKeyComputer, LocalMediaKeyComputer>();
+        services.AddSingleton<IBlurhashEncoder, BlurhashEncoder>();
+        services.AddSingleton<ISyncManifestStore, SyncManifestStore>();
+        services.AddSingleton<IGuestDisplay, Display>();
+        services.AddSingleton<IStudioDesignResolver, StudioDesignResolver>();
+        services.AddSingleton<ITrialStampService, TrialStampService>();
+        services.AddSingleton<ITrialWatermarkState, TrialWatermarkState>();
+        services.AddHttpClient();
+        services.AddSingleton<IBrandingAssetDownloader, BrandingAssetDownloader>();
+        services.AddSingleton<IMediaVariantDownloader, MediaVariantDownloader>();
+        services.AddSingleton<IVariantMediaRepository, VariantMediaRepository>();
+        services.AddSingleton<ITransformFailureStore, TransformFailureStore>();
+        services.AddSingleton<ICaptureOutputRepository, CaptureOutputRepository>();
+        services.AddSingleton<ICaptureSessionRepository, CaptureSessionRepository>();
+        services.AddSingleton<ICaptureOutputWriter, CaptureOutputWriter>();
+        services.AddSingleton<ICaptureAiPrintRepository, CaptureAiPrintRepository>();
+        services.AddSingleton<ICaptureShareLookup, CaptureShareLookup>();
+        services.AddSingleton<CaptureAiPrintSheet>();
+        services.AddSingleton<IPrintQueueRepository, PrintQueueRepository>();
+        services.AddSingleton<IPrinterConfigRepository, PrinterConfigRepository>();
+        services.AddSingleton<PrintWorkerWakeSignal>();
+        services.AddSingleton<IPrintWorkerWaker>(sp => sp.GetRequiredService<PrintWorkerWakeSignal>());
+        services.AddSingleton<AutoPrintWakeSignal>();
+        services.AddSingleton<IAutoPrintWaker>(sp => sp.GetRequiredService<AutoPrintWakeSignal>());
+        services.AddSingleton<ICaptureEventPrinting, CaptureEventPrintingService>();
+        services.AddSingleton<IEventPrintBudget, EventPrintBudget>();
+        services.AddSingleton<INewDesignFiles, NewDesignFiles>();
+        services.AddSingleton<INewDesignMaker, NewDesignMaker>();
+        services.AddSingleton<INewDesignUploads, NewDesignUploads>();
+        more?.Invoke(services);
+        return services.BuildServiceProvider();
+    }
+
+    /// <summary>A small photo.</summary>
+    public static string Jpeg(string path)
+    {
+        using var image = new Image<Rgb24>(64, 48, new Rgb24(200, 120, 40));
+        image.SaveAsJpeg(path);
+        return path;
     }
 
     /// <summary>Moves the fake clock on in small steps until the condition holds.</summary>
