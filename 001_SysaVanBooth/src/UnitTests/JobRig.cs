@@ -9,10 +9,12 @@ using SysaVan.Booth.Models;
 using SysaVan.Booth.Services;
 using SysaVan.Booth.Services.Capture;
 using SysaVan.Booth.Services.Capture.AiPrint;
+using SysaVan.Booth.Services.Capture.Flow;
 using SysaVan.Booth.Services.Capture.NewDesigns;
 using SysaVan.Booth.Services.Capture.Session;
 using SysaVan.Booth.Services.Capture.Share;
 using SysaVan.Booth.Services.Capture.Studio;
+using SysaVan.Booth.Services.Compositing;
 using SysaVan.Booth.Services.EventSession;
 using SysaVan.Booth.Services.Imaging;
 using SysaVan.Booth.Services.LocalMediaKey;
@@ -88,8 +90,54 @@ internal static class JobRig
         services.AddSingleton<INewDesignFiles, NewDesignFiles>();
         services.AddSingleton<INewDesignMaker, NewDesignMaker>();
         services.AddSingleton<INewDesignUploads, NewDesignUploads>();
+        services.AddSingleton<ISettingsStore, JsonFileSettingsStore>();
+        services.AddSingleton<IEffectiveEventType, EffectiveEventType>();
+        services.AddSingleton<CaptureStatus>();
+        services.AddSingleton<CaptureStaging>();
+        services.AddSingleton<IBoomerangComposer, BoomerangComposer>();
+        services.AddSingleton<CameraControlSignal>();
+        services.AddSingleton<ICameraControl>(sp => sp.GetRequiredService<CameraControlSignal>());
+        // The worker's Linux apphost beside the tests, on its fake camera.
+        services.AddSingleton<ICameraWorkerLauncher>(sp => new CameraWorkerLauncher(new CameraWorkerOptions(
+                Path.Combine(AppContext.BaseDirectory, "SysaVan.CameraWorker"),
+                Directory.CreateDirectory(Path.Combine(booth.Data.Root, "fake-camera")).FullName, CaptureStaging.FolderFor(booth.Data.Paths)),
+            TimeProvider.System, NullLogger<CameraWorkerLauncher>.Instance));
         more?.Invoke(services);
         return services.BuildServiceProvider();
+    }
+
+    /// <summary>
+    /// One guest session on the running Capture event's design: the camera starts as the app starts it
+    /// for the event, the session runs through the engine on a fast clock, and Review's timeout keeps it.
+    /// </summary>
+    public static async Task<string> ShootAsync(IServiceProvider services, ISet<CaptureActivity> seen, CancellationToken ct)
+    {
+        var session = services.GetRequiredService<IEventSessionService>();
+        var camera = services.GetRequiredService<CameraControlSignal>();
+        await using var supervisor = ActivatorUtilities.CreateInstance<CameraSupervisor>(services);
+        await supervisor.StartAsync(ct);
+        var follows = ActivatorUtilities.CreateInstance<CaptureEventCamera>(services);
+        await follows.StartAsync(ct);
+        await Until(() => camera.Status.State == CameraState.Ready, ct);
+
+        var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        using var runner = new FlowRunner(time, NullLogger<FlowRunner>.Instance);
+        using var engine = ActivatorUtilities.CreateInstance<CaptureSessionEngine>(services, runner, time);
+        var ended = false;
+        engine.Changed += (_, _) => { lock (seen) seen.Add(engine.State.Activity); };
+        engine.SessionEnded += (_, _) => ended = true;
+        var eventId = session.CurrentEventId!;
+        runner.Load(await services.GetRequiredService<IStudioDesignResolver>().ResolveAsync(eventId, ct));
+        var manifest = await services.GetRequiredService<ISyncManifestStore>().ReadAsync(eventId, ct);
+        engine.SetEvent(new CaptureEventSetup(eventId, session.CurrentWatchFolder!, manifest!.Capture!));
+        runner.Start(new CaptureChoiceOffer(false, [], "landscape"));
+        var id = runner.Session!.Id;
+        // Get ready, a countdown and shot per photo, Processing; Review times out as a keep; Thank you ends it.
+        await time.RunUntil(() => ended, ct);
+        await engine.Settled;
+        await follows.StopAsync(ct);
+        await supervisor.StopAsync(ct);
+        return id;
     }
 
     /// <summary>A small photo.</summary>
