@@ -57,7 +57,7 @@ internal static class JobRig
         services.AddSingleton<IUploadQueueRepository>(booth.Uploads);
         services.AddSingleton<IMediaFeedSignal>(booth.Feed);
         services.AddSingleton<IShareQueueRepository, ShareQueueRepository>();
-        services.AddSingleton<IUploadQueueObserver, UploadQueueObserver>();
+        services.AddSingleton<UploadQueueObserver>();
         services.AddSingleton<IUploadQueuePublisher, UploadQueuePublisher>();
         services.AddSingleton<IUploadEngineWaker, UploadEngineWakeSignal>();
         services.AddSingleton<IFfprobeDimensionExtractor, FfprobeDimensionExtractor>();
