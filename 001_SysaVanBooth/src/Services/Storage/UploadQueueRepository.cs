@@ -396,7 +396,7 @@ public sealed class UploadQueueRepository : IUploadQueueRepository
         });
 
     private static readonly string InWatchFolder =
-        "event_id = $eventId AND lower(substr(file_path, 1, length($prefix))) = $prefix AND " +
+        "upload_queue.event_id = $eventId AND lower(substr(upload_queue.file_path, 1, length($prefix))) = $prefix AND " +
         RemovedMediaRepository.NotRemoved("upload_queue.event_id", "upload_queue.local_media_key");
 
     private static UploadQueueRow MapRow(SqliteDataReader r) => new(
