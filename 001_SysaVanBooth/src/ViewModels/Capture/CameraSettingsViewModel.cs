@@ -10,6 +10,7 @@ using SysaVan.Booth.Models;
 using SysaVan.Booth.Services;
 using SysaVan.Booth.Services.Capture;
 using SysaVan.Booth.Services.Capture.Flow;
+using SysaVan.Booth.Services.Capture.Session;
 using SysaVan.Booth.Services.Compositing;
 using SysaVan.Booth.Services.EventSession;
 using SysaVan.Booth.Services.Imaging;

@@ -61,7 +61,7 @@ public sealed partial class GuestAiChoiceScreen : ObservableObject
         BodyFont = FontOf(fonts?.Body);
         // Rendered once per screen at module size 10; no URL means no QR and HasDetailsQr is
         // false.
-        DetailsQr = words.DetailsUrl is { } detailsUrl ? _qr.Render(detailsUrl, moduleSize: 10) : null;
+        DetailsQr = words.DetailsUrl is { } detailsUrl ? _qr.Render(detailsUrl, moduleScale: 10) : null;
     }
 
     /// <summary>
@@ -219,7 +219,7 @@ public sealed partial class GuestAiChoiceScreen : ObservableObject
 
     // A studio font leads the booth's own chain, so the rest of the text still has a face to fall
     // back on; any other name gets the booth's chain alone.
-    private static FontFamily FontOf(string? name) => new(name is not null && StudioFonts.IsStudioFont(name)
+    private static FontFamily FontOf(string? name) => new(name is not null && StudioFonts.IsStudioFont(name, null)
         ? $"{name}, {BoothFont}"
         : BoothFont);
 }

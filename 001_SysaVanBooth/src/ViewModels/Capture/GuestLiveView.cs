@@ -183,7 +183,7 @@ public sealed partial class GuestLiveView : ObservableObject, IDisposable
 
             // TryRead is given the last frame's number, so an unchanged frame reads nothing and
             // decodes nothing.
-            if (_reader is { } reader && reader.TryRead(_lastFrame, ref _jpeg, ref info))
+            if (_reader is { } reader && reader.TryRead(_lastFrame, ref _jpeg, out info))
             {
                 _lastFrame = info.Number;
                 // A frame that's empty or too big returns false and leaves the buffers as they

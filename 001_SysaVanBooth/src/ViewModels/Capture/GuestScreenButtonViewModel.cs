@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SysaVan.Booth.Services.Capture.Flow;
 using SysaVan.Booth.Services.Capture.Kiosk;
-using SysaVan.Booth.Services.Theming;
-using SysaVan.Shared.Kiosk;
 
 namespace SysaVan.Booth.ViewModels.Capture;
 

@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using SysaVan.Booth.Services.Theme;
 
 namespace SysaVan.Booth.ViewModels.Capture;
 

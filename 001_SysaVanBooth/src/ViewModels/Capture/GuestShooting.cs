@@ -18,13 +18,16 @@ public sealed partial record GuestShooting(string StepKind, CaptureEngineState E
     public GuestSharing Share { get; init; } = GuestSharing.Waiting;
 
     // The frame the take engine put through.
-    public CaptureLook Look { get; init; } = CaptureLook.None;
+    public CaptureLook Look { get; init; } = CaptureLook.Color;
 
     // The clip's aspect, from the camera's mount rather than the frame. Null until it is known.
     public double? ClipAspect { get; init; }
 
     // The TAKE's own capture - its photos film - read by its OWN savers, not today's switch.
     public bool Filmed { get; init; }
+
+    // The take's mode makes a clip (boomerang, video, slow motion) rather than photos.
+    public bool Films => StudioTakeModes.IsMoving(TakePhotos.Mode);
 
     // The clip's aspect when known, otherwise the aspect of the next shot's window.
     public double? LiveAspect => ClipAspect ?? WindowAspect(NextShot);

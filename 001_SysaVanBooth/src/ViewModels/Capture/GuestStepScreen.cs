@@ -1,6 +1,5 @@
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using SysaVan.Booth.Services.Theming;
 
 namespace SysaVan.Booth.ViewModels.Capture;
 

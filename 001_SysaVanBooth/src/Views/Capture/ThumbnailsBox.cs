@@ -109,7 +109,7 @@ internal sealed class ThumbnailsControl : Panel, IDisposable
     {
         var shooting = _smart.Shooting;
         var engine = shooting.Engine;
-        var aspect = shooting.WindowAspect() ?? 1d;
+        var aspect = shooting.WindowAspect(shooting.NextShot) ?? 1d;
         // the grid covers every shot the session takes, and any photo on file beyond that
         var shots = Math.Max(shooting.Shots, engine.Photos.Keys.DefaultIfEmpty(0).Max());
         // Slots are rebuilt only when their count or aspect changes, so ordinary updates keep the
