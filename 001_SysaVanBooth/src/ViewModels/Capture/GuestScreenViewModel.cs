@@ -159,6 +159,12 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
     /// <summary>A tap on no button: the design's tap-anywhere action, if it has one.</summary>
     public void TapAnywhere()
     {
+        // A settings preview turns its pages on any tap.
+        if (_screen?.Preview is not null)
+        {
+            _ = _screen.NextPreviewPageAsync();
+            return;
+        }
         _runner.Touch();
         if (ScreenShown?.Design?.Design.TapAnywhere is { Length: > 0 } action && _gate.IsOpen)
             Do(action, plainStart: true);
@@ -259,6 +265,15 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
     {
         if (_disposed) return;
         _state = _engine?.State ?? _state;
+        if (_screen?.Preview is { } preview)
+        {
+            // The design's screens one by one, each its own page, whatever the flow is doing.
+            var page = preview.Step;
+            _shownStep = null;
+            ScreenShown = new GuestStepScreen(page.Id, page.Kind, (Smart?.Copy ?? CaptureGuestCopy.English).PreviewLine(preview.Page + 1, preview.Steps.Count),
+                _design(preview.Preset, page.Kind == "choose" ? StudioScreenKey.ChooseScreen(page.Id) : StudioScreenKey.Step(page.Kind)));
+            return;
+        }
         var step = _runner.Step;
         var preset = _runner.Design?.Preset;
         if (step is null || preset is null)
