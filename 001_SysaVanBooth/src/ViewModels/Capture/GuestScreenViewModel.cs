@@ -37,6 +37,7 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
     private readonly EventHandler _onParts;
     private CaptureEngineState _state = CaptureEngineState.Idle;
     private string? _shownStep;
+    private StudioDesign? _shownDesign;
     private int _copies = 1;
     private bool _disposed;
 
@@ -44,15 +45,16 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
         GuestShare share, IBoothSounds sounds, IGuestDisplay display, ICameraControl camera, CameraCheckViewModel cameraCheck,
         TimeProvider time, ILogger<GuestScreenViewModel> log, LiveViewProfiles? profiles = null)
         : this(runner, engine, screen.Offer, UiInvoke(System.Windows.Threading.Dispatcher.CurrentDispatcher), time, log, screen, qr, print, share, sounds, cameraCheck,
-            DesignsFor(display, log), camera, profiles)
+            DesignsFor(display, log), new GuestSmartState(time, new GuestLiveView(camera, time, UiInvoke(System.Windows.Threading.Dispatcher.CurrentDispatcher), log, profiles),
+                new GuestPhotos(log), new GuestVideos(log)))
     {
     }
 
     /// <summary>The seam the tests build on: any part may be missing, and no screen design is drawn without <paramref name="design"/>.</summary>
     internal GuestScreenViewModel(FlowRunner runner, CaptureSessionEngine? engine, Func<CaptureChoiceOffer?> offer, Func<Action, Task> uiInvoke,
         TimeProvider time, ILogger log, GuestScreen? screen = null, GuestQr? qr = null, GuestPrint? print = null, GuestShare? share = null,
-        IBoothSounds? sounds = null, CameraCheckViewModel? cameraCheck = null,
-        Func<StudioPreset, StudioScreenKey, GuestDesignScreen?>? design = null, ICameraControl? camera = null, LiveViewProfiles? profiles = null)
+        IBoothSounds? sounds = null, object? cameraCheck = null,
+        Func<StudioPreset, StudioScreenKey, GuestDesignScreen?>? design = null, GuestSmartState? smart = null)
     {
         _runner = runner;
         _engine = engine;
@@ -68,7 +70,7 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
         _gate = new InputGate(time);
         _staff = new StaffCorner(time);
         CameraCheck = cameraCheck;
-        Smart = camera is null ? null : new GuestSmartState(time, new GuestLiveView(camera, time, uiInvoke, log, profiles), new GuestPhotos(log), new GuestVideos(log));
+        Smart = smart;
         _onFlow = (_, _) => _uiInvoke(Follow);
         _onEngine = (_, _) => _uiInvoke(Follow);
         _onParts = (_, _) => _uiInvoke(ShowShooting);
@@ -99,8 +101,11 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
     /// <summary>The shoot's running state for the smart boxes; null where there is no camera to show (tests).</summary>
     public GuestSmartState? Smart { get; }
 
-    /// <summary>Camera Check, shown over the kiosk when the staff corner opens it.</summary>
-    public CameraCheckViewModel? CameraCheck { get; }
+    /// <summary>
+    /// Camera Check (its view model), shown over the kiosk when the staff corner opens it. Held as
+    /// an object, so the guest view model loads where WPF's own types don't (the tests).
+    /// </summary>
+    public object? CameraCheck { get; }
 
     public void Dispose()
     {
@@ -166,7 +171,7 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
             return;
         }
         _runner.Touch();
-        if (ScreenShown?.Design?.Design.TapAnywhere is { Length: > 0 } action && _gate.IsOpen)
+        if (_shownDesign?.TapAnywhere is { Length: > 0 } action && _gate.IsOpen)
             Do(action, plainStart: true);
     }
 
@@ -181,7 +186,7 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
     /// <summary>A tap in the staff corner: the third in a row opens Camera Check over the kiosk.</summary>
     public void StaffCornerTap()
     {
-        if (_staff.Tap() && CameraCheck is not null) _ = CameraCheck.OpenAsync(CameraCheckHost.Guest);
+        if (_staff.Tap() && CameraCheck is CameraCheckViewModel check) _ = check.OpenAsync(CameraCheckHost.Guest);
     }
 
     /// <summary>Counts a tap as the guest's: the idle clock restarts, and a tap too soon after a screen change is dropped.</summary>
@@ -191,7 +196,7 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
         return _gate.IsOpen;
     }
 
-    private bool Offered(string action) => ScreenShown?.Design is null || ScreenShown.Offers(action);
+    private bool Offered(string action) => _shownDesign is null || ScreenShown is null || ScreenShown.Offers(action);
 
     private void Start(string? element, string? item)
     {
@@ -283,6 +288,7 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
         }
         var offer = _offer();
         var key = step.Kind == "choose" ? StudioScreenKey.ChooseScreen(step.Id) : StudioScreenKey.Step(step.Kind);
+        _shownDesign = preset.Screens.Design(key, offer?.Orientation ?? StudioOrientations.Landscape);
         if (step.Id != _shownStep)
         {
             _shownStep = step.Id;
@@ -297,10 +303,14 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
         {
             Offer(shown, preset, key, offer);
         }
-        Overlay = _screen is null ? null : GuestOverlay.ForSession(_screen.Health, step.Kind, Smart?.Copy ?? CaptureGuestCopy.English, ScreenShown?.Design?.Colors ?? GuestColors.Default);
+        Overlay = _screen is null ? null : OverlayFor(_screen, step);
         Shoot(step);
         ShowShooting();
     }
+
+    /// <summary>A notice over the step while the camera is down (apart, as it paints in WPF colours).</summary>
+    private GuestOverlay? OverlayFor(GuestScreen screen, StudioFlowStep step) =>
+        GuestOverlay.ForSession(screen.Health, step.Kind, Smart?.Copy ?? CaptureGuestCopy.English, ScreenShown?.Design?.Colors ?? GuestColors.Default);
 
     private GuestStepScreen StepScreen(StudioFlowStep step, StudioPreset preset, StudioScreenKey key, CaptureChoiceOffer? offer)
     {
@@ -314,7 +324,7 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
     private void Offer(GuestStepScreen screen, StudioPreset preset, StudioScreenKey key, CaptureChoiceOffer? offer)
     {
         var copy = Smart?.Copy ?? CaptureGuestCopy.English;
-        var elements = preset.Screens.Design(key, offer?.Orientation ?? "landscape")?.Elements ?? [];
+        var elements = preset.Screens.Design(key, offer?.Orientation ?? StudioOrientations.Landscape)?.Elements ?? [];
         var mode = _runner.Session?.Mode ?? GuestScreen.TakePhotosOf(preset).Mode;
         screen.Buttons = [.. elements.OfType<StudioButtonElement>()
             .Where(button => !CaptureChoiceOffer.Fades(button))
