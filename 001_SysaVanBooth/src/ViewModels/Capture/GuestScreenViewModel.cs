@@ -171,7 +171,7 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
             return;
         }
         _runner.Touch();
-        if (_shownDesign?.TapAnywhere is { Length: > 0 } action && _gate.IsOpen)
+        if (_shownDesign?.TapAnywhere is { Length: > 0 } action && _gate.IsOpen && _screen?.IsHeld != true)
             Do(action, plainStart: true);
     }
 
@@ -193,7 +193,8 @@ public sealed partial class GuestScreenViewModel : ObservableObject, IDisposable
     private bool Tapped()
     {
         _runner.Touch();
-        return _gate.IsOpen;
+        // While Camera Check holds the screen, the operator's, not a guest's, taps land here.
+        return _gate.IsOpen && _screen?.IsHeld != true;
     }
 
     private bool Offered(string action) => _shownDesign is null || ScreenShown is null || ScreenShown.Offers(action);
