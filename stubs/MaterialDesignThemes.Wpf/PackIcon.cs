@@ -18,6 +18,11 @@ public enum PackIconKind
     AlertOutline,
     HelpCircleOutline,
     Qrcode,
+    Upload,
+    Wifi,
+    CloudUpload,
+    ShareVariant,
+    AutoFix,
 }
 
 /// <summary>A Material Design icon, drawn at the control's size.</summary>

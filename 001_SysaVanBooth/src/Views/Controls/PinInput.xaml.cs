@@ -62,6 +62,10 @@ namespace SysaVan.Booth.Views.Controls
         /// <summary>True for ASCII <c>0</c>–<c>9</c>.</summary>
         public static bool IsDigit(char c) => c is >= '0' and <= '9';
 
+        /// <summary>The ASCII digits of <paramref name="text"/>, at most four; anything else is dropped.</summary>
+        public static string NormalizePin(string? text) =>
+            new((text ?? string.Empty).Where(IsDigit).Take(BoxCount).ToArray());
+
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Loaded can fire more than once; the non-empty array marks that handlers are already
