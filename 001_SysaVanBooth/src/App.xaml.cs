@@ -731,6 +731,12 @@ public partial class App : Application
         services.AddTransient<OnlineWizardViewModel>();
         services.AddTransient<OfflineWizardViewModel>();
         services.AddTransient<SetupGuideViewModel>();
+        // Settings' printer editor and auto-print card; they log through a plain ILogger, as when the
+        // wizard and the dashboard make their own.
+        services.AddTransient(sp => ActivatorUtilities.CreateInstance<PrinterConfigEditorViewModel>(
+            sp, sp.GetRequiredService<ILogger<PrinterConfigEditorViewModel>>()));
+        services.AddTransient(sp => ActivatorUtilities.CreateInstance<EventAutoPrintCardViewModel>(
+            sp, sp.GetRequiredService<ILogger<EventAutoPrintCardViewModel>>()));
 
         // Network profile detection
         services.AddSingleton<ComFirewallProfileReader>();
