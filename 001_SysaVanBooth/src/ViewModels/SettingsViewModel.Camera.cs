@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Input;
 using SysaVan.Booth.ViewModels.Capture;
 
 namespace SysaVan.Booth.ViewModels;
@@ -17,4 +18,8 @@ public sealed partial class SettingsViewModel
     public CameraSettingsViewModel? Camera { get; }
 
     public CameraCheckViewModel? CameraCheck { get; }
+
+    /// <summary>The camera tab opens the check over Settings, which the page shows while ShowsInSettings.</summary>
+    [RelayCommand]
+    private Task OpenCameraCheckAsync() => CameraCheck?.OpenAsync(CameraCheckHost.Settings) ?? Task.CompletedTask;
 }
