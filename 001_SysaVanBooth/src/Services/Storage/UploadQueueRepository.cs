@@ -128,21 +128,19 @@ public sealed class UploadQueueRepository : IUploadQueueRepository
             return Array.Empty<UploadQueueRow>();
         }
 
-        // long has no quotes in its text form, so the inlined list is injection-safe.
-        var inList = string.Join(',', ids.Select(i => i.ToString(CultureInfo.InvariantCulture)));
-        using (var upd = c.CreateCommand())
+        var idArgs = IdArgs(ids);
+        var inList = string.Join(',', idArgs.Select(a => a.Name));
+        using (var upd = Command(c, $"UPDATE upload_queue SET status = 'uploading', updated_at = $nowIso WHERE id IN ({inList});",
+            [.. idArgs, ("$nowIso", ToIso(now))]))
         {
             upd.Transaction = tx;
-            upd.CommandText = $"UPDATE upload_queue SET status = 'uploading', updated_at = $nowIso WHERE id IN ({inList});";
-            upd.Parameters.AddWithValue("$nowIso", ToIso(now));
             upd.ExecuteNonQuery();
         }
 
         var rows = new List<UploadQueueRow>(ids.Count);
-        using (var read = c.CreateCommand())
+        using (var read = Command(c, $"{SelectAllColumns} WHERE id IN ({inList}) ORDER BY next_attempt_at ASC, id ASC;", idArgs))
         {
             read.Transaction = tx;
-            read.CommandText = $"{SelectAllColumns} WHERE id IN ({inList}) ORDER BY next_attempt_at ASC, id ASC;";
             using var r = read.ExecuteReader();
             while (r.Read()) rows.Add(MapRow(r));
         }
@@ -183,14 +181,13 @@ public sealed class UploadQueueRepository : IUploadQueueRepository
     /// <summary>Rows a dead process left 'uploading' go back to 'queued', except those in flight here.</summary>
     public int SweepInterruptedToQueued(string eventId, IReadOnlyCollection<long> excludeIds, DateTimeOffset now)
     {
-        var notIn = excludeIds.Count == 0
-            ? string.Empty
-            : $" AND id NOT IN ({string.Join(',', excludeIds.Select(i => i.ToString(CultureInfo.InvariantCulture)))})";
+        var idArgs = IdArgs(excludeIds);
+        var notIn = idArgs.Length == 0 ? string.Empty : $" AND id NOT IN ({string.Join(',', idArgs.Select(a => a.Name))})";
         return Execute($"""
             UPDATE upload_queue
                SET status = 'queued', next_attempt_at = $nowIso, updated_at = $nowIso
              WHERE event_id = $eventId AND status = 'uploading'{notIn};
-            """, ("$eventId", eventId), ("$nowIso", ToIso(now)));
+            """, [.. idArgs, ("$eventId", eventId), ("$nowIso", ToIso(now))]);
     }
 
     /// <summary>The operator's retry of one failed row: attempts restart from zero.</summary>
@@ -459,6 +456,10 @@ public sealed class UploadQueueRepository : IUploadQueueRepository
         var raw = c.ExecuteScalar();
         return raw is DBNull ? null : raw;
     }
+
+    /// <summary>One parameter an id, for an IN list.</summary>
+    private static (string Name, object? Value)[] IdArgs(IEnumerable<long> ids) =>
+        ids.Select((id, i) => ("$id" + i.ToString(CultureInfo.InvariantCulture), (object?)id)).ToArray();
 
     private static SqliteCommand Command(SqliteConnection s, string sql, (string Name, object? Value)[] args)
     {
