@@ -38,7 +38,6 @@ public class PackIcon : Control
     {
         Width = Height = 16;
         _path.SetBinding(Shape.FillProperty, new System.Windows.Data.Binding(nameof(Foreground)) { Source = this });
-        Template = new ControlTemplate(typeof(PackIcon)) { VisualTree = new FrameworkElementFactory(typeof(ContentPresenter)) };
         AddVisualChild(_path);
         Draw();
     }
