@@ -315,25 +315,14 @@ public sealed class UploadQueueRepository : IUploadQueueRepository
     }
 
     public IReadOnlyList<SucceededImageUpload> ListSucceededImageRows(string eventId)
-    {
-        using var s = _db.OpenConnection();
-        using var c = s.CreateCommand();
-        c.CommandText = $"""
-            SELECT cloud_media_id, file_path, updated_at FROM upload_queue
-            WHERE event_id = $eventId AND status = 'succeeded' AND cloud_media_id IS NOT NULL
-              AND content_type LIKE 'image/%'
-              AND {RemovedMediaRepository.NotRemoved("upload_queue.event_id", "upload_queue.local_media_key")}
-            ORDER BY updated_at ASC, id ASC;
-            """;
-        c.Parameters.AddWithValue("$eventId", eventId);
-        var rows = new List<SucceededImageUpload>();
-        using var r = c.ExecuteReader();
-        while (r.Read()) rows.Add(new SucceededImageUpload(r.GetString(0), r.GetString(1), ParseIso(r.GetString(2))));
-        return rows;
-    }
+        => SucceededImageRows(eventId, allows: null);
 
     /// <summary>The succeeded images of the kinds <paramref name="filter"/> lets through.</summary>
     public IReadOnlyList<SucceededImageUpload> ListSucceededImageRows(string eventId, Capture.CaptureKindFilter filter)
+        => SucceededImageRows(eventId, filter.Allows);
+
+    /// <summary>The event's confirmed images, oldest first, those <paramref name="allows"/> keeps (all when null).</summary>
+    private List<SucceededImageUpload> SucceededImageRows(string eventId, Func<string?, string?, bool>? allows)
     {
         using var s = _db.OpenConnection();
         using var c = s.CreateCommand();
@@ -349,7 +338,7 @@ public sealed class UploadQueueRepository : IUploadQueueRepository
         using var r = c.ExecuteReader();
         while (r.Read())
         {
-            if (filter.Allows(r.IsDBNull(3) ? null : r.GetString(3), r.IsDBNull(4) ? null : r.GetString(4)))
+            if (allows is null || allows(r.IsDBNull(3) ? null : r.GetString(3), r.IsDBNull(4) ? null : r.GetString(4)))
                 rows.Add(new SucceededImageUpload(r.GetString(0), r.GetString(1), ParseIso(r.GetString(2))));
         }
         return rows;
