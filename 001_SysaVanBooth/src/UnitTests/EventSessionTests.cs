@@ -33,6 +33,7 @@ internal sealed class EventBooth : IAsyncDisposable
     public readonly UploadQueueRepository Uploads;
     public readonly MediaFeedSignal Feed = new();
     public readonly EventSessionService Service;
+    public readonly BoothModeStore Modes;
 
     public EventBooth(TestData data)
     {
@@ -48,11 +49,10 @@ internal sealed class EventBooth : IAsyncDisposable
             publisher, new UploadEngineWakeSignal(), Feed, new BlurhashEncoder(), new CaptureOutputRepository(db),
             NullLogger<WatchFolderService>.Instance, TimeProvider.System, TimeSpan.FromSeconds(30),
             TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(50), minFileBytes: 1);
-        BoothModeStore? modes = null;
         Service = new EventSessionService(Sessions, watcher, publisher, new DpapiTokenStore(Data.Paths, NullLogger<DpapiTokenStore>.Instance),
-            new SubscriptionStatusService(new BoothNotificationBus()), new Online(), () => modes!, Feed,
+            new SubscriptionStatusService(new BoothNotificationBus()), new Online(), () => Modes!, Feed,
             NullLogger<EventSessionService>.Instance, TimeProvider.System);
-        modes = new BoothModeStore(new JsonFileSettingsStore(Data.Paths, NullLogger<JsonFileSettingsStore>.Instance),
+        Modes = new BoothModeStore(new JsonFileSettingsStore(Data.Paths, NullLogger<JsonFileSettingsStore>.Instance),
             Service, BoothMode.Online, NullLogger<BoothModeStore>.Instance);
     }
 

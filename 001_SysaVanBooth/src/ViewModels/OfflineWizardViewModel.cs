@@ -10,6 +10,7 @@ using SysaVan.Booth.Services;
 using SysaVan.Booth.Services.EventSession;
 using SysaVan.Booth.Services.Network;
 using SysaVan.Booth.Services.Network.Models;
+using SysaVan.Booth.Services.OfflineStation;
 using SysaVan.Booth.Services.Storage;
 
 namespace SysaVan.Booth.ViewModels;
@@ -37,6 +38,7 @@ public sealed partial class OfflineWizardViewModel : ObservableObject
     private readonly ISettingsStore _settingsStore;
     private readonly IWifiInfoProvider _wifi;
     private readonly IOfflineWifiPasswordStore _offlineWifiPasswordStore;
+    private readonly IBoothModeStore _modeStore;
     private readonly TimeProvider _time;
     private readonly ILogger<OfflineWizardViewModel> _log;
 
@@ -139,6 +141,7 @@ public sealed partial class OfflineWizardViewModel : ObservableObject
         ISettingsStore settingsStore,
         IWifiInfoProvider wifi,
         IOfflineWifiPasswordStore offlineWifiPasswordStore,
+        IBoothModeStore modeStore,
         TimeProvider time,
         ILogger<OfflineWizardViewModel> log)
     {
@@ -147,6 +150,7 @@ public sealed partial class OfflineWizardViewModel : ObservableObject
         _settingsStore = settingsStore;
         _wifi = wifi;
         _offlineWifiPasswordStore = offlineWifiPasswordStore;
+        _modeStore = modeStore;
         _time = time;
         _log = log;
         AvailableNetworks = new ObservableCollection<WifiNetworkInfo>();
@@ -425,9 +429,13 @@ public sealed partial class OfflineWizardViewModel : ObservableObject
                 // finally block clears it. Back stays enabled, so navigation can change
                 // CurrentStep while the await below is still pending.
                 IsStarting = true;
+                EventSessionStartResult? result = null;
                 try
                 {
-                    EventSessionStartResult result = await _sessionService.StartOfflineAsync(
+                    // The booth commits to offline-station mode here, before the start, because the
+                    // mode store refuses a change while a session is active.
+                    await _modeStore.SetAsync(BoothMode.OfflineStation, CancellationToken.None);
+                    result = await _sessionService.StartOfflineAsync(
                         EventName, WatchFolder, credentials, CancellationToken.None);
 
                     switch (result)
@@ -482,6 +490,13 @@ public sealed partial class OfflineWizardViewModel : ObservableObject
                     // Cleared on every exit path (success, each failure result, or an exception)
                     // so the commands never stay disabled after a start attempt.
                     IsStarting = false;
+
+                    // A start that didn't succeed leaves the booth online again, as Back to events
+                    // does.
+                    if (result is not EventSessionStartResult.Ok)
+                    {
+                        await _modeStore.SetAsync(BoothMode.Online, CancellationToken.None);
+                    }
                 }
         }
     }
