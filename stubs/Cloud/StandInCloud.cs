@@ -23,6 +23,14 @@ public static class StandInCloud
         // Dashboard side: what an operator does on the web.
         app.MapPost("/dashboard/pair-codes", () => Results.Ok(new { code = cloud.IssuePairCode() }));
         app.MapPost("/dashboard/events", (JsonObject body) => Results.Ok(new { id = cloud.CreateEvent(body).Id }));
+        app.MapPatch("/dashboard/events/{eventId}", (string eventId, JsonObject body) =>
+            cloud.EditEvent(eventId, body) is { } e ? Results.Ok(new { id = e.Id, version = e.Version }) : Error(404, "event_not_found", "Event not found"));
+        app.MapPost("/dashboard/companies/{companyId}/capture", (string companyId, JsonObject body) =>
+            Results.Ok(new { captureEnabled = cloud.CaptureEnabled[companyId] = (bool?)body["enabled"] ?? false }));
+        app.MapPost("/dashboard/devices/{deviceId}/show-guest-screens", (string deviceId, JsonObject body) =>
+            cloud.Devices.Values.FirstOrDefault(d => d.Id == deviceId) is { } d && (string?)body["eventId"] is { Length: > 0 } eventId
+                ? Results.Ok(new { requestId = (d.PendingShow = new ShowRequest(Guid.NewGuid().ToString("N"), eventId)).RequestId })
+                : Error(404, "not_found", "No such device or event"));
         app.MapPost("/dashboard/events/{eventId}/media/{mediaId}/variants", (string eventId, string mediaId, JsonObject body) =>
             cloud.MakeVariant(eventId, mediaId, (string?)body["variantType"] ?? "ai_style") is { } v
                 ? Results.Ok(new { mediaId = v.Id, localMediaKey = v.LocalMediaKey })
@@ -56,7 +64,16 @@ public static class StandInCloud
         {
             var d = Dev(ctx);
             d.LastHeartbeat = body;
-            return Results.Ok(new { device = new { id = d.Id, deviceName = d.Name }, trialWatermark = !cloud.Paid });
+            // A show request goes out on one heartbeat only.
+            var show = Interlocked.Exchange(ref d.PendingShow, null);
+            var version = cloud.Events.GetValueOrDefault((string?)body["currentEventId"] ?? "")?.Version;
+            return Results.Ok(new
+            {
+                device = new { id = d.Id, deviceName = d.Name }, trialWatermark = !cloud.Paid,
+                captureEnabled = cloud.CaptureEnabled.GetValueOrDefault(d.CompanyId),
+                showGuestScreens = show is null ? null : new { requestId = show.RequestId, eventId = show.EventId },
+                eventVersion = version,
+            });
         });
 
         device.MapGet("/devices/me/events", (string? tz) =>
@@ -85,6 +102,7 @@ public static class StandInCloud
                 assets = e.Assets.Select(a => new { logicalName = a.Key, contentType = cloud.Objects[a.Value].ContentType, url = cloud.SignGet(Base(ctx), a.Value) }),
                 syncedAt = e.LastSyncedAt,
                 trialWatermark = !cloud.Paid,
+                eventVersion = e.Version,
                 removedMedia = Array.Empty<object>(),
             });
         });
@@ -241,6 +259,8 @@ public sealed class CloudState
     public ConcurrentDictionary<string, StoredObject> Objects { get; } = new();
     public ConcurrentDictionary<string, Signature> Signatures { get; } = new();
     public ConcurrentDictionary<string, List<JsonObject>> Failures { get; } = new();
+    /// <summary>The dashboard's capture switch, per company; off until turned on.</summary>
+    public ConcurrentDictionary<string, bool> CaptureEnabled { get; } = new();
     public ConcurrentQueue<(string Kind, JsonObject Body)> Shares { get; } = new();
 
     public string IssuePairCode()
@@ -268,7 +288,7 @@ public sealed class CloudState
         var id = Guid.NewGuid().ToString();
         var e = new CloudEvent(id, (string?)body["name"] ?? "Event", (string?)body["type"] ?? "share",
             DateOnly.TryParse((string?)body["date"], out var d) ? d : DateOnly.FromDateTime(DateTime.UtcNow), id[..6].ToUpperInvariant())
-        { Branding = body["branding"]?.DeepClone() as JsonObject ?? [] };
+        { Branding = body["branding"]?.DeepClone() as JsonObject ?? [], Version = NewVersion() };
         foreach (var asset in body["assets"]?.AsArray() ?? [])
         {
             var key = $"assets/{id}/{(string?)asset!["logicalName"]}";
@@ -278,6 +298,21 @@ public sealed class CloudState
         Events[id] = e;
         return e;
     }
+
+    /// <summary>Body: any of <c>{ name, type, branding }</c>; the event gets a new version.</summary>
+    public CloudEvent? EditEvent(string eventId, JsonObject body)
+    {
+        if (!Events.TryGetValue(eventId, out var e)) return null;
+        var edited = e with
+        {
+            Name = (string?)body["name"] ?? e.Name, Type = (string?)body["type"] ?? e.Type,
+            Branding = body["branding"]?.DeepClone() as JsonObject ?? e.Branding, Version = NewVersion(),
+        };
+        Events[eventId] = edited;
+        return edited;
+    }
+
+    private static string NewVersion() => DateTimeOffset.UtcNow.ToString("O");
 
     /// <summary>The "AI": a variant of a confirmed photo, its bytes those of the photo.</summary>
     public Media? MakeVariant(string eventId, string mediaId, string variantType)
@@ -313,11 +348,17 @@ public sealed record Device(string Token, string Id, string CompanyId, string In
 {
     public string Name { get; set; } = "";
     public JsonObject? LastHeartbeat { get; set; }
+    /// <summary>A request to show the guest screens, waiting for the booth's next heartbeat.</summary>
+    public ShowRequest? PendingShow;
 }
+
+public sealed record ShowRequest(string RequestId, string EventId);
 
 public sealed record CloudEvent(string Id, string Name, string Type, DateOnly Date, string ShortCode)
 {
     public JsonObject Branding { get; init; } = [];
+    /// <summary>Changes whenever the dashboard changes the event; the heartbeat and the sync carry it.</summary>
+    public string Version { get; init; } = "";
     public Dictionary<string, string> Assets { get; } = new();
     public DateTimeOffset? LastSyncedAt { get; set; }
 }
