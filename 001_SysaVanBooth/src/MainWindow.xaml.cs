@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using SysaVan.Booth.ViewModels;
+using SysaVan.Booth.ViewModels.Capture;
 using SysaVan.Booth.Views.Controls;
 using SysaVan.Booth.Services;
 using SysaVan.Booth.Services.Updates;
@@ -20,7 +21,8 @@ public partial class MainWindow : Window
     public MainWindow(SubscriptionStatusService subscriptionStatus,
                       ITrialWatermarkState? trialWatermark = null,
                       SignInStatusService? signInStatus = null,
-                      UpdateNotice? updateNotice = null)
+                      UpdateNotice? updateNotice = null,
+                      BoothHealthBannerViewModel? healthBanner = null)
     {
         InitializeComponent();
         // Each notice is optional, so the shell still builds without an update source.
@@ -28,6 +30,9 @@ public partial class MainWindow : Window
         {
             TitleBar.AttachUpdates(updateNotice);
         }
+        // Without a notice or a health line the strip's bindings fall back to collapsed.
+        ShellUpdateBanner.DataContext = updateNotice;
+        HealthLine.DataContext = healthBanner;
         if (signInStatus is not null)
         {
             // The sign-in banner (#533) is a fixed header bar above the routed

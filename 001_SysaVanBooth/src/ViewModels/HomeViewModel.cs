@@ -4,6 +4,8 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using SysaVan.Booth.Models;
 using SysaVan.Booth.Services;
+using SysaVan.Booth.Services.Storage;
+using SysaVan.Booth.Services.Sync;
 
 namespace SysaVan.Booth.ViewModels;
 
@@ -14,16 +16,24 @@ namespace SysaVan.Booth.ViewModels;
 public sealed partial class HomeViewModel : ObservableObject
 {
     private static readonly TimeSpan _listRefresh = TimeSpan.FromSeconds(30);
+    private const int PastEventsShown = 20;
 
     private readonly IDeviceEventsApiClient _events;
+    private readonly IEventSessionRepository _sessions;
+    private readonly ISyncManifestStore _manifests;
+    private readonly ITokenStore _tokens;
     private readonly ILogger<HomeViewModel> _log;
     private readonly TimeProvider _time;
     private ITimer? _refreshTimer;
 
     public HomeViewModel(IDeviceEventsApiClient events, PendingQueueViewModel pendingQueue, PrintPhotosViewModel pastPhotos,
+        IEventSessionRepository sessions, ISyncManifestStore manifests, ITokenStore tokens,
         ILogger<HomeViewModel> log, TimeProvider time)
     {
         _events = events;
+        _sessions = sessions;
+        _manifests = manifests;
+        _tokens = tokens;
         PendingQueue = pendingQueue;
         PastPhotos = pastPhotos;
         _log = log;
@@ -39,6 +49,9 @@ public sealed partial class HomeViewModel : ObservableObject
     public PrintPhotosViewModel PastPhotos { get; }
 
     public ObservableCollection<EventSummary> Events { get; } = new();
+
+    /// <summary>This account's stopped events, the last ended first; picking one opens its photos.</summary>
+    public ObservableCollection<PastEventRowViewModel> PastEvents { get; } = new();
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ContinueOnlineCommand))]
@@ -71,6 +84,7 @@ public sealed partial class HomeViewModel : ObservableObject
 
     internal async Task LoadEventsAsync(CancellationToken ct)
     {
+        await LoadPastEventsAsync(ct).ConfigureAwait(true);
         try
         {
             var result = await _events.ListEventsAsync(ct).ConfigureAwait(true);
@@ -85,9 +99,12 @@ public sealed partial class HomeViewModel : ObservableObject
             else
             {
                 // The list on screen stays; the line says why it isn't fresh.
-                ListProblem = result is DeviceEventsResult.Unauthorized
-                    ? "This booth is signed out. Sign in again to see your events."
-                    : "Couldn't get today's events. Check the internet connection.";
+                ListProblem = result switch
+                {
+                    DeviceEventsResult.Unauthorized => "This booth is signed out. Sign in again to see your events.",
+                    DeviceEventsResult.SubscriptionRequired => "The subscription has lapsed. Today's events show again once billing is restored.",
+                    _ => "Couldn't get today's events. Check the internet connection.",
+                };
             }
         }
         catch (Exception ex)
@@ -96,6 +113,33 @@ public sealed partial class HomeViewModel : ObservableObject
             ListProblem = "Couldn't get today's events. Check the internet connection.";
         }
     }
+
+    // The local list is read apart from the cloud's, so it shows even when the cloud can't answer.
+    private async Task LoadPastEventsAsync(CancellationToken ct)
+    {
+        try
+        {
+            var rows = new List<PastEventRowViewModel>();
+            foreach (var row in _sessions.ListPastEvents(PastEventsShown, _tokens.Current?.CompanyId))
+            {
+                // The name is the synced one; an event never synced (offline) has none.
+                var name = (await _manifests.ReadAsync(row.EventId, ct).ConfigureAwait(true))?.Name;
+                rows.Add(new PastEventRowViewModel(row.EventId, string.IsNullOrWhiteSpace(name) ? "Previous event" : name,
+                    row.WatchFolder, row.PrintConfigIds ?? string.Empty,
+                    row.StoppedAt is { } ended ? TimeZoneInfo.ConvertTime(ended, _time.LocalTimeZone) : null, _time.GetLocalNow()));
+            }
+            PastEvents.Clear();
+            foreach (var row in rows) PastEvents.Add(row);
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "Home: reading the past events failed");
+        }
+    }
+
+    [RelayCommand]
+    private void OpenPast(PastEventRowViewModel row) =>
+        PastPhotos.OpenPast(new PastEventPhotos(row.EventId, row.Name, row.WatchFolder, row.PrintConfigIds));
 
     private bool CanContinueOnline() => SelectedEvent is not null;
 

@@ -67,7 +67,11 @@ public sealed partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private void SwitchTab(SettingsTab tab)
     {
+        var wasCameraTab = IsCameraTab;
         ActiveTab = tab == SettingsTab.Camera && !ShowsCameraTab ? SettingsTab.Event : tab;
+        // The camera is entered and left as the tab comes and goes, as the view's load and unload do.
+        if (IsCameraTab && !wasCameraTab) _ = Camera?.EnterAsync();
+        else if (wasCameraTab && !IsCameraTab) _ = Camera?.LeaveAsync();
         if (IsPrintingTab)
         {
             PrinterConfigEditor.Refresh();

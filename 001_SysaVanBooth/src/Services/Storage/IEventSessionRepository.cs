@@ -16,6 +16,7 @@ public interface IEventSessionRepository
     void DismissCarryover(string eventId);
     string? GetCarryoverState(string eventId);
     IReadOnlyList<CarryoverKind> GetCarryoverKinds(string eventId);
+    IReadOnlyList<EventSessionRow> ListPastEvents(int max, string? companyId);
     IReadOnlyList<string> ListStoppedEvents(int max, string? companyId);
     EventAutoPrint? GetAutoPrint(string eventId);
     bool SetAutoPrint(string eventId, string? autoPrint, string? autoPrintSynced);
