@@ -18,7 +18,8 @@ public static class PasswordBoxAssist
             new FrameworkPropertyMetadata(
                 defaultValue: null,
                 flags: FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                propertyChangedCallback: OnBoundPasswordChanged));
+                propertyChangedCallback: OnBoundPasswordChanged,
+                coerceValueCallback: OnCoerceBoundPassword));
 
     private static readonly DependencyProperty _isUpdatingProperty =
         DependencyProperty.RegisterAttached(
@@ -41,6 +42,17 @@ public static class PasswordBoxAssist
 
     private static void SetIsUpdating(DependencyObject obj, bool value) =>
         obj.SetValue(_isUpdatingProperty, value);
+
+    // Coercion runs even when the value equals the default, so the handler is attached for a null source too.
+    private static object OnCoerceBoundPassword(DependencyObject d, object baseValue)
+    {
+        if (d is PasswordBox box)
+        {
+            box.PasswordChanged -= OnPasswordChanged;
+            box.PasswordChanged += OnPasswordChanged;
+        }
+        return baseValue;
+    }
 
     private static void OnBoundPasswordChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
