@@ -408,7 +408,8 @@ public sealed class CaptureShareSender
                     _log.LogInformation("Relay: row {RowId}'s event has AI off in the cloud; sending the plain share", row.Id);
                     // Decided again with AiCall off, so the AI media drop out; this call can't
                     // return to the AI branch.
-                    return await ActAsync(row, Decide(row with { AiCall = false }, manifest, now), manifest, now, ct).ConfigureAwait(false);
+                    return await ActAsync(row, Decide(row with { AiCall = false }, manifest, now,
+                        WaitingForClip(row) ? DateTimeOffset.MinValue : null), manifest, now, ct).ConfigureAwait(false);
                 }
                 return result;
             }
