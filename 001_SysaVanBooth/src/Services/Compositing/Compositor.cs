@@ -121,7 +121,10 @@ public static class Compositor
                 if (logo != null)
                 {
                     // Uniform fit inside the box, never upscaled, centred on both axes.
-                    logo.Mutate(c => c.Resize(new ResizeOptions { Size = area.Size, Mode = ResizeMode.Max }));
+                    if (logo.Width > area.Width || logo.Height > area.Height)
+                    {
+                        logo.Mutate(c => c.Resize(new ResizeOptions { Size = area.Size, Mode = ResizeMode.Max }));
+                    }
                     logoRect = new Rectangle(
                         area.X + (area.Width - logo.Width) / 2,
                         area.Y + (area.Height - logo.Height) / 2,
@@ -351,7 +354,10 @@ public static class Compositor
             }
 
             // Images fit inside the box, never upscaled, centred.
-            art.Mutate(c => c.Resize(new ResizeOptions { Size = size, Mode = ResizeMode.Max }));
+            if (art.Width > size.Width || art.Height > size.Height)
+            {
+                art.Mutate(c => c.Resize(new ResizeOptions { Size = size, Mode = ResizeMode.Max }));
+            }
             // Example: a 500 px wide box holding a 300 px wide image puts it box.X + 100 from the
             // left, rounded to a whole pixel.
             var fit = new RectangleF(
