@@ -230,11 +230,14 @@ public static class PrintLayouts
         {
             var slot = slots[i];
             // An origin past the paper's edge puts the slot off the paper;
-            // a slot bigger than the paper runs off it wherever it's placed.
+            // a slot bigger than the paper runs off it wherever it's placed;
+            // a slot whose far edge (origin plus size) passes the paper's edge runs off it.
             if (slot.X >= width || slot.Y >= height)
                 return FormattableString.Invariant($"slot {i + 1} lies outside the {width}x{height} template");
             if (slot.W > width || slot.H > height)
                 return FormattableString.Invariant($"slot {i + 1} is larger than the {width}x{height} template");
+            if (slot.X + slot.W > width || slot.Y + slot.H > height)
+                return FormattableString.Invariant($"slot {i + 1} runs past the edge of the {width}x{height} template");
         }
         return null;
     }
