@@ -105,10 +105,18 @@ internal sealed class LocalAddressCheck
             var accepted = listener.AcceptTcpClientAsync(ct).AsTask();
             using var client = new TcpClient();
             await client.ConnectAsync(address, port, ct).ConfigureAwait(false);
-            // A connect that succeeds but is never accepted throws a TimeoutException after 5 s
-            // instead of returning false, ending the whole port scan.
+            // A connect that succeeds but is never accepted times out after 5 s and counts as
+            // no answer on this port.
             using var server = await accepted.WaitAsync(TimeSpan.FromSeconds(5), ct).ConfigureAwait(false);
             return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
+        catch (TimeoutException)
+        {
+            return false;
         }
         finally
         {
