@@ -118,5 +118,10 @@ public class EventSessionTests
         await using var next = new EventBooth(data);
         var ended = await next.Service.EndLeftRunningAsync(CancellationToken.None);
         Assert.That((ended, next.Sessions.GetActive()), Is.EqualTo((started is EventSessionStartResult.Ok ok ? ok.EventId : null, (EventSessionRow?)null)));
+
+        // Stopped by the operator, an offline event leaves no row to resume or end at the next start.
+        await next.Service.StartOfflineAsync("Party", folder, new WifiCredentials("BoothNet", WifiSecurity.Wpa2, "secret123"), CancellationToken.None);
+        await next.Service.StopAsync(null, CancellationToken.None);
+        Assert.That(next.Sessions.GetActive(), Is.Null);
     }
 }

@@ -409,6 +409,10 @@ public sealed class EventSessionService : IEventSessionService, IUploadEngineGat
                     if (eventIdAtStop != null) ContinueMedia(eventIdAtStop, interrupted: false);
                 }
             }
+            else if (endSession)
+            {
+                _sessionRepo.MarkStopped(_time.GetUtcNow());
+            }
 
             if (endSession || wasOffline)
                 _log.LogInformation(
