@@ -40,10 +40,14 @@ internal static class FfmpegProcess
         var stderr = new StringBuilder();
         process.ErrorDataReceived += (_, e) =>
         {
-            // Lines are appended only while the builder is under the limit, so the kept text is
-            // the start of stderr, and the last line added may carry it past StderrTailChars.
-            if (e.Data is not null && stderr.Length < run.StderrTailChars)
+            // Every line is appended and the oldest text is trimmed, so the kept text is the last
+            // StderrTailChars characters of stderr.
+            if (e.Data is not null)
+            {
                 stderr.AppendLine(e.Data);
+                if (stderr.Length > run.StderrTailChars)
+                    stderr.Remove(0, stderr.Length - run.StderrTailChars);
+            }
         };
 
         try
