@@ -22,15 +22,21 @@ public sealed class CaptureShareRelayTests
         var db = host.Data.OpenDatabase();
         var shares = new ShareQueueRepository(db);
         var uploads = new UploadQueueRepository(db);
+        var gate = new OneEventGate(eventId) { Shut = true };
         await using var relay = new ShareRelayHostedService(shares, uploads, new VariantMediaRepository(db), host.Make<DeviceShareApiClient>(),
-            new OneEventGate(eventId), new UploadQueuePublisher(uploads, shares, host.Make<UploadQueueObserver>()), host.Make<UploadQueueObserver>(),
+            gate, new UploadQueuePublisher(uploads, shares, host.Make<UploadQueueObserver>()), host.Make<UploadQueueObserver>(),
             host.Services.GetRequiredService<BoothNotificationBus>(), new ShareRelayWakeSignal(), NullLogger<ShareRelayHostedService>.Instance,
             TimeProvider.System, maxConcurrent: 1, maxAttempts: 3, baseBackoff: TimeSpan.FromMilliseconds(20),
             maxBackoff: TimeSpan.FromMilliseconds(50), tickInterval: TimeSpan.FromMilliseconds(50), bridgePerTickCap: 10);
 
         uploads.TryEnqueue(eventId, "key-1", "/p.jpg", 5, "image/jpeg", 1, 1, null, null, DateTimeOffset.UtcNow);
         var text = shares.Enqueue(eventId, ShareQueueType.Sms, "+15550100", "key-1", true, "ok", DateTimeOffset.UtcNow);
+        // Left claimed by a run that crashed, and the booth starts signed out: once the gate opens,
+        // the text is swept back and goes on.
+        shares.ClaimDue(eventId, 1, DateTimeOffset.UtcNow);
         await relay.StartAsync(default);
+        await WaitForAsync(() => gate.Asked > 2);
+        gate.Shut = false;
         await WaitForAsync(() => shares.GetById(text)!.Status == ShareQueueStatus.WaitingUpload);
         uploads.MarkSucceeded(uploads.TryGetByEventAndKey(eventId, "key-1")!.Id, "cloud-1", DateTimeOffset.UtcNow, null);
         await WaitForAsync(() => shares.GetById(text)!.Status == ShareQueueStatus.Sent);

@@ -99,7 +99,20 @@ internal sealed class CloudTestHost : IAsyncDisposable
 /// <summary>The running event's gate, as EventSessionService answers with one active event.</summary>
 internal sealed class OneEventGate(string eventId) : IUploadEngineGate
 {
-    public bool IsDrainingAllowed(out string? reason, out string? activeEventId) { reason = null; activeEventId = eventId; return true; }
-    public DrainTargets GetDrainTargets(CarryoverKind kind) => new(null, eventId, []);
+    private int _asked;
+
+    /// <summary>A shut gate allows no drain, as while the booth is signed out.</summary>
+    public bool Shut { get; set; }
+
+    public int Asked => Volatile.Read(ref _asked);
+
+    public bool IsDrainingAllowed(out string? reason, out string? activeEventId) { reason = null; activeEventId = eventId; return !Shut; }
+
+    public DrainTargets GetDrainTargets(CarryoverKind kind)
+    {
+        Interlocked.Increment(ref _asked);
+        return Shut ? new("signed out", null, []) : new(null, eventId, []);
+    }
+
     public void OnCarryoverDrained(CarryoverKind kind, string eventId) { }
 }

@@ -99,6 +99,7 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
 
     private int _inFlight;
     private Task? _runner;
+    private bool _recoverySwept;
 
     public ShareRelayHostedService(
         IShareQueueRepository shareQueue,
@@ -427,6 +428,11 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
                 "ShareRelay tick: drain not allowed ({Reason})",
                 drainTargets.Reason ?? "no reason");
             return;
+        }
+
+        if (!_recoverySwept)
+        {
+            await TrySweepAsync(ct).ConfigureAwait(false);
         }
 
         var inFlightSnapshot = Volatile.Read(ref _inFlight);
@@ -900,6 +906,8 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
         {
             return Task.CompletedTask;
         }
+
+        _recoverySwept = true;
 
         // Rows already handed to this host instance are our own _inFlight rows. Everything
         // else claimed at boot is an interrupted prior session.
