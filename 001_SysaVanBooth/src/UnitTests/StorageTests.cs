@@ -146,5 +146,12 @@ public class StorageTests
         Assert.That((prints.CountActive("e1"), prints.CountFailed("e1")), Is.EqualTo((0, 1)));
         Assert.That(prints.RearmAllFailed("e1", T0), Is.EqualTo(1));
         Assert.That(prints.CountActive("e1"), Is.EqualTo(1));
+
+        // A spooled row that fails and is retried is claimed again as not yet spooled.
+        var again = prints.ClaimDue("e1", 5, T0).Single();
+        prints.MarkSpooled(again.Id, 7, T0);
+        prints.RearmForRetry(again.Id, 1, T0, "submit_failed", T0);
+        prints.ClaimDue("e1", 5, T0);
+        Assert.That(prints.ListSpooled("e1"), Is.Empty);
     }
 }

@@ -226,6 +226,7 @@ public sealed class PrintQueueRepository : IPrintQueueRepository
                    attempts = $attempts,
                    next_attempt_at = $next,
                    last_error = $reason,
+                   printer_config_id = NULL,
                    updated_at = $nowIso
              WHERE id = $id
                AND status = 'printing';
