@@ -22,14 +22,20 @@ public sealed class CloudCaptureBoundTests
         var queue = new UploadQueueRepository(db);
         var photo = Path.Combine(host.Data.Root, "photo.jpg");
         await File.WriteAllBytesAsync(photo, [1, 2, 3, 4, 5]);
+        var gate = new OneEventGate(eventId) { Shut = true };
         await using var engine = new UploadEngineHostedService(queue, host.Make<DeviceMediaApiClient>(), host.Make<S3UploadClient>(),
-            new OneEventGate(eventId), new UploadQueuePublisher(queue, new ShareQueueRepository(db), host.Make<UploadQueueObserver>()),
+            gate, new UploadQueuePublisher(queue, new ShareQueueRepository(db), host.Make<UploadQueueObserver>()),
             host.Services.GetRequiredService<BoothNotificationBus>(), new UploadThroughputTracker(TimeProvider.System), new UploadEngineWakeSignal(),
             NullLogger<UploadEngineHostedService>.Instance, TimeProvider.System, maxConcurrent: 1, maxAttempts: 3,
             baseBackoff: TimeSpan.FromMilliseconds(20), maxBackoff: TimeSpan.FromMilliseconds(50), tickInterval: TimeSpan.FromMilliseconds(50));
 
         queue.TryEnqueue(eventId, "key-1", photo, 5, "image/jpeg", 1, 1, null, null, DateTimeOffset.UtcNow);
+        // Left uploading by a run that crashed, and the booth starts signed out: once the gate opens,
+        // the photo is swept back and sent.
+        queue.ClaimReadyRows(eventId, 1, DateTimeOffset.UtcNow);
         await engine.StartAsync(default);
+        await WaitForAsync(() => gate.Asked, asked => asked > 2);
+        gate.Shut = false;
         var done = await WaitForAsync(() => queue.TryGetByEventAndKey(eventId, "key-1")!, r => r.Status == UploadQueueStatus.Succeeded);
         Assert.That(done.CloudMediaId, Is.EqualTo(host.Cloud.Media[(eventId, "key-1")].Id));
         Assert.That(host.Cloud.Objects[host.Cloud.Media[(eventId, "key-1")].S3Key].Bytes, Is.EqualTo(new byte[] { 1, 2, 3, 4, 5 }));

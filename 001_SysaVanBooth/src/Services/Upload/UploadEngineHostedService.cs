@@ -86,6 +86,9 @@ public sealed class UploadEngineHostedService : IHostedService, IAsyncDisposable
 
     private Task? _runner;
 
+    // Set once the recovery sweep has run against a non-empty drain target set.
+    private bool _swept;
+
     public UploadEngineHostedService(
         IUploadQueueRepository uploadQueue,
         IDeviceMediaApiClient mediaApi,
@@ -281,13 +284,14 @@ public sealed class UploadEngineHostedService : IHostedService, IAsyncDisposable
     private async Task RunAsync(CancellationToken ct)
     {
         // Runs once, before the first tick, so _inFlightIds is empty and every uploading row in
-        // the drain targets counts as interrupted. If the gate allows no drain at startup, no
-        // sweep happens in this run.
+        // the drain targets counts as interrupted. If the gate allows no drain at startup, the
+        // sweep is tried again before each tick until it runs; rows claimed meanwhile are skipped.
         await TrySweepAsync(ct).ConfigureAwait(false);
         while (!ct.IsCancellationRequested)
         {
             try
             {
+                if (!_swept) await TrySweepAsync(ct).ConfigureAwait(false);
                 await TickAsync(ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -893,6 +897,7 @@ public sealed class UploadEngineHostedService : IHostedService, IAsyncDisposable
     {
         var targets = _gate.GetDrainTargets(CarryoverKind.Upload);
         if (targets.IsEmpty) return Task.CompletedTask;
+        _swept = true;
 
         var eventIds = targets.OrderedEventIds();
         foreach (var eventId in eventIds)
