@@ -39,7 +39,7 @@ public class UploadRowViewModelTests {
         Assert.That(vm.Status, Is.EqualTo(UploadRowDisplayStatus.Uploading));
         // Uploading has no real progress, so the row shows the shared constant as a non-zero hint;
         // this pins that value rather than a literal.
-        Assert.That(vm.ProgressPercent, Is.EqualTo(UploadRowViewModel.MaxRowsPerSnapshot));
+        Assert.That(vm.ProgressPercent, Is.EqualTo(UploadRowViewModel.UploadingHintPercent));
         Assert.That(vm.FileName, Is.EqualTo("shot.png"));
     }
 

@@ -11,6 +11,9 @@ namespace SysaVan.Booth.ViewModels;
 public sealed class UploadRowViewModel : ObservableObject {
     public const int MaxRowsPerSnapshot = 50;
 
+    /// <summary>The bar an uploading row shows, since the upload reports no real progress.</summary>
+    public const int UploadingHintPercent = 50;
+
     public long Id { get; init; }
 
     public string FileName { get; init; } = string.Empty;
@@ -57,7 +60,7 @@ public sealed class UploadRowViewModel : ObservableObject {
 
         var progress = status switch {
             UploadRowDisplayStatus.Queued    => 0,
-            UploadRowDisplayStatus.Uploading => MaxRowsPerSnapshot, // synthetic non-zero hint
+            UploadRowDisplayStatus.Uploading => UploadingHintPercent, // synthetic non-zero hint
             UploadRowDisplayStatus.Failed    => 100,
             _                                => 0,
         };
