@@ -32,6 +32,8 @@ public sealed partial class FolderCopiesViewModel : ObservableObject, IDisposabl
     /// <summary>The copy the open form is changing, if it opened from one of the rows.</summary>
     private string? _replacing;
     private bool _photosSoFarKnown;
+    /// <summary>Counts the scans started, so only the latest one's result is kept.</summary>
+    private int _photosSoFarScan;
     private readonly EventHandler _onStatusesChanged;
 
     public FolderCopiesViewModel(
@@ -337,16 +339,20 @@ private void StopAll()
         // Off the UI thread — planning reads all of the event's photos.
         var eventId = _eventId;
         var watchFolder = _watchFolder;
+        var scan = ++_photosSoFarScan;
         try
         {
             // Plans every kind, not just the ticked ones, so ticking and unticking kinds only
             // recounts this list through OnKindsChanged and never rescans the event.
-            _photosSoFar = await Task.Run(() => _source.Plan(eventId, watchFolder, new HashSet<ExportKind>(ExportKinds.All)));
+            var photos = await Task.Run(() => _source.Plan(eventId, watchFolder, new HashSet<ExportKind>(ExportKinds.All)));
+            if (scan != _photosSoFarScan) return;
+            _photosSoFar = photos;
             _photosSoFarKnown = true;
         }
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Copy to folders: couldn't read event {EventId}'s photos so far", eventId);
+            if (scan != _photosSoFarScan) return;
             _photosSoFar = Array.Empty<ExportFile>();
             // On failure the list is emptied, so the count drops to zero and the question goes
             // away rather than blocking Add.
