@@ -418,6 +418,11 @@ public sealed partial class NewDesignViewModel : ObservableObject
         // gallery nor the export picks it up.
         var removed = await Task.Run(() => _maker.RemovedSessions(request.EventId)).ConfigureAwait(true);
 
+        if (generation != _generation)
+        {
+            return;
+        }
+
         // Sessions removed during the run are looked up again. Their saved files stay on disk but
         // aren't uploaded, printed or exported.
         made.RemoveAll(m => _maker.IsRemoved(m.Photo, removed));
@@ -464,6 +469,12 @@ public sealed partial class NewDesignViewModel : ObservableObject
             {
                 done.Add(await ExportAsync(request, made.Select(m => m.Path).ToList()).ConfigureAwait(true));
             }
+        }
+
+        // Printing and export were awaited, so the page may have been reset meanwhile.
+        if (generation != _generation)
+        {
+            return;
         }
 
         Footer = string.Join(" · ", done);
@@ -649,6 +660,7 @@ public sealed partial class NewDesignViewModel : ObservableObject
         UploadThem = false;
         ShowsUpload = false;
         IsDone = false;
+        IsMaking = false;
         CanOpenFolder = false;
 
         // Every async step compares the number it started with against _generation and drops its
