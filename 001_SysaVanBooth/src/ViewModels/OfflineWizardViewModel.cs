@@ -215,7 +215,7 @@ public sealed partial class OfflineWizardViewModel : ObservableObject
         // The password comes from a separate password store.
         try
         {
-            BoothSettings settings = await _settingsStore.LoadAsync(cancellationToken).ConfigureAwait(false);
+            BoothSettings settings = await _settingsStore.LoadAsync(cancellationToken).ConfigureAwait(true);
 
             // --- Watch folder ---
             // Strictly the value saved in settings — if it's not there,
@@ -259,7 +259,7 @@ public sealed partial class OfflineWizardViewModel : ObservableObject
             {
                 try
                 {
-                    string? fromDisk = await _offlineWifiPasswordStore.LoadAsync(cancellationToken).ConfigureAwait(false);
+                    string? fromDisk = await _offlineWifiPasswordStore.LoadAsync(cancellationToken).ConfigureAwait(true);
                     // An empty or null stored value leaves the field unchanged rather than
                     // overwriting it with nothing.
                     if (!string.IsNullOrEmpty(fromDisk))
