@@ -36,6 +36,9 @@ namespace SysaVan.Booth.Views.Capture
             // A source set before the player has loaded starts playing once it loads.
             _player.Loaded += (_, _) => Play();
 
+            // Leaving the screen stops the video; Loaded starts it again on return.
+            _player.Unloaded += (_, _) => _player.Stop();
+
             // The player is hidden and the failure is handed to the view model, when there is one,
             // so the screen does not show an empty player.
             _player.MediaFailed += (_, e) =>
