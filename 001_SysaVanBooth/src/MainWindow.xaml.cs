@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         HealthLine.DataContext = healthBanner;
         if (signInStatus is not null)
         {
-            // The sign-in banner (#533) is a fixed header bar above the routed
+            // The sign-in banner is a fixed header bar above the routed
             // content, bound to the shell-level SignInStatusService, so it
             // shows/hides globally on every page.
             ShellSignInBanner.DataContext = signInStatus;
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
     private void UpdateTrialBanner() =>
         TrialWatermarkBanner.Visibility = _trialWatermark?.IsOn is true ? Visibility.Visible : Visibility.Collapsed;
 
-    // Opt this window's frame into Windows 11's rounded corners (#515) and a
+    // Opt this window's frame into Windows 11's rounded corners and a
     // navy border. Set per window, so other windows of the app are untouched.
     protected override void OnSourceInitialized(EventArgs e)
     {

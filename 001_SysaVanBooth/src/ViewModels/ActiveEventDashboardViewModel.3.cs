@@ -23,7 +23,7 @@ using SysaVan.Booth.Services.Variants;
 namespace SysaVan.Booth.ViewModels
 {
     /// <summary>
-    /// Active Event dashboard view-model — Story 5.4.
+    /// Active Event dashboard view-model.
     ///
     /// Surfaces the confirmed start facts + the queue / failure / station
     /// telemetry the operator needs while the run is in progress. All
@@ -74,7 +74,7 @@ namespace SysaVan.Booth.ViewModels
                     ShowSpeedTestResult(mbpsOk);
                     measured = true;
                 }
-                // #345: the uplink measured but was flagged as too slow — render
+                // The uplink measured but was flagged as too slow — render
                 // it as a completed speed test with the measured value, not as an
                 // error. Anything else stays the "Test failed" tile + failure window.
                 else if (result.FailureReason == "connection too slow"
@@ -146,11 +146,11 @@ namespace SysaVan.Booth.ViewModels
         }
 
         /// <summary>
-        /// #338: operator clicks "Retry" on a guest-row that landed in
+        /// Operator clicks "Retry" on a guest-row that landed in
         /// <c>Failed</c>. Flips the row back to <c>Pending</c>, clears the
         /// prior <c>LastError</c>, then publishes a queue refresh so the
         /// engine picks it up on the next round. The next descriptive
-        /// error message (post-#338 wiring on the engine + HTTP client)
+        /// error message from the engine and HTTP client
         /// surfaces verbatim through <see cref="UploadRowViewModel.Status"/>.
         /// No-op if the row is gone or no longer in the Failed state.
         /// </summary>
@@ -262,7 +262,7 @@ namespace SysaVan.Booth.ViewModels
             => HasTransformFailures && IsRunning && !_isRetryingTransforms;
 
         /// <summary>
-        /// #323 / BUG-618: operator clicks "Retry" on a share-row that
+        /// Operator clicks "Retry" on a share-row that
         /// landed in <c>Failed</c>. A row whose outcome is unknown asks the
         /// operator first, since the guest may already have it. Then the row
         /// is re-armed and a share-queue refresh is published. No-op if the
@@ -312,7 +312,7 @@ namespace SysaVan.Booth.ViewModels
 
         /// <summary>
         /// Label for the "Test failed" tile, driven by the result's
-        /// <c>failure_reason</c> (#159). Lower-cased, lead-in-dashed.
+        /// <c>failure_reason</c>. Lower-cased, lead-in-dashed.
         /// </summary>
         internal static string ConnectionTestLabel(string failureReason)
         {
@@ -324,7 +324,7 @@ namespace SysaVan.Booth.ViewModels
         }
 
         /// <summary>
-        /// The rendered sentence matching a <c>failure_reason</c> (#159), so the
+        /// The rendered sentence matching a <c>failure_reason</c>, so the
         /// failure window and the tile speak the same language.
         /// </summary>
         internal static string ConnectionTestReason(string? failureReason) => failureReason switch
@@ -337,7 +337,7 @@ namespace SysaVan.Booth.ViewModels
         };
 
         /// <summary>
-        /// #60: copy the Gallery URL to the clipboard and flash visible
+        /// Copy the Gallery URL to the clipboard and flash visible
         /// feedback. When the clipboard write fails (rare) we log and
         /// leave the label unchanged so the operator can fall back to
         /// copying the on-screen text by hand.
@@ -361,7 +361,7 @@ namespace SysaVan.Booth.ViewModels
         }
 
         /// <summary>
-        /// #182: copy the Sharing Station URL to the clipboard and flash visible
+        /// Copy the Sharing Station URL to the clipboard and flash visible
         /// feedback — a mirror of <see cref="CopyGalleryUrlAsync"/>. When the
         /// clipboard write fails (rare) we log and leave the label unchanged so
         /// the operator can fall back to reading the on-screen text by hand.
@@ -388,7 +388,7 @@ namespace SysaVan.Booth.ViewModels
             => OnPropertyChanged(nameof(IpadAddress));
 
         /// <summary>
-        /// #60 stretch: save the Gallery URL QR to a PNG on disk so the
+        /// Save the Gallery URL QR to a PNG on disk so the
         /// operator can drop it into a slideshow / print at larger fidelity
         /// than the on-screen preview supplies. We pick a sane default
         /// filename (event name when available, else event id) and ship the
@@ -397,7 +397,7 @@ namespace SysaVan.Booth.ViewModels
         [RelayCommand]
         private void DownloadQr() => SaveQrPng(GalleryUrl, "qr", "Gallery URL");
 
-        /// <summary>#182: save the Sharing Station URL QR to a PNG — a mirror of <see cref="DownloadQr"/>.</summary>
+        /// <summary>Save the Sharing Station URL QR to a PNG — a mirror of <see cref="DownloadQr"/>.</summary>
         [RelayCommand]
         private void DownloadSharingStationQr() => SaveQrPng(SharingStationUrl, "sharing-station-qr", "sharing station URL");
 
@@ -479,14 +479,14 @@ namespace SysaVan.Booth.ViewModels
             });
         private void OnSubscriptionStatusChanged(object? sender, PropertyChangedEventArgs e)
         {
-            // #252/BUG-721: the dashboard's LapseBanner follows the live
+            // The dashboard's LapseBanner follows the live
             // subscription status rather than a value read once at Initialize(),
             // so it clears when the lapse clears mid-event.
             if (e.PropertyName != nameof(SubscriptionStatusService.IsLapsed)) return;
             _uiInvoke.Invoke(() => IsLapsed = _subscriptionStatus.IsLapsed);
         }
 
-        /// <summary>#363: a background refresh just rewrote the running event's
+        /// <summary>A background refresh just rewrote the running event's
         /// Event-scoped data — re-hydrate the manifest-derived surfaces from the
         /// (now-updated) cache and re-render. Scoped to the hydrated event still
         /// running here (<see cref="EventRefreshApplied.EventId"/>).
@@ -530,7 +530,7 @@ namespace SysaVan.Booth.ViewModels
             }).ConfigureAwait(false);
         }
 
-        /// <summary>#364: the live Event-refresh status changed — re-render the
+        /// <summary>The live Event-refresh status changed — re-render the
         /// dashboard's config-update message so the operator sees it at once
         /// (syncing → updated / failed) rather than waiting on the next poll.</summary>
         private void OnEventRefreshStatusChanged(EventRefreshStatus status)
@@ -559,7 +559,7 @@ namespace SysaVan.Booth.ViewModels
             IsEventPaused = HasActiveEventSession && _eventSession.IsPaused;
             IsRunning     = HasActiveEventSession && !IsEventPaused;
             RefreshCarryoverFinishing();
-            // #364: runs unconditionally — a pause / resume also lands here —
+            // Runs unconditionally — a pause / resume also lands here —
             // so the message tracks the status observer's latest reading.
             ShowEventRefreshStatus();
 
@@ -575,7 +575,7 @@ namespace SysaVan.Booth.ViewModels
                     _stoppedWasCapture = ShowsCameraSettings;
                 }
                 ResetEventScopedFields();
-                // #73: EventNameDisplay doubles as the "stopped" label's event-name
+                // EventNameDisplay doubles as the "stopped" label's event-name
                 // line; ResetEventScopedFields() just cleared it, so restore the
                 // stopped event's name.
                 EventNameDisplay = _stoppedEventName ?? string.Empty;
@@ -602,7 +602,7 @@ namespace SysaVan.Booth.ViewModels
                 _stoppedWatchFolder = null;
                 _stoppedEventName = null;
                 _stoppedWasCapture = false;
-                // #73: a NEW event is now running, so any "Event stopped." from the
+                // A NEW event is now running, so any "Event stopped." from the
                 // event before it no longer applies — clear the residual stop line.
                 OperationErrorMessage = null;
                 _hydratedEventId = eventId;
@@ -641,14 +641,14 @@ namespace SysaVan.Booth.ViewModels
             AnyUploaded        = false;
             AnyShareSent       = false;
             // The pill strip's counts belong to the event that was running. Also
-            // #337: the single warning line renders regardless of
+            // The single warning line renders regardless of
             // ShowTransformCounts, so it must clear here or a stale banner
             // shows on the next event's screen.
             TransformedCount   = 0;
-            TransformingCount  = 0; // BUG-103: the still-transforming remainder.
+            TransformingCount  = 0; // The still-transforming remainder.
             TransformFailedCount = 0;
             ShowTransformCounts = false;
-            _transformingKinds  = null; // BUG-103: the previous event's tally — forget it.
+            _transformingKinds  = null; // The previous event's tally — forget it.
             TransformRetryWarning = string.Empty;
             _isRetryingTransforms = false;
             ShowPrintCard           = false;
@@ -661,12 +661,12 @@ namespace SysaVan.Booth.ViewModels
             PrintQueuedCount        = 0;
             PrintFailedCount        = 0;
             PrintCountLine        = string.Empty;
-            PrintOfflineCount       = 0; // Dashboard Printing card — offline partition (F6.8).
-            _printersSeenThisEvent.Clear(); // Dashboard Printing card — new event starts fresh (F6.9).
+            PrintOfflineCount       = 0; // Dashboard Printing card — offline partition.
+            _printersSeenThisEvent.Clear(); // Dashboard Printing card — new event starts fresh.
             // Restarts the offline sweep cadence so the new event's first sweep does not inherit
             // the old tick count.
-            _printPollTick          = 0; // Dashboard Printing card — carried-offline sweep cadence (F6.12).
-            PrintCardFooter         = string.Empty; // Dashboard Printing card — the sweep's footer lines (F6.13).
+            _printPollTick          = 0; // Dashboard Printing card — carried-offline sweep cadence.
+            PrintCardFooter         = string.Empty; // Dashboard Printing card — the sweep's footer lines.
             IsPrintingOpen          = false;
             PrintPhotos.Reset();
             SelectedPrinterRow      = null;
@@ -675,8 +675,8 @@ namespace SysaVan.Booth.ViewModels
             PrintPrinterRows.Clear();
             PrintWaitingJobs.Clear();
             PrintWaitingCount = 0;
-            _printJobNameCache.Clear(); // Dashboard print visibility PR2 — a new event starts empty (F6.6).
-            _printAgainPressedAt.Clear(); // Dashboard print visibility PR3 — a new event starts with nothing in flight (F6.7).
+            _printJobNameCache.Clear(); // Dashboard print visibility — a new event starts empty.
+            _printAgainPressedAt.Clear(); // Dashboard print visibility — a new event starts with nothing in flight.
             _printThumbnails.Clear();
             UploadRows.Clear();
             ShareRows.Clear();
@@ -687,7 +687,7 @@ namespace SysaVan.Booth.ViewModels
             SharingStationUrl      = string.Empty;
             GalleryQrCode          = null;
             SharingStationQrCode   = null;
-            // Story 7.1 / E7-17: the previous event's test result is
+            // The previous event's test result is
             // out of the new event's session — wipe it and the
             // session-scoped staleness flag so the new event
             // measures its own link.
@@ -697,10 +697,10 @@ namespace SysaVan.Booth.ViewModels
             UploadSpeedMbps            = 0d;
             UploadSpeedMbpsDisplay     = "—";
             UploadSpeedSubtext         = "Not tested";
-            // #189 C6: don't carry a previous event's "Test failed — …" result.
+            // Don't carry a previous event's "Test failed — …" result.
             ConnectionTestStatus       = string.Empty;
             LastConnectionTestFailed   = false;
-            // Event-scoped operator controls (#74): the Configure menu resets and the
+            // Event-scoped operator controls: the Configure menu resets and the
             // event title clears. Then cancel the prior event's in-flight manifest
             // hydrate so its apply doesn't write stale values into the next event's
             // surface.
@@ -744,7 +744,7 @@ namespace SysaVan.Booth.ViewModels
                 r.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":"
                 + ((int)r.Status).ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
-        /// <summary>#212 — content fingerprint of the can't-open panel rows:
+        /// <summary>Content fingerprint of the can't-open panel rows:
         /// one file path per line.</summary>
         private static string CantOpenSignature(IReadOnlyList<CantOpenFile> files)
             => string.Join('\n', files.Select(static file => file.Path));

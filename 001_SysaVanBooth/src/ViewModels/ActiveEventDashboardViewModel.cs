@@ -23,7 +23,7 @@ using SysaVan.Booth.ViewModels.Capture;
 
 namespace SysaVan.Booth.ViewModels;
 
-/// <summary>Dashboard for a running event: start/stop, watch folder, status, and the upload + share queues (AC-02).</summary>
+/// <summary>Dashboard for a running event: start/stop, watch folder, status, and the upload + share queues.</summary>
 public sealed partial class ActiveEventDashboardViewModel : ObservableObject, IDisposable
 {
     private readonly IEventSessionService _eventSession;

@@ -279,7 +279,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
     /// rows. Idempotent — safe to call after any create, delete, or ready
     /// change. The slot selection survives the wholesale rebuild: it's
     /// re-found by printer name, falling back to the detected card, then the
-    /// first card (nav-redesign).
+    /// first card.
     /// </summary>
     private void RebuildCards()
     {
@@ -320,7 +320,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
         {
             // The installed check also ignores case, matching the grouping above.
             bool isInstalled = AvailablePrinters.Contains(printerName, StringComparer.OrdinalIgnoreCase);
-            // Bug-1 carry-over: a stale class-style stored name must not create
+            // Carry-over: a stale class-style stored name must not create
             // a second card for the already-installed numbered queue.
             bool legacy = IsLegacyPair(
                 printerName,
@@ -378,7 +378,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
         HasOtherUnconfiguredPrinters = OtherUnconfiguredPrinters.Count > 0;
         HasCards = PrinterCards.Count > 0;
 
-        // Focus continuity (nav-redesign): once the operator has picked a card,
+        // Focus continuity: once the operator has picked a card,
         // that card wins while it still exists. Until then the detected card is
         // preferred, then the previously selected one, then the first card.
         var previous = PrinterCards.FirstOrDefault(c =>
@@ -436,7 +436,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
 
     /// <summary>
     /// The fit toggle is the one per-row setting the card's inline controls let
-    /// the operator change (nav-redesign): persist it straight away, like the
+    /// the operator change: persist it straight away, like the
     /// alignment save cycle — a toggle that silently reverted on the next card
     /// rebuild would be a trap.
     /// </summary>
@@ -461,7 +461,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
     }
 
     /// <summary>
-    /// ADR-137 carry: a config stored under the old class-style name (Bug-1)
+    /// ADR-137 carry: a config stored under the old class-style name
     /// pairs with its installed numbered name when both map to the same
     /// spooler port — such configs render on their printer's card with a
     /// repair note (ADR-141 §11).
@@ -520,7 +520,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
         string.Equals(config.WindowsPrinterName, name, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// A card's "Set up this printer" action (nav-redesign): set up the physical
+    /// A card's "Set up this printer" action: set up the physical
     /// printer as both a photo config and a strip config and focus its card.
     /// Only the size classes missing for this printer are created — an existing
     /// class is never duplicated.
@@ -596,7 +596,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
         false);
 
     /// <summary>Insert a config into the DB and the item list — the single
-    /// place a new config row flows through (nav-redesign).</summary>
+    /// place a new config row flows through.</summary>
     private void InsertConfig(PrinterConfig config)
     {
         // The repository assigns the id. The stored item takes it through a copy, and the id of 0
@@ -609,7 +609,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
     }
 
     /// <summary>
-    /// A card's size-row ON↔OFF switch (nav-redesign outcome 1): ON creates the
+    /// A card's size-row ON↔OFF switch: ON creates the
     /// printer's photo or strip config if it doesn't exist yet; otherwise the
     /// switch enables or disables that class's existing config.
     /// </summary>
@@ -697,7 +697,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
         }
 
         // Remove the whole card — every size row's config for that printer
-        // (nav-redesign terminology: a printer has 1-2 size configs; removal is
+        // (a printer has 1-2 size configs; removal is
         // the printer-scoped delete).
         var ids = card.Configs.Select(c => c.Id).ToList();
         string printerName = card.WindowsPrinterName;
@@ -817,7 +817,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
 
     /// <summary>
     /// Apply a captured driver settings blob to a config and write it live
-    /// (nav-redesign decision #7) — a captured-settings change applies to jobs not
+    /// — a captured-settings change applies to jobs not
     /// yet submitted, with no restart.
     /// </summary>
     private void PersistDriverSettings(PrinterConfigItemViewModel item, byte[] devMode, string successMessage)

@@ -52,7 +52,7 @@ public partial class ActiveEventDashboardView : UserControl
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
 
-        // #537: reattach the printing lists when the DataContext is swapped in place.
+        // Reattach the printing lists when the DataContext is swapped in place.
         DataContextChanged += OnDataContextChanged;
     }
 
@@ -98,7 +98,7 @@ public partial class ActiveEventDashboardView : UserControl
 
     private void OnPrinterRowsSizeChanged(object sender, SizeChangedEventArgs e) => FitPrintingCard();
 
-    // Sizes the printer rows so the card doesn't scroll (#732): full rows while
+    // Sizes the printer rows so the card doesn't scroll: full rows while
     // every one fits, short rows otherwise, and the Up-next strip hidden when
     // even the short rows don't fit.
     private void FitPrintingCard()

@@ -64,6 +64,6 @@ public sealed record CameraIdentity(
 /// creates the MMF for its session (D5.4) and holds the handle; only the NAME and
 /// the FRAME SIZE cross this boundary, because a surface needs a stable memory-
 /// mapped file, a stride, and a format (D5.1: 640x480 BGR). The design-editor
-/// background (#16) is the second consumer and needs the SAME source.
+/// background is the second consumer and needs the SAME source.
 /// </summary>
 public sealed record LiveViewSource(string MmfName, int Width, int Height);

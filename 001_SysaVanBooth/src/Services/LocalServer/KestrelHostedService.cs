@@ -41,7 +41,7 @@ namespace SysaVan.Booth.Services.LocalServer;
 /// <see cref="LocalServerPortsBusyException"/> so boot continues cloud-only.
 /// While running, bind addresses are polled: on a change the WebApplication
 /// is stopped and rebound to the current set, so DHCP renewals, VPN
-/// connects and adapter swaps keep stations connecting (review Fix 5).
+/// connects and adapter swaps keep stations connecting.
 /// <see cref="StopAsync" /> gracefully stops the server;
 /// <see cref="DisposeAsync" /> disposes the WebApplication.
 /// </summary>
@@ -81,7 +81,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
     private Action<WatchFolderChangedEvent>? _watchFolderChangedHandler;
     private Action<EventRefreshApplied>? _eventUpdatedHandler;
 
-    // Address-change watching (review Fix 5). 2 s debounce after a change
+    // Address-change watching. 2 s debounce after a change
     // event; 30 s safety-net poll for adapters whose events don't fire.
     internal static TimeSpan AddressSettleDelay { get; } = TimeSpan.FromSeconds(2);
     internal static TimeSpan AddressPollInterval { get; } = TimeSpan.FromSeconds(30);
@@ -352,7 +352,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
     /// <summary>
     /// Watches for LAN address changes while the listener is running and
     /// schedules a check on each event, with a periodic safety-net poll for
-    /// adapters whose change events don't fire (review Fix 5). Both paths
+    /// adapters whose change events don't fire. Both paths
     /// converge in <see cref="CheckAddressesAsync"/>.
     /// </summary>
     private void StartWatchingAddresses()
@@ -455,7 +455,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
                 current.Count == 0 ? "none" : string.Join(", ", current.Select(ip => ip.ToString())));
 
             // Stop the previous app before rebinding so the new bind does not
-            // race the old listener for the same port (review Fix 10).
+            // race the old listener for the same port.
             await ReleaseAppAsync().ConfigureAwait(false);
 
             // With no addresses the listener stays stopped. A later check sees a non-empty set
@@ -737,7 +737,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
     /// <summary>
     /// Forwards a background "event updated" notice (from
     /// <see cref="EventRefreshSignal"/>) to connected SignalR clients. Like the
-    /// other bridges, a broadcast failure never takes the signal down (FR-024).
+    /// other bridges, a broadcast failure never takes the signal down.
     /// </summary>
     private void OnEventUpdated(IHubContext<MediaHub> hubContext, EventRefreshApplied e)
     {
@@ -782,7 +782,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
     /// WebApplication cannot be reused), and the address watcher's rebind
     /// rebuilds against the CURRENT enumeration and rolls from the configured
     /// base port — a station stuck rolled forward moves back once its old
-    /// port frees (US2).
+    /// port frees.
     /// </summary>
     private WebApplication BuildWebApplication(IReadOnlyList<IPAddress> lanIps, int port)
     {
@@ -817,7 +817,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
         // Per-IP rate limiter on /api/station/login (D3). A fixed window per
         // client IP refuses further attempts inside a minute instead of
         // letting someone walk the ~10 000 candidate PINs of a (machineId,
-        // eventId) pair (8-iteration review P0-7).
+        // eventId) pair.
         builder.Services.AddRateLimiter(options =>
         {
             options.AddPolicy(StationLoginRateLimitPolicy, context =>
@@ -877,7 +877,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
             if (!IsMediaPath(localMediaKey))
                 return Task.FromResult(Results.NotFound());
             // Tombstone wins: a removed key 404s even while the outbox still
-            // holds the bytes (is-removed spec FR-004).
+            // holds the bytes.
             var removedResult = RefuseRemoved([localMediaKey]);
             if (removedResult is not null) return Task.FromResult(removedResult);
             return MediaFileEndpoint.HandleAsync(_session, _uploadRepo, _variantRepo, ctx, localMediaKey, _mediaDeps.TrialWatermark, _mediaDeps.TrialStamps, ct);
@@ -902,8 +902,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
 
         // Guest station takeover: POST /api/station/login gates PIN entry. The
         // rate-limit policy (5 / 60 s per client IP, added above) pre-empts
-        // scripted PIN walking before the handler runs (8-iteration review
-        // P0-7).
+        // scripted PIN walking before the handler runs.
         app.MapPost("/api/station/login", (StationLoginRequest? request, CancellationToken ct) =>
             StationLoginEndpoint.HandleAsync(_mediaDeps.SessionStore, _shareDeps.SettingsStore, _session, request, ct))
             .RequireRateLimiting(StationLoginRateLimitPolicy);
@@ -1047,8 +1046,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
     /// inner-exception chain because Kestrel and the WebApplication host wrap
     /// the OS-level <see cref="SocketException"/> unpredictably across
     /// versions. Checks the concrete socket error code first, then falls back
-    /// to the <c>AddressInUseException</c> type name (review Fix 5
-    /// exception taxonomy).
+    /// to the <c>AddressInUseException</c> type name.
     /// </summary>
     private static bool IsPortInUse(Exception ex)
     {

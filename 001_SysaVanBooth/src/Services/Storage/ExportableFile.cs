@@ -1,8 +1,7 @@
 namespace SysaVan.Booth.Services.Storage;
 
 /// <summary>
-/// One eligible source file for a session export (cross-device media
-/// access plan item 4): the session's own capture media (PrimaryVideo /
+/// One eligible source file for a session export: the session's own capture media (PrimaryVideo /
 /// PrimaryPhoto / PrimaryGif) plus the named-variant carriers carrying the
 /// session's own print artifacts — every physical artifact file is reported
 /// under its owning carrier capture's key with the variant noted, so the

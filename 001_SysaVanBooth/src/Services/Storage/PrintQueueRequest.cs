@@ -1,8 +1,8 @@
 namespace SysaVan.Booth.Services.Storage;
 
 /// <summary>
-/// What to queue for printing one captured piece (plan item 1's request
-/// shape). Copies are the customer total for this piece; the pushed
+/// What to queue for printing one captured piece.
+/// Copies are the customer total for this piece; the pushed
 /// sheet counts honour Pieces (PrintingTab applies PrintPieces.SplitCopies
 /// before the service call). RequestedClass must be one of
 /// PrintConfiguration's ClassOrderRequestKeys ("" = none).

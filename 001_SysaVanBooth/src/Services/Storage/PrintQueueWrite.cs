@@ -4,7 +4,7 @@ namespace SysaVan.Booth.Services.Storage;
 
 /// <summary>
 /// Writable print-queue fields, the CaptureStore-owned slice of CaptureMeta
-/// (the same single-writer split plan item 1 gives capture_meta: the
+/// (the same single-writer split capture_meta has: the
 /// PrintingTab decides *when* and pushes these through the
 /// IStorageService.CaptureStore.UpdateMeta seam so nothing writes the file
 /// directly). Null means leave-unchanged, like every other UpdateMeta

@@ -1,8 +1,8 @@
 namespace SysaVan.Booth.Services.Storage;
 
 /// <summary>
-/// A video captured by one device whose upload is owned by another
-/// (cross-device media access plan item 1 d+e): the offered media's own
+/// A video captured by one device whose upload is owned by another:
+/// the offered media's own
 /// row was created by the owner, so this device must never create a
 /// duplicate via the LocalMediaKey index. The prep path raises this
 /// INSTEAD of CloudMediaMissing when the clip is owned-by-another-device

@@ -4,7 +4,7 @@ using System.Net;
 using SysaVan.Booth.Models;
 
 /// <summary>
-/// Closed outcome type for a full-size photo/video download (R7/R12):
+/// Closed outcome type for a full-size photo/video download:
 /// - <see cref="Ok"/>: file written.
 /// - <see cref="Empty"/>: server returned 204 No Content (photo tombstoned mid-session).
 /// - <see cref="Cancelled"/>: operation cancelled by caller (sign-out, app shutdown).

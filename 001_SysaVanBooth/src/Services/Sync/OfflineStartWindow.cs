@@ -3,7 +3,7 @@ namespace SysaVan.Booth.Services.Sync;
 using SysaVan.Booth.Models;
 
 /// <summary>
-/// Decides whether an offline cached event may be started (R8, Q3):
+/// Decides whether an offline cached event may be started:
 /// the gallery manifest's event window, evaluated in its own timezone, must contain now.
 /// The window runs up to and including the day after the end date.
 /// </summary>
