@@ -1163,7 +1163,7 @@ internal sealed class CameraSupervisor : IHostedService, IAsyncDisposable
 
   /// <summary>Captures one clip: the body rolls for at most <paramref name="maxMs"/> — or until
   /// <see cref="StopRecord"/> says so — and the answer arrives with the file at
-  /// <see cref="CameraClipResult.LocalPath"/>. Out-of-range durations are refused here, so they never
+  /// <see cref="CameraClipResult.StagingPath"/>. Out-of-range durations are refused here, so they never
   /// reach the worker.</summary>
   /// <exception cref="OperationCanceledException"><paramref name="cancellationToken"/> was cancelled
   /// (after asking the worker to end the recording).</exception>

@@ -20,7 +20,7 @@ public static class CaptureAiConsent
     private const string OffStyle = "off";
 
     /// <summary>
-    /// Both answers need AiConsent; willUndo carries the session style only when true, else "off",
+    /// Both answers need AiConsent; willAiPhoto carries the session style only when true, else "off",
     /// and the video only when willAiGif is true.
     /// </summary>
     public static AiConsentAnswer For(AiConsentManifest manifest, AiConsentSession session)
@@ -29,12 +29,12 @@ public static class CaptureAiConsent
         ArgumentNullException.ThrowIfNull(session);
 
         // The two outcomes are exclusive for a non-null style: willAiGif needs "off", which
-        // willUndo rejects.
+        // willAiPhoto rejects.
         string? style = session.AiStyle;
 
         // A missing style is let through; an explicit one must be one the campaign offers and not
         // "off". And the take must write the kind of file the campaign transforms.
-        bool willUndo = manifest.AiConsent
+        bool willAiPhoto = manifest.AiConsent
             && manifest.AutoTransformEnabled
             && WritesAiKind(session.Mode, manifest.AiSource, manifest.UploadOriginals, manifest.MakeSingles)
             && (style is null
@@ -51,9 +51,9 @@ public static class CaptureAiConsent
             && session.PrintWindows == 1
             && string.Equals(style, OffStyle, StringComparison.Ordinal);
 
-        // The null-forgiving style is only reached when willUndo holds; a null style there passes
+        // The null-forgiving style is only reached when willAiPhoto holds; a null style there passes
         // through as null.
-        return new AiConsentAnswer(willUndo, willAiGif, willUndo ? style! : OffStyle, willAiGif ? session.Video : null);
+        return new AiConsentAnswer(willAiPhoto, willAiGif, willAiPhoto ? style! : OffStyle, willAiGif ? session.Video : null);
     }
 
     // Moving takes write video, which no campaign transforms. Otherwise aiSource decides:

@@ -776,7 +776,7 @@ public sealed class CaptureOutputWriter : ICaptureOutputWriter, IDisposable
     }
 
     // The session log's JSON: camel case, indented, enums as camel-case strings, with the
-    // optional parts left out as OneKindOfSession decides.
+    // optional parts left out as SkipUnsetLogParts decides.
     private static readonly JsonSerializerOptions _sessionLogJson = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -784,11 +784,11 @@ public sealed class CaptureOutputWriter : ICaptureOutputWriter, IDisposable
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
         TypeInfoResolver = new DefaultJsonTypeInfoResolver
         {
-            Modifiers = { OneKindOfSession },
+            Modifiers = { SkipUnsetLogParts },
         },
     };
 
-    private static void OneKindOfSession(JsonTypeInfo info)
+    private static void SkipUnsetLogParts(JsonTypeInfo info)
     {
         if (info.Type == typeof(Studio.StudioChoiceSets))
         {

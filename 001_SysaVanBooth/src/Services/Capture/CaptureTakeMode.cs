@@ -115,14 +115,14 @@ public static class CaptureTakeMode
         }
 
         // Version 1 has no "choose" screens to walk.
-        var screensOfTheCover = StudioJson.Get(screens, "choose");
+        var chooseScreens = StudioJson.Get(screens, "choose");
         // Past version 1, a missing or non-array "choose" ends the walk after the start designs.
-        if (version1 || screensOfTheCover.ValueKind != JsonValueKind.Array)
+        if (version1 || chooseScreens.ValueKind != JsonValueKind.Array)
         {
             yield break;
         }
 
-        foreach (var screen in screensOfTheCover.EnumerateArray())
+        foreach (var screen in chooseScreens.EnumerateArray())
         {
             foreach (var orientation in orientations)
             {

@@ -300,10 +300,10 @@ public sealed class CaptureAiPrintMaker : IHostedService, IAsyncDisposable
         }
 
         // The switch is read from the event's applied printing settings.
-        var box = CaptureAiPrintSwitch.Read(_capturePrinting?.GetApplied(eventId));
+        var aiPrintSwitch = CaptureAiPrintSwitch.Read(_capturePrinting?.GetApplied(eventId));
         // With the switch off, waiting rows stay waiting rather than being skipped, so turning it
         // on later still prints them.
-        if (!box.On)
+        if (!aiPrintSwitch.On)
         {
             return 0;
         }
@@ -343,7 +343,7 @@ public sealed class CaptureAiPrintMaker : IHostedService, IAsyncDisposable
                 row,
                 manifest.Branding,
                 capture,
-                box.Since,
+                aiPrintSwitch.Since,
                 sources,
                 withAiVersion,
                 failed);

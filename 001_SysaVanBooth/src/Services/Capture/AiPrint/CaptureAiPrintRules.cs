@@ -100,23 +100,22 @@ public static class CaptureAiPrintRules
             return CaptureAiPrintVerdict.Skip("before_switch_on");
         }
 
-        var chosenSources = sources;
-        if (chosenSources.Count == 0)
+        if (sources.Count == 0)
         {
             return CaptureAiPrintVerdict.Skip("not_made");
         }
 
-        var everyChosenOccupantHasAi = true;
+        var everySourceHasAi = true;
         var anyGone = false;
         var anyFailed = false;
-        foreach (var source in chosenSources)
+        foreach (var source in sources)
         {
             if (source.CloudMediaId is { } id && parentsWithAiVersion.Contains(id))
             {
                 continue;
             }
 
-            everyChosenOccupantHasAi = false;
+            everySourceHasAi = false;
             // Gone wins over a fail-list member; everything else waits.
             if (source.LocalMediaKey is not null)
             {
@@ -131,7 +130,7 @@ public static class CaptureAiPrintRules
             }
         }
 
-        if (everyChosenOccupantHasAi)
+        if (everySourceHasAi)
         {
             return CaptureAiPrintVerdict.Make;
         }

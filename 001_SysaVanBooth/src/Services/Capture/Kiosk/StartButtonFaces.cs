@@ -233,12 +233,12 @@ public static class StartButtonFaces
         // An item naming a print the preset doesn't have throws, and its tile is logged and left
         // out.
         var print = preset.TryPrintFor(printId) ?? throw new InvalidOperationException("It isn't the design's.");
-        IReadOnlyList<string> lookedAt = BuiltInStudioAssets.SamplePeople.Select(person => person.AssetId).ToList();
+        IReadOnlyList<string> samplePeople = BuiltInStudioAssets.SamplePeople.Select(person => person.AssetId).ToList();
         // TileScale and the sample people's ids are part of the key, so changing either makes new
         // tiles and lets the old ones be deleted.
-        var tile = Path.Combine(folder, Key($"print-tile|{print.Id}|{VersionOf(preset, print.Id)}|{TileScale}|{string.Join(",", lookedAt)}") + ".jpg");
+        var tile = Path.Combine(folder, Key($"print-tile|{print.Id}|{VersionOf(preset, print.Id)}|{TileScale}|{string.Join(",", samplePeople)}") + ".jpg");
         if (File.Exists(tile)) return tile;
-        var request = SessionComposing.Print(preset, lookedAt.Select(id => PhotoFor(preset, id)).ToList(),
+        var request = SessionComposing.Print(preset, samplePeople.Select(id => PhotoFor(preset, id)).ToList(),
             CaptureLook.Color, glamStrength: 0, print.Id);
         var staging = tile + ".tmp";
         await using (var stream = new FileStream(staging, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -254,16 +254,16 @@ public static class StartButtonFaces
     private static async Task<string> LookTileAsync(
         string look, int glamStrength, string folder, CancellationToken ct)
     {
-        var color = BuiltInStudioAssets.SamplePeople[0];
+        var samplePerson = BuiltInStudioAssets.SamplePeople[0];
         // Only these looks take the glamour strength; the others are drawn at 0.
         var drawn = CaptureLooks.FromWire(look);
         // The strength goes into the key only where it changes the picture. Looks that ignore it
         // share one file whatever the preset's strength is.
         var strength = drawn is CaptureLook.Glam or CaptureLook.BlackAndWhiteGlam ? glamStrength : 0;
-        var tile = Path.Combine(folder, Key($"look-tile|{CaptureLooks.ToWire(drawn)}|{strength}|{color.AssetId}") + ".jpg");
+        var tile = Path.Combine(folder, Key($"look-tile|{CaptureLooks.ToWire(drawn)}|{strength}|{samplePerson.AssetId}") + ".jpg");
         if (File.Exists(tile)) return tile;
         // A missing sample person throws here, and the caller logs it and leaves this look out.
-        using var image = await Image.LoadAsync<Rgba32>(BuiltInStudioAssets.Find(color.LogicalName)
+        using var image = await Image.LoadAsync<Rgba32>(BuiltInStudioAssets.Find(samplePerson.LogicalName)
             ?? throw new FileNotFoundException("Our first sample person isn't in this install."), ct).ConfigureAwait(false);
         image.Mutate(context => context.AutoOrient());
         CaptureLooks.Apply(image, drawn, strength);

@@ -12,7 +12,7 @@ public static partial class NewDesign
     /// <summary>The folder the designs are written to — a child of the event's watch folder.</summary>
     public const string FolderName = "New designs";
 
-    /// <summary>Ahead of a design's file name in the booth's <c>localMediaRefKey</c>.</summary>
+    /// <summary>Ahead of a design's file name in the booth's <c>localMediaKey</c>.</summary>
     public const string KeyPrefix = "newdesign:";
 
     // A design is named for its source, with the number added past the first (" (new design 2)") — see FileNameFor.
@@ -69,7 +69,7 @@ public static partial class NewDesign
         return KeyPrefix + fileName;
     }
 
-    /// <summary>Whether the booth's <c>localMediaRefKey</c> names one of these.</summary>
+    /// <summary>Whether the booth's <c>localMediaKey</c> names one of these.</summary>
     public static bool IsKey(string? localMediaKey) => localMediaKey?.StartsWith(KeyPrefix, StringComparison.Ordinal) == true;
 
     /// <summary>The design file a booth key names, or null if it names none.</summary>

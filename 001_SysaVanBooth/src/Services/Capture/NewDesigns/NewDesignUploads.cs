@@ -76,11 +76,11 @@ public sealed class NewDesignUploads : INewDesignUploads
             return false;
         }
 
-        var thumbhash = await _blurhashes.ComputeAsync(path, ok.ContentType, ct).ConfigureAwait(false);
+        var blurhash = await _blurhashes.ComputeAsync(path, ok.ContentType, ct).ConfigureAwait(false);
         // TryEnqueue refusing means this photo is already queued; that still counts as added, but
         // nothing is announced again, keeping each photo uploaded and announced once.
         if (!_uploads.TryEnqueue(eventId, ok.LocalMediaKey, path, ok.FileSizeBytes, ok.ContentType,
-                ok.Width, ok.Height, thumbhash, role, _time.GetUtcNow(), aiStyle))
+                ok.Width, ok.Height, blurhash, role, _time.GetUtcNow(), aiStyle))
         {
             _log.LogInformation("New design: {Path} is already one of event {EventId}'s photos", path, eventId);
             return true;
@@ -92,7 +92,7 @@ public sealed class NewDesignUploads : INewDesignUploads
         _publisher.Publish(eventId);
         _waker.Wake();
         _mediaFeed.RaiseAdded(new MediaAddedEvent(eventId, ok.LocalMediaKey, path, ok.FileSizeBytes,
-            ok.ContentType, _time.GetUtcNow(), ok.Width, ok.Height, thumbhash, role, aiStyle));
+            ok.ContentType, _time.GetUtcNow(), ok.Width, ok.Height, blurhash, role, aiStyle));
         return true;
     }
 }

@@ -328,7 +328,7 @@ public sealed partial class CaptureSessionEngine : IDisposable
         var session = ended ?? _runner.Session;
         if (session is null) return false;
 
-        var ended_ = false;
+        var endedPrevious = false;
         var run = _run;
         if (run is null || !string.Equals(run.Id, session.Id, StringComparison.Ordinal))
         {
@@ -342,7 +342,7 @@ public sealed partial class CaptureSessionEngine : IDisposable
                     "Capture: session {SessionId} ended unseen; ending it as {NextId} starts",
                     run.Id, session.Id);
                 EndLocked(run, run.Last);
-                ended_ = true;
+                endedPrevious = true;
             }
 
             // Fails when no event is set or the design has no preset.
@@ -362,7 +362,7 @@ public sealed partial class CaptureSessionEngine : IDisposable
                     });
                 }
 
-                return ended_;
+                return endedPrevious;
             }
         }
 
@@ -394,7 +394,7 @@ public sealed partial class CaptureSessionEngine : IDisposable
             Enqueue(run, "shoot", () => ShootInTurnAsync(run, shotsToTake, look));
         }
 
-        return ended_;
+        return endedPrevious;
     }
 
     private Run? BeginLocked(FlowSession session)
@@ -745,7 +745,7 @@ public sealed partial class CaptureSessionEngine : IDisposable
 
         var mount = profile.Mount;
         // Each frame is turned on its own; one frame failing to turn doesn't stop the rest.
-        foreach (var kept_ in kept) await MountAsync(run, kept_, mount, ct).ConfigureAwait(false);
+        foreach (var keptFrame in kept) await MountAsync(run, keptFrame, mount, ct).ConfigureAwait(false);
 
         // The session's log names the camera.
         run.CameraModel = camera.Model;

@@ -211,7 +211,7 @@ public abstract partial record CaptureShareDecision
     /// measured from <see cref="CaptureShareUpload.ConfirmedAt"/>, the queue's own confirmation.
     /// </summary>
     private static DateTimeOffset? AiWaitUntil(
-        List<CaptureShareUpload> carried,
+        List<CaptureShareUpload> sharedItems,
         SyncBranding branding,
         SyncCapture capture,
         IReadOnlySet<string> parentsWithAiVersion,
@@ -227,7 +227,7 @@ public abstract partial record CaptureShareDecision
             : OriginalsAndAiLimit;
 
         DateTimeOffset? latest = null;
-        foreach (var upload in carried)
+        foreach (var upload in sharedItems)
         {
             // A photo stops being waited on once it has an AI version or its processing failed.
             if (

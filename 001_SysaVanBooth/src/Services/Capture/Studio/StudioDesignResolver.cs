@@ -181,11 +181,11 @@ public sealed class StudioDesignResolver : IStudioDesignResolver, IDisposable
 
         // With no block there are no event colours, so Classic Strip runs as shipped.
         var recolour = block == null ? builtIn : builtIn.WithColors(block.Studio.Colors);
-        var checked__ = Check(recolour);
-        var usable = checked__.Preset;
+        var builtInCheck = Check(recolour);
+        var usable = builtInCheck.Preset;
         if (usable == null)
         {
-            _log.LogError("Capture: the built-in Classic Strip can't run ({Problem})", checked__.Problem);
+            _log.LogError("Capture: the built-in Classic Strip can't run ({Problem})", builtInCheck.Problem);
             return new StudioDesignChoice(null, StudioDesignSource.BuiltIn, "Classic Strip is missing from this install.", freshProblem);
         }
 
@@ -316,13 +316,13 @@ public sealed class StudioDesignResolver : IStudioDesignResolver, IDisposable
             var (flow, screens) = StudioGuestChoices.From(studio.Flow.Definition, studio.Screens.Definition);
             var print = StudioGuestChoices.PrintFrom(studio.Print.Definition);
             var overlay = StudioGuestChoices.PrintFrom(studio.Overlay.Definition);
-            var sharePrints = studio.Prints.ToDictionary(part => part.Id,
+            var namedPrints = studio.Prints.ToDictionary(part => part.Id,
                 part => StudioGuestChoices.PrintFrom(part.Definition), StringComparer.Ordinal);
             step = "the Studio reader";
             var preset = new StudioPreset(files,
                 StudioReader.ReadFlow(flow), StudioReader.ReadScreens(screens),
                 StudioReader.ReadDesign(print), StudioReader.ReadDesign(overlay))
-            { Prints = sharePrints.ToDictionary(pair => pair.Key,
+            { Prints = namedPrints.ToDictionary(pair => pair.Key,
                 pair => StudioReader.ReadDesign(pair.Value), StringComparer.Ordinal) };
             return (preset, null);
         }

@@ -353,11 +353,11 @@ public static class StudioGuestChoices
             }
             choose.Add(entry);
         }
-        var next_app = Copy(screens);
-        next_app["version"] = 2;
-        next_app["designs"] = version2;
-        next_app["choose"] = choose;
-        return next_app;
+        var nextScreens = Copy(screens);
+        nextScreens["version"] = 2;
+        nextScreens["designs"] = version2;
+        nextScreens["choose"] = choose;
+        return nextScreens;
     }
 
     /// <summary>
