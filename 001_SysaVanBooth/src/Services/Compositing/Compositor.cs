@@ -669,8 +669,8 @@ public static class Compositor
             {
                 // The preset for the other orientation is also passed along, so operator slots can
                 // be read against it. It is assumed to exist whenever the first one does.
-                PrintLayout reading = PrintLayouts.Preset(request.LayoutPreset, !landscapeShots)!;
-                (PrintLayout layout, string? slotProblem) = PrintLayouts.WithOperatorSlots(preset, reading, request.Template);
+                PrintLayout turned = PrintLayouts.Preset(request.LayoutPreset, !landscapeShots)!;
+                (PrintLayout layout, string? slotProblem) = PrintLayouts.WithOperatorSlots(preset, turned, request.Template);
                 return (layout, null, slotProblem);
             }
 

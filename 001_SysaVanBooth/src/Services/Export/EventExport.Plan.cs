@@ -139,7 +139,7 @@ public static partial class EventExportPlan
     {
         string folder = Path.Combine(watchFolder, "originals");
 
-        var sessions = new List<string>();
+        var originals = new List<string>();
         try
         {
             if (!Directory.Exists(folder))
@@ -151,24 +151,24 @@ public static partial class EventExportPlan
                     if (CaptureFileName().Match(Path.GetFileName(path)) is { Success: true } match
                         && string.Equals(match.Groups[2].Value, "original", StringComparison.OrdinalIgnoreCase)
                         && !removedSessions.Contains(match.Groups[1].Value))
-                        sessions.Add(path);
+                        originals.Add(path);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
         }
 
-        sessions.Sort(StringComparer.OrdinalIgnoreCase);
-        return sessions.Select(static s => new ExportFile(s, ExportKind.Originals));
+        originals.Sort(StringComparer.OrdinalIgnoreCase);
+        return originals.Select(static s => new ExportFile(s, ExportKind.Originals));
     }
 
     private static List<ExportFile> NewDesigns(string watchFolder, HashSet<string> removedSessions, HashSet<string> removedFiles)
     {
         string folder = NewDesign.FolderOf(watchFolder);
-        var sessions = new List<ExportFile>();
+        var designs = new List<ExportFile>();
         try
         {
             if (!Directory.Exists(folder))
-                return sessions;
+                return designs;
             foreach (string path in Directory.EnumerateFiles(folder))
             {
                 // A file needs both a new design role and a readable session; anything else in the
@@ -180,14 +180,14 @@ public static partial class EventExportPlan
                 // Any role other than "print" counts as a photo.
                 var kind = role == "print" ? ExportKind.Prints : ExportKind.Photos;
                 // Recorded under its version rather than its path.
-                sessions.Add(new(path, ExportKind.NewDesigns, AlsoAs: kind, LedgerKey: NewDesign.VersionOf(path)));
+                designs.Add(new(path, ExportKind.NewDesigns, AlsoAs: kind, LedgerKey: NewDesign.VersionOf(path)));
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
 
         // Sorted by path for the same repeatable order as the originals.
-        sessions.Sort((a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Source, b.Source));
-        return sessions;
+        designs.Sort((a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Source, b.Source));
+        return designs;
     }
 }
 

@@ -23,7 +23,7 @@ namespace SysaVan.Booth.Services.LocalMediaKey;
 /// </remarks>
 public sealed class FfprobeDimensionExtractor : IFfprobeDimensionExtractor
 {
-    private const int StderrTailBytes = 2048;
+    private const int StderrTailChars = 2048;
 
     public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(5);
 
@@ -112,7 +112,7 @@ public sealed class FfprobeDimensionExtractor : IFfprobeDimensionExtractor
                 Path = _ffprobePath,
                 Arguments = args,
                 Timeout = _timeout,
-                StderrTailChars = StderrTailBytes,
+                StderrTailChars = StderrTailChars,
                 ReadStdout = true,
             },
             ct).ConfigureAwait(false);

@@ -14,7 +14,7 @@ public sealed class FfmpegVideoFrameExtractor : IVideoFrameExtractor, IDisposabl
 {
     public const int DefaultConcurrency = 2;
 
-    private const int StderrTailBytes = 4096;
+    private const int StderrTailChars = 4096;
 
     public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(10);
 
@@ -131,7 +131,7 @@ public sealed class FfmpegVideoFrameExtractor : IVideoFrameExtractor, IDisposabl
                     tempOutput,
                 ],
                 Timeout = _timeout,
-                StderrTailChars = StderrTailBytes,
+                StderrTailChars = StderrTailChars,
             }, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException)

@@ -281,14 +281,14 @@ public sealed class ImageSharpThumbnailGenerator : IThumbnailGenerator
             var encoder = new GifEncoder();
             await image.SaveAsync(stagingPath, encoder, ct).ConfigureAwait(false);
 
-            var size = new FileInfo(stagingPath);
+            var staged = new FileInfo(stagingPath);
             // The size check runs on the encoded file, so an oversize GIF is fully encoded once
             // before being discarded.
-            if (size.Length > MaxAnimatedGifBytes)
+            if (staged.Length > MaxAnimatedGifBytes)
             {
                 _log.LogInformation(
                     "Animated GIF thumbnail {Size} bytes exceeds {Cap} cap for {Path}; falling back to static first-frame",
-                    size.Length,
+                    staged.Length,
                     MaxAnimatedGifBytes,
                     sourceFilePath);
                 TryDelete(stagingPath);

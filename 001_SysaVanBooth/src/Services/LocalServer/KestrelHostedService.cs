@@ -280,7 +280,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
         var hubContext = app.Services.GetRequiredService<IHubContext<MediaHub>>();
 
         // Live broadcasts of newly added media.
-        _mediaAddedHandler = (e) => OnMediaAddedAsync(hubContext, e);
+        _mediaAddedHandler = (e) => OnMediaAdded(hubContext, e);
         // Each handler is kept in a field so UnsubscribeBridges can detach exactly this delegate
         // instance later.
         _mediaDeps.Feed.Added += _mediaAddedHandler;
@@ -292,7 +292,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
 
         // Active watch-folder change -> the PhotoBooth app switches its
         // capture source live.
-        _watchFolderChangedHandler = (e) => OnWatchFolderChangedAsync(hubContext, e);
+        _watchFolderChangedHandler = (e) => OnWatchFolderChanged(hubContext, e);
         _mediaDeps.Feed.WatchFolderChanged += _watchFolderChangedHandler;
 
         // Dashboard event push: when the background EventRefreshSignal applies
@@ -606,7 +606,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
     /// no SignalR message. Runs on a background task and never throws out of
     /// the event handler.
     /// </summary>
-    private void OnMediaAddedAsync(IHubContext<MediaHub> hubContext, MediaAddedEvent e)
+    private void OnMediaAdded(IHubContext<MediaHub> hubContext, MediaAddedEvent e)
     {
         // The broadcast is offloaded to the thread pool so the feed's publisher is never blocked
         // by a manifest read or a SignalR send.
@@ -717,7 +717,7 @@ public sealed class KestrelHostedService : IHostedService, IAsyncDisposable
     /// PhotoBooth app switches its capture source instantly instead of
     /// polling.
     /// </summary>
-    private void OnWatchFolderChangedAsync(IHubContext<MediaHub> hubContext, WatchFolderChangedEvent e)
+    private void OnWatchFolderChanged(IHubContext<MediaHub> hubContext, WatchFolderChangedEvent e)
     {
         _ = Task.Run(async () =>
         {

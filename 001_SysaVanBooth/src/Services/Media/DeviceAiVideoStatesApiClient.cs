@@ -120,12 +120,12 @@ public sealed class DeviceAiVideoStatesApiClient : IDeviceAiVideoStatesApiClient
             case HttpStatusCode.NotFound:
                 // 400, 403 and 404 all become Refused. The server's message is preferred, then the
                 // reason phrase, and "Refused" is used only when both are absent.
-                var err403 = await TryReadErrorAsync(response, ct).ConfigureAwait(false);
-                var msg403 = err403?.Message is null || string.IsNullOrWhiteSpace(err403.Message)
+                var error = await TryReadErrorAsync(response, ct).ConfigureAwait(false);
+                var message = error?.Message is null || string.IsNullOrWhiteSpace(error.Message)
                     ? response.ReasonPhrase ?? "Refused"
-                    : err403.Message;
-                _log.LogWarning("AI video states: {Status} for event {EventId}: {Message}", (int)response.StatusCode, eventId, msg403);
-                return new AiVideoStatesResult.Refused((int)response.StatusCode, string.Create(CultureInfo.InvariantCulture, $"{(int)response.StatusCode}: {msg403}"));
+                    : error.Message;
+                _log.LogWarning("AI video states: {Status} for event {EventId}: {Message}", (int)response.StatusCode, eventId, message);
+                return new AiVideoStatesResult.Refused((int)response.StatusCode, string.Create(CultureInfo.InvariantCulture, $"{(int)response.StatusCode}: {message}"));
         }
 
         // This is reached only for codes the switch didn't handle, so any other 4xx or 5xx becomes

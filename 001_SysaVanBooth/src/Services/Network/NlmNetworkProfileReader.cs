@@ -114,14 +114,14 @@ public sealed class NlmNetworkProfileReader : IFirewallProfileReader
     {
         // throwOnError makes a missing COM class throw here, and the caller catches that and falls
         // back.
-        var progId = Type.GetTypeFromCLSID(_networkListManagerClsid, throwOnError: true)!;
+        var managerType = Type.GetTypeFromCLSID(_networkListManagerClsid, throwOnError: true)!;
         object? manager = null;
         object? networks = null;
         var categories = new List<int>();
 
         try
         {
-            manager = Activator.CreateInstance(progId)
+            manager = Activator.CreateInstance(managerType)
                       ?? throw new InvalidOperationException("The Network List Manager didn't start");
 
             dynamic liveManager = manager;

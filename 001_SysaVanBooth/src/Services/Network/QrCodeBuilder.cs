@@ -10,7 +10,7 @@ namespace SysaVan.Booth.Services.Network;
 /// </summary>
 public sealed class QrCodeBuilder : IQrCodeBuilder
 {
-    private const int LengthWarningBytes = 4096;
+    private const int LengthWarningChars = 4096;
     private readonly ILogger<QrCodeBuilder> _log;
 
     public QrCodeBuilder(ILogger<QrCodeBuilder> log)
@@ -67,7 +67,7 @@ public sealed class QrCodeBuilder : IQrCodeBuilder
     {
         // Compares the character count with the limit. Non-ASCII text takes more bytes than
         // characters.
-        if (payload.Length > LengthWarningBytes)
+        if (payload.Length > LengthWarningChars)
         {
             _log.LogWarning(
                 "{Kind} QR payload is {Length} chars, approaching QR ECC-H data capacity. Some scanners may fail to decode.",

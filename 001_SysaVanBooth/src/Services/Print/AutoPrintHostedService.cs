@@ -390,7 +390,7 @@ public sealed class AutoPrintHostedService : IHostedService, IAsyncDisposable
         // the event's print limit; Share events queue directly.
         var budget = isCapture ? _budget : null;
         var enqueued = 0;
-        var skippedByPhotoLimit = 0;
+        var skippedByEventLimit = 0;
         // One timestamp for every row queued by this sweep.
         var queuedAt = _time.GetUtcNow();
         foreach (var (localMediaKey, contentType, width, height, copiesPerItem) in candidates)
@@ -423,7 +423,7 @@ public sealed class AutoPrintHostedService : IHostedService, IAsyncDisposable
                 enqueued += write.JobIds.Count;
                 if (write.SkipWritten)
                 {
-                    skippedByPhotoLimit++;
+                    skippedByEventLimit++;
                 }
             }
         }
@@ -435,11 +435,11 @@ public sealed class AutoPrintHostedService : IHostedService, IAsyncDisposable
             _log.LogInformation("AutoPrint: queued {Count} item(s) for {EventId}", enqueued, eventId);
         }
 
-        if (skippedByPhotoLimit > 0)
+        if (skippedByEventLimit > 0)
         {
             _log.LogInformation(
                 "AutoPrint: {Count} file(s) skipped for {EventId}: the event's {Limit} prints are used",
-                skippedByPhotoLimit, eventId, choices.EventLimit);
+                skippedByEventLimit, eventId, choices.EventLimit);
         }
         return enqueued;
     }

@@ -111,20 +111,20 @@ public static class PrintPageRenderer
 
         // A square page counts as portrait, matching the portrait test used when the page is
         // split.
-        var h = page.Height >= page.Width;
-        var stickerWidth = h ? PaperShortSide : PaperLongSide;
-        var stickerHeight = h ? PaperLongSide : PaperShortSide;
+        var isPortrait = page.Height >= page.Width;
+        var paperWidth = isPortrait ? PaperShortSide : PaperLongSide;
+        var paperHeight = isPortrait ? PaperLongSide : PaperShortSide;
         // The tolerance is 20 hundredths, so a reported page of 410x590 still matches 4x6, while
         // one of 425x600 does not and the whole printable area is used.
-        if (Math.Abs(page.Width - stickerWidth) > 20f || Math.Abs(page.Height - stickerHeight) > 20f)
+        if (Math.Abs(page.Width - paperWidth) > 20f || Math.Abs(page.Height - paperHeight) > 20f)
         {
             return null;
         }
 
         // The paper is centred in the reported page, so a page slightly larger than 4x6 leaves an
         // equal margin on each side.
-        return new RectangleF((page.Width - stickerWidth) / 2f, (page.Height - stickerHeight) / 2f,
-            stickerWidth, stickerHeight);
+        return new RectangleF((page.Width - paperWidth) / 2f, (page.Height - paperHeight) / 2f,
+            paperWidth, paperHeight);
     }
 
     /// <summary>
@@ -251,12 +251,12 @@ public static class PrintPageRenderer
         var scaleY = cell.Height / effectiveHeight;
         // Fill covers the cell and spills over on one axis, while fit stays inside it; every mode
         // other than "fill" fits.
-        var pixelsPerUnit = fitMode == "fill"
+        var scale = fitMode == "fill"
             ? Math.Max(scaleX, scaleY)
             : Math.Min(scaleX, scaleY);
 
-        var width = effectiveWidth * pixelsPerUnit;
-        var height = effectiveHeight * pixelsPerUnit;
+        var width = effectiveWidth * scale;
+        var height = effectiveHeight * scale;
         // Centred within the cell; exact when aspects match.
         return new RectangleF(
             cell.X + (cell.Width - width) / 2f,

@@ -569,8 +569,8 @@ public sealed class PrintWorkerHostedService : IHostedService, IAsyncDisposable
 
     private void ProcessRowSafely(PrintQueueRow row, IReadOnlyList<PrinterConfig> enabledConfigs, HashSet<string> busyPrinters, CancellationToken ct)
     {
-        using var _1 = LogContext.PushProperty("EventId", row.EventId);
-        using var _2 = LogContext.PushProperty("PrintQueueId", row.Id);
+        using var eventScope = LogContext.PushProperty("EventId", row.EventId);
+        using var rowScope = LogContext.PushProperty("PrintQueueId", row.Id);
         try
         {
             ProcessRow(row, enabledConfigs, busyPrinters);
@@ -639,7 +639,7 @@ public sealed class PrintWorkerHostedService : IHostedService, IAsyncDisposable
             PrinterConfig? target = null;
             // MaxValue is never compared while target is null. MinValue stands for "never
             // dispatched" below, so a printer that has never been used wins over any that has.
-            var target_LastDispatched = DateTimeOffset.MaxValue;
+            var targetLastDispatched = DateTimeOffset.MaxValue;
             var anyReadyButBusy = false;
             foreach (var c in eligible)
             {
@@ -657,10 +657,10 @@ public sealed class PrintWorkerHostedService : IHostedService, IAsyncDisposable
                 if (snapshot is not null && snapshot.Jobs == 0 && snapshot.State == PrinterReachability.Ready)
                 {
                     var lastDispatched = _lastDispatchAt.TryGetValue(c.WindowsPrinterName, out var t) ? t : DateTimeOffset.MinValue;
-                    if (target is null || lastDispatched < target_LastDispatched)
+                    if (target is null || lastDispatched < targetLastDispatched)
                     {
                         target = c;
-                        target_LastDispatched = lastDispatched;
+                        targetLastDispatched = lastDispatched;
                     }
                     continue;
                 }
@@ -678,12 +678,12 @@ public sealed class PrintWorkerHostedService : IHostedService, IAsyncDisposable
                 // A READY printer is only busy -> retry right away so copies go out
                 // back-to-back; ALL printers unroutable -> the soft delay. Neither case charges
                 // an attempt.
-                var repoTime = _time.GetUtcNow();
+                var now = _time.GetUtcNow();
                 _printQueue.RearmWithoutPenalty(
                     row.Id,
-                    anyReadyButBusy ? repoTime : repoTime + SoftRetryDelay,
+                    anyReadyButBusy ? now : now + SoftRetryDelay,
                     "printers_busy_or_unreachable",
-                    repoTime);
+                    now);
                 return;
             }
 
@@ -888,8 +888,8 @@ public sealed class PrintWorkerHostedService : IHostedService, IAsyncDisposable
     {
         // Full jitter: the delay is uniform between zero and min(base × 2^(attempts−1), max). With
         // the defaults, attempt 3 waits up to 8 s, and from attempt 9 on it waits up to 300 s.
-        var baseSeconds = _baseBackoff.TotalSeconds * Math.Pow(2, attempts - 1);
-        var capped = Math.Min(baseSeconds, _maxBackoff.TotalSeconds);
+        var uncappedSeconds = _baseBackoff.TotalSeconds * Math.Pow(2, attempts - 1);
+        var capped = Math.Min(uncappedSeconds, _maxBackoff.TotalSeconds);
         return TimeSpan.FromSeconds(Random.Shared.NextDouble() * capped);
     }
 

@@ -59,7 +59,7 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
 
     private readonly IShareQueueRepository _shareQueue;
     private readonly IUploadQueueRepository _uploadQueue;
-    private readonly IVariantMediaRepository _variantQueue;
+    private readonly IVariantMediaRepository _variantMedia;
     private readonly IDeviceShareApiClient _shareApi;
     private readonly IUploadEngineGate _gate;
     private readonly IUploadQueuePublisher _publisher;
@@ -142,7 +142,7 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
     internal ShareRelayHostedService(
         IShareQueueRepository shareQueue,
         IUploadQueueRepository uploadQueue,
-        IVariantMediaRepository variantQueue,
+        IVariantMediaRepository variantMedia,
         IDeviceShareApiClient shareApi,
         IUploadEngineGate gate,
         IUploadQueuePublisher publisher,
@@ -162,7 +162,7 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
     {
         _shareQueue = shareQueue;
         _uploadQueue = uploadQueue;
-        _variantQueue = variantQueue;
+        _variantMedia = variantMedia;
         _shareApi = shareApi;
         _gate = gate;
         _publisher = publisher;
@@ -585,7 +585,7 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
         {
             // Variant keys may become resolvable later as variants complete — NOT gone.
             // Resolvable direct keys are never "gone".
-            if (ShareCloudMediaIdResolver.Resolve(_uploadQueue, _variantQueue, row.EventId, localKey) is null
+            if (ShareCloudMediaIdResolver.Resolve(_uploadQueue, _variantMedia, row.EventId, localKey) is null
                 && !VariantLocalMediaKeyConstants.Pattern.IsMatch(localKey)
                 && _uploadQueue.IsKeyPermanentlyUnresolvable(row.EventId, localKey))
             {
@@ -608,7 +608,7 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
         var list = new List<string>(parts.Length);
         foreach (var key in parts)
         {
-            var cloudId = ShareCloudMediaIdResolver.Resolve(_uploadQueue, _variantQueue, row.EventId, key);
+            var cloudId = ShareCloudMediaIdResolver.Resolve(_uploadQueue, _variantMedia, row.EventId, key);
             if (cloudId is null)
             {
                 resolvedIds = Array.Empty<string>();

@@ -705,9 +705,9 @@ public sealed class PrintQueueRepository : IPrintQueueRepository
             if (take > 0)
             {
                 // The granted prints are split into one row per piece group.
-                foreach (var pieces in PrintPieces.SplitCopies(take, row.Pieces))
+                foreach (var pieceCopies in PrintPieces.SplitCopies(take, row.Pieces))
                 {
-                    queued.Add(Insert(connection, tx, eventId, row, pieces, "queued", lastError: null, now));
+                    queued.Add(Insert(connection, tx, eventId, row, pieceCopies, "queued", lastError: null, now));
                 }
                 // The budget shrinks only by granted copies, so one short row does not block later
                 // rows. Once it reaches zero, every later row falls through to the skip branch.

@@ -475,22 +475,22 @@ public sealed class UploadEngineHostedService : IHostedService, IAsyncDisposable
     /// </summary>
     private async Task<PresignResult> AskUploadUrlAsync(UploadQueueRow row, CancellationToken ct)
     {
-        var shared = await _uploadUrls.AskAsync(row, ct).ConfigureAwait(false);
+        var answer = await _uploadUrls.AskAsync(row, ct).ConfigureAwait(false);
         // An answer that is this row's own is returned whatever it is, failures included. An
         // answer shared from an early ask is taken only when it is usable; otherwise a fresh
         // presign is made below.
-        if (shared.Result is { } early && !shared.Shared)
+        if (answer.Result is { } early && !answer.Shared)
         {
             return early;
         }
-        if (shared.Result is PresignResult.Ok or PresignResult.AlreadyUploaded)
+        if (answer.Result is PresignResult.Ok or PresignResult.AlreadyUploaded)
         {
             _log.LogInformation("Engine: row {RowId} takes the answer of the early upload-url in flight for it", row.Id);
-            return shared.Result;
+            return answer.Result;
         }
         _log.LogInformation(
             "Engine: the early upload-url in flight for row {RowId} gave {Result}; asking itself",
-            row.Id, (object?)shared.Result ?? "no answer");
+            row.Id, (object?)answer.Result ?? "no answer");
         return await _mediaApi.PresignAsync(PresignRequest(row), ct).ConfigureAwait(false);
     }
 

@@ -294,11 +294,11 @@ public sealed class DeviceMediaTransformFailuresApiClient : IDeviceMediaTransfor
     {
         // Only a SocketException directly inside the HttpRequestException is inspected; deeper
         // nesting falls to Transport.
-        if (ex.InnerException is SocketException ss)
+        if (ex.InnerException is SocketException socket)
         {
             // Name-resolution and unreachable network or host failures count as no internet;
             // everything else is mapped to the generic transport bucket.
-            if (ss.SocketErrorCode is
+            if (socket.SocketErrorCode is
                 SocketError.HostNotFound or
                 SocketError.NetworkDown or
                 SocketError.NetworkUnreachable or

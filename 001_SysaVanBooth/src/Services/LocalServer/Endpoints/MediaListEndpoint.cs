@@ -70,10 +70,10 @@ internal static class MediaListEndpoint
                 // happen after the merge with variants is sorted by time.
                 var originalsPage = feed.ListOriginals(uploadRepo, eventId, watchFolder, 0, feed.CountOriginals(uploadRepo, eventId, watchFolder));
                 var variants = variantRepo.ListLatestPerParentByEventScopedToWatchFolder(eventId, watchFolder);
-                var mixt = originalsPage.Select(MediaSummary.From).Concat(variants.Select(MediaSummary.FromVariant))
+                var merged = originalsPage.Select(MediaSummary.From).Concat(variants.Select(MediaSummary.FromVariant))
                     .OrderByDescending(m => m.CreatedAt).ToArray();
-                total = mixt.Length;
-                items = mixt.Skip(s).Take(take).ToArray();
+                total = merged.Length;
+                items = merged.Skip(s).Take(take).ToArray();
                 break;
             default:
                 // Only here is paging pushed down to the feed, with the count taken in a separate
