@@ -95,8 +95,8 @@ namespace SixLabors.ImageSharp.Drawing.Processing
 
         internal override Vector4 ColourAt(float x, float y)
         {
-            var length = _along.LengthSquared();
-            var t = length == 0 ? 0 : Vector2.Dot(new Vector2(x, y) - _start, _along) / length;
+            var lengthSquared = _along.LengthSquared();
+            var t = lengthSquared == 0 ? 0 : Vector2.Dot(new Vector2(x, y) - _start, _along) / lengthSquared;
             if (t <= _stops[0].Ratio)
             {
                 return _stops[0].Color.ToPixel<RgbaVector>().ToVector4();

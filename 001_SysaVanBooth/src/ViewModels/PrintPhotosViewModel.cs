@@ -863,11 +863,11 @@ public sealed partial class PrintPhotosViewModel : ObservableObject, IPhotoViewe
             }
 
             // A makeover rendered from the photo, as a card of its own.
-            if (row.CloudMediaId is { } cloud && variantByParent.TryGetValue(cloud, out var row2)
-                && PrintClassifier.IsPrintableStill(row2.ContentType))
+            if (row.CloudMediaId is { } cloud && variantByParent.TryGetValue(cloud, out var variant)
+                && PrintClassifier.IsPrintableStill(variant.ContentType))
             {
-                items.Add(new PhotoItem(row2.LocalMediaKey, row2.FileName, IsTransform: true, row2.CreatedAt,
-                    CanPrint(row2.Width, row2.Height), printedByKey.GetValueOrDefault(row2.LocalMediaKey),
+                items.Add(new PhotoItem(variant.LocalMediaKey, variant.FileName, IsTransform: true, variant.CreatedAt,
+                    CanPrint(variant.Width, variant.Height), printedByKey.GetValueOrDefault(variant.LocalMediaKey),
                     PhotosFilter.Ai));
             }
         }

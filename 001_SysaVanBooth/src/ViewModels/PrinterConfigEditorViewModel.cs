@@ -333,8 +333,8 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
             var card = new PrinterCardViewModel(printerName, isInstalled, configs, legacy, EventType)
             {
                 IsDetected = snapshot is { State: PrinterReachability.Ready },
-                AttentionReason = snapshot is { State: PrinterReachability.NeedsAttention } reason
-                    ? reason.Reason
+                AttentionReason = snapshot is { State: PrinterReachability.NeedsAttention } attention
+                    ? attention.Reason
                     : null,
             };
 
@@ -368,8 +368,8 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
             NewPrinters.Add(new NewPrinterViewModel(
                 printer,
                 snapshot is { State: PrinterReachability.Ready },
-                snapshot is { State: PrinterReachability.NeedsAttention } reason
-                    ? reason.Reason
+                snapshot is { State: PrinterReachability.NeedsAttention } attention
+                    ? attention.Reason
                     : null));
         }
 

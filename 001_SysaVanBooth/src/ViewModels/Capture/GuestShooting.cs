@@ -98,15 +98,15 @@ public sealed partial record GuestShooting(string StepKind, CaptureEngineState E
 
         if (clipKind is not null) {
             // The clip is found by matching the role to the mode name.
-            var saved24 = outputs.FirstOrDefault(output => output.Role == clipKind)?.Path;
+            var clipPath = outputs.FirstOrDefault(output => output.Role == clipKind)?.Path;
 
             // Clips also carry the first photo, and report a failure once outputs are made but no
             // clip was saved.
             return new(
                 null,
-                saved24,
+                clipPath,
                 Engine.Photos.GetValueOrDefault(1),
-                saved24 is null && Engine.OutputsMade)
+                clipPath is null && Engine.OutputsMade)
             {
                 VideoClip = clipKind != "boomerang",
                 Sound = clipKind == "video" && TakePhotos.VideoSound && StepKind == "review"

@@ -145,7 +145,7 @@ namespace SysaVan.Booth.Views.Capture
 
             // NavigatorRect is read as fractions of the feed; X 0.25 with a 200-wide box puts the
             // spot 50 px in.
-            if (!check.ShowNavigator || check.NavigatorRect is not { } feed)
+            if (!check.ShowNavigator || check.NavigatorRect is not { } spot)
             {
                 return;
             }
@@ -159,10 +159,10 @@ namespace SysaVan.Booth.Views.Capture
 
             drawingContext.DrawRectangle(_navigatorBack, _navigatorPen, box);
             drawingContext.DrawRectangle(_spotFill, _spotPen, new Rect(
-                box.X + feed.X * box.Width,
-                box.Y + feed.Y * box.Height,
-                feed.Width * box.Width,
-                feed.Height * box.Height));
+                box.X + spot.X * box.Width,
+                box.Y + spot.Y * box.Height,
+                spot.Width * box.Width,
+                spot.Height * box.Height));
         }
 
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)

@@ -102,34 +102,34 @@ internal sealed class CopiesControl : Panel, IDisposable
         Size size = RenderSize;
         // Drawing reads the copy kept by Update, so a paint always matches the values last
         // compared there.
-        GuestSharing shooting = _shown;
+        GuestSharing share = _shown;
 
         // Nothing draws while printing is not offered.
-        if (!shooting.PrintOffered || size.Width <= 0 || size.Height <= 0)
+        if (!share.PrintOffered || size.Width <= 0 || size.Height <= 0)
         {
             return;
         }
 
         // The pill takes 66% of the height when the note sits under it, the whole height when not.
-        double pillHeight = shooting.TwoUp ? size.Height * 0.66 : size.Height;
+        double pillHeight = share.TwoUp ? size.Height * 0.66 : size.Height;
         double radius = pillHeight / 2;
         drawingContext.DrawRoundedRectangle(
             _pill, null, new Rect(0, 0, size.Width, pillHeight), radius, radius);
 
         // A third of the width each for the number and the two signs.
         double digit = pillHeight * 0.45;
-        double select = size.Width / 3;
+        double third = size.Width / 3;
         var center = new Point(size.Width / 2, pillHeight / 2);
-        SmartText.Draw(drawingContext, shooting.Copies.ToString(CultureInfo.InvariantCulture),
-            center, digit, width: select * 0.9, _text);
-        Point less = new(select / 2, pillHeight / 2);
-        Point more = new(size.Width - select / 2, pillHeight / 2);
-        double arm = Math.Min(digit, select * 0.6) * LimitOpacity;
+        SmartText.Draw(drawingContext, share.Copies.ToString(CultureInfo.InvariantCulture),
+            center, digit, width: third * 0.9, _text);
+        Point less = new(third / 2, pillHeight / 2);
+        Point more = new(size.Width - third / 2, pillHeight / 2);
+        double arm = Math.Min(digit, third * 0.6) * 0.35;
         // The − dims at one copy and the + at CopiesMax; the host still decides the count.
-        Sign(drawingContext, less, arm, false, shooting.Copies > 1);
-        Sign(drawingContext, more, arm, true, shooting.Copies < shooting.CopiesMax);
+        Sign(drawingContext, less, arm, false, share.Copies > 1);
+        Sign(drawingContext, more, arm, true, share.Copies < share.CopiesMax);
 
-        if (shooting.TwoUp)
+        if (share.TwoUp)
         {
             double noteHeight = size.Height - pillHeight;
             SmartText.Draw(drawingContext, _smart.Copy.TwoStripsPerPrint,

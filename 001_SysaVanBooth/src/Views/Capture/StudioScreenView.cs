@@ -155,16 +155,16 @@ public sealed class StudioScreenView : Panel
     /// <summary>Hands every child its own frame, worked out in device pixels and turned back into DIPs.</summary>
     private void Place(Size size, Action<UIElement, Rect> place)
     {
-        var screen = Screen?.Design;
-        if (screen is null) return;
+        var design = Screen?.Design;
+        if (design is null) return;
 
         // Frames are computed in device pixels and divided back by the DPI scale, so a 1.5 scale
         // turns a 300 pixel box into 200 DIPs.
         var dpi = VisualTreeHelper.GetDpi(this);
-        var scale = ScreenLayout.FromDips(size.Width, size.Height, dpi.DpiScaleX, dpi.DpiScaleY, screen.Orientation);
+        var layout = ScreenLayout.FromDips(size.Width, size.Height, dpi.DpiScaleX, dpi.DpiScaleY, design.Orientation);
         foreach (var item in _placed)
         {
-            var frame = item.Place(scale);
+            var frame = item.Place(layout);
             place(item.Element, new Rect(
                 frame.X / dpi.DpiScaleX,
                 frame.Y / dpi.DpiScaleY,
@@ -244,13 +244,13 @@ public sealed class StudioScreenView : Panel
 
                 case StudioButtonElement button:
                 {
-                    Image? shownFace = null, hover = null;
+                    Image? shownFace = null, printFaceImage = null;
                     if (part.Face is { } printFace)
                     {
                         // The print face is added before the shown face, so the shown face sits
                         // above it.
-                        hover = Picture(printFace, button.Opacity);
-                        Add(hover, layout => ScreenLayout.Fit(
+                        printFaceImage = Picture(printFace, button.Opacity);
+                        Add(printFaceImage, layout => ScreenLayout.Fit(
                             printFace.PixelWidth, printFace.PixelHeight,
                             layout.Box(StartButtonFaces.FaceBox(button))));
                     }
@@ -262,7 +262,7 @@ public sealed class StudioScreenView : Panel
                             face.PixelWidth, face.PixelHeight, layout.Box(button.Box)));
                     }
 
-                    var touch = new StudioTouchArea(shownFace, button.Opacity, hover);
+                    var touch = new StudioTouchArea(shownFace, button.Opacity, printFaceImage);
                     var action = button.Action;
                     // Worked out once per build, so the click handler decides between
                     // ChooseCommand and ActCommand without looking at the design again.
