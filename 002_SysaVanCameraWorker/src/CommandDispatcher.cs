@@ -86,17 +86,17 @@ internal sealed class CommandDispatcher
         switch (command)
         {
             case HelloCommand hello:
-                // A version mismatch is logged but not refused. The ack still names protocol 5,
+                // A version mismatch is logged but not refused. The ack still names this worker's protocol,
                 // and the booth decides whether it can go on.
-                if (hello.ProtocolVersion != 5)
+                if (hello.ProtocolVersion != CameraIpc.ProtocolVersion)
                 {
-                    _log.Warn($"The booth speaks protocol {hello.ProtocolVersion}, this worker {5}; answering with {5}");
+                    _log.Warn($"The booth speaks protocol {hello.ProtocolVersion}, this worker {CameraIpc.ProtocolVersion}; answering with {CameraIpc.ProtocolVersion}");
                 }
 
                 Run(command, _ => DriverResult.Ok, _ => new HelloAckEvent
                 {
                     Id = command.Id,
-                    ProtocolVersion = 5,
+                    ProtocolVersion = CameraIpc.ProtocolVersion,
                     WorkerVersion = WorkerVersion.Current
                 });
                 return;

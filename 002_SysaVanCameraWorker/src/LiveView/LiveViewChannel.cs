@@ -25,7 +25,7 @@ public sealed class LiveViewReader : IDisposable
         _view = file.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
         // The first 32 bytes are the header, so the JPEG area is the view's capacity less 32; the
         // view may round up to a page, so this can exceed the writer's own limit.
-        _capacity = _view.Capacity - 32;
+        _capacity = _view.Capacity - LiveViewBuffer.HeaderBytes;
     }
 
     /// <summary>Opens an existing channel by <see cref="LiveViewWriter.Name"/>. Throws if the writer hasn't created it yet.</summary>
@@ -40,7 +40,7 @@ public sealed class LiveViewReader : IDisposable
 
     /// <summary>The number of the newest frame published so far, whether or not it has been consumed.</summary>
     public long FrameNumber
-        => _view.ReadInt64(0) / 2;
+        => _view.ReadInt64(LiveViewBuffer.SequenceOffset) / 2;
 
     /// <summary>
     /// Copies the newest frame out of the channel. Returns false when nothing newer than
@@ -73,7 +73,7 @@ public sealed class LiveViewReader : IDisposable
 
         info = default;
 
-        var before = _view.ReadInt64(0);
+        var before = _view.ReadInt64(LiveViewBuffer.SequenceOffset);
 
         // 0 = nothing published yet; odd = the writer is mid-publish - try again shortly.
         if (before == 0 || (before & 1) == 1 || before / 2 <= afterFrame)
@@ -82,9 +82,9 @@ public sealed class LiveViewReader : IDisposable
         // Keeps the header and payload reads from being reordered before the sequence check.
         Interlocked.MemoryBarrier();
 
-        var length = _view.ReadInt32(8);
-        var width = _view.ReadInt32(12);
-        var height = _view.ReadInt32(16);
+        var length = _view.ReadInt32(LiveViewBuffer.LengthOffset);
+        var width = _view.ReadInt32(LiveViewBuffer.WidthOffset);
+        var height = _view.ReadInt32(LiveViewBuffer.HeightOffset);
 
         // A length outside the block can only come from a torn or foreign header; rejecting it
         // keeps ReadArray inside the view.
@@ -94,14 +94,14 @@ public sealed class LiveViewReader : IDisposable
         if (jpeg.Length < length)
             jpeg = new byte[jpeg.Length == 0 ? length : length + (length / 4)]; // grow with headroom
 
-        _view.ReadArray(32, jpeg, 0, length);
+        _view.ReadArray(LiveViewBuffer.HeaderBytes, jpeg, 0, length);
 
         // Orders the payload copy before the sequence is read again, so the recheck covers every
         // byte copied.
         Interlocked.MemoryBarrier();
 
         // If the writer started (or finished) a new frame while we were copying, this frame is corrupt.
-        if (_view.ReadInt64(0) != before)
+        if (_view.ReadInt64(LiveViewBuffer.SequenceOffset) != before)
             return false;
 
         // The frame number comes from the sequence read before the copy, which the recheck proved

@@ -19,7 +19,7 @@ public sealed class LiveViewWriter : IDisposable
     /// </summary>
     private long _sequence; // the last sequence number written - single-writer, so no atomicity is needed
 
-    public LiveViewWriter(string name, int capacityBytes = 8 * 1024 * 1024)
+    public LiveViewWriter(string name, int capacityBytes = LiveViewBuffer.DefaultCapacityBytes)
     {
         ArgumentException.ThrowIfNullOrEmpty(name);
         ArgumentOutOfRangeException.ThrowIfLessThan(capacityBytes, 1);
@@ -28,11 +28,11 @@ public sealed class LiveViewWriter : IDisposable
         _capacity = capacityBytes;
 
         // CreateNew throws if the name already exists, so two writers can never share one channel.
-        _file = MemoryMappedFile.CreateNew(name, 32L + capacityBytes);
+        _file = MemoryMappedFile.CreateNew(name, (long)LiveViewBuffer.HeaderBytes + capacityBytes);
         _view = _file.CreateViewAccessor();
 
         // Protocol version of this layout, written once; the reader does not check it here.
-        _view.Write(20, 1);
+        _view.Write(LiveViewBuffer.LayoutOffset, LiveViewBuffer.LayoutVersion);
     }
 
     /// <summary>The name a reader passes to <see cref="LiveViewReader.Open"/> to find this channel.</summary>
@@ -54,15 +54,15 @@ public sealed class LiveViewWriter : IDisposable
             return false;
 
         // Odd sequence = write in progress, so a cross-process reader can tell a torn read from a good one.
-        _view.Write(0, _sequence + 1);
+        _view.Write(LiveViewBuffer.SequenceOffset, _sequence + 1);
         // The odd sequence must be visible before any header or payload byte changes, or a reader
         // could copy a half-written frame and see an even, unchanged sequence.
         Interlocked.MemoryBarrier();
 
-        _view.Write(8, jpeg.Length);
-        _view.Write(12, width);
-        _view.Write(16, height);
-        _view.WriteArray(32, jpeg, 0, jpeg.Length);
+        _view.Write(LiveViewBuffer.LengthOffset, jpeg.Length);
+        _view.Write(LiveViewBuffer.WidthOffset, width);
+        _view.Write(LiveViewBuffer.HeightOffset, height);
+        _view.WriteArray(LiveViewBuffer.HeaderBytes, jpeg, 0, jpeg.Length);
 
         // Every frame byte must be visible before the even sequence is, or a reader could accept a
         // frame not yet fully written.
@@ -70,7 +70,7 @@ public sealed class LiveViewWriter : IDisposable
 
         // Back to even: the frame is now readable.
         _sequence += 2;
-        _view.Write(0, _sequence);
+        _view.Write(LiveViewBuffer.SequenceOffset, _sequence);
 
         return true;
     }

@@ -60,7 +60,7 @@ internal sealed partial class FakeCameraDriver : ICameraDriver, IDisposable
     private PendingPrepare? _prepare;
     private Recording? _recording;
 
-    private int _zoom = 1;
+    private int _zoom = CameraIpc.EvfZoomFit;
     /// <summary>
     /// The spot starts centred; its centre is kept rather than its corner so a zoom change keeps it
     /// in the same place.
@@ -180,11 +180,11 @@ internal sealed partial class FakeCameraDriver : ICameraDriver, IDisposable
         if (!_connected) return DriverResult<LiveViewStartedEvent>.Fail("notConnected", "No camera connected");
         // A fresh start of live view resets zoom to fit; a repeat start while running keeps the
         // current zoom.
-        if (!_liveViewRunning) _zoom = 1;
+        if (!_liveViewRunning) _zoom = CameraIpc.EvfZoomFit;
 
         // The writer is created once and reused across stop and start, so the booth keeps reading
         // the same shared buffer name.
-        _liveView ??= new LiveViewWriter(LiveViewBuffer.NewName(), 8 * 1024 * 1024);
+        _liveView ??= new LiveViewWriter(LiveViewBuffer.NewName(), LiveViewBuffer.DefaultCapacityBytes);
         _liveViewRunning = true;
 
         var frame = WriteLiveViewFrame();
@@ -481,7 +481,7 @@ internal sealed partial class FakeCameraDriver : ICameraDriver, IDisposable
     {
         // Fit uses the same spot as 5×; any other zoom divides the frame by the zoom, e.g. 10×
         // gives 600 × 400.
-        var zoom = _zoom == 1 ? FitSpotZoom : _zoom;
+        var zoom = _zoom == CameraIpc.EvfZoomFit ? FitSpotZoom : _zoom;
         return (CoordinateWidth / zoom, CoordinateHeight / zoom);
     }
 }
