@@ -609,9 +609,7 @@ internal sealed class CameraSupervisor : IHostedService, IAsyncDisposable
   /// published only once this says so.</summary>
   private async Task<bool> HandshakeAsync(Worker worker)
   {
-    // The booth's protocol number is also logged in the mismatch message below; both places must
-    // change together.
-    HelloCommand hello = new() { ProtocolVersion = 5 };
+    HelloCommand hello = new() { ProtocolVersion = CameraIpc.ProtocolVersion };
     Reply reply = await RequestAsync(worker, hello, PongTimeout, CancellationToken.None).ConfigureAwait(false);
 
     if (reply.Event is HelloAckEvent ack)
@@ -623,7 +621,7 @@ internal sealed class CameraSupervisor : IHostedService, IAsyncDisposable
           + "and not relaunched until the camera is started again",
           ack.WorkerVersion,
           ack.ProtocolVersion,
-          5);
+          CameraIpc.ProtocolVersion);
 
         worker.End(WorkerEnd.VersionMismatch);
         return false;
