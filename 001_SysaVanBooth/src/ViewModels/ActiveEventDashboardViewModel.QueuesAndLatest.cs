@@ -412,13 +412,13 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
         IReadOnlyList<PrintQueueRow> active, IReadOnlyList<PrintQueueRow> recent)
     {
         // Active and recent lists can hold the same picture; after ordering newest first,
-        // DistinctBy keeps only the newest row per key, and Take(4) caps the tile.
+        // DistinctBy keeps only the newest row per key, and LatestCount caps the tile.
         return active.Concat(recent)
             .Where(r => !_hiddenJobs.Contains(r.Id))
             .OrderByDescending(r => r.UpdatedAt)
             .ThenByDescending(r => r.Id)
             .DistinctBy(r => RowKey(r), StringComparer.Ordinal)
-            .Take(4)
+            .Take(LatestCount)
             .Select(r => PictureOf(eventId, folder, r))
             .ToList();
     }
@@ -432,7 +432,7 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
         return active
             .Where(r => r.Status == PrintQueueStatus.Queued
                         || (r.Status == PrintQueueStatus.Printing && !r.PrinterConfigId.HasValue))
-            .Take(4)
+            .Take(UpNextCount)
             .Select(r => PictureOf(eventId, folder, r))
             .ToList();
     }
@@ -469,14 +469,14 @@ public sealed partial class ActiveEventDashboardViewModel : ObservableObject, ID
 
         // Only every third tick reads the six newest rows and the count; the
         // others just refresh the "last one" line.
-        if (_latestPhotosTick++ % 3 != 0)
+        if (_latestPhotosTick++ % LatestPhotosEveryTicks != 0)
         {
             _uiInvoke(ShowLastPhotoLine);
             return;
         }
 
-        var newest = _uploadRepo.ListByEventPagedScopedToWatchFolder(activeId, folder, 0, 6)
-            .Take(6)
+        var newest = _uploadRepo.ListByEventPagedScopedToWatchFolder(activeId, folder, 0, LatestPhotosRead)
+            .Take(LatestPhotosRead)
             .ToList();
         // With the booth card showing, the count is not queried and stays at zero.
         var count = ShowsBoothCard ? 0 : _uploadRepo.CountByEventScopedToWatchFolder(activeId, folder);

@@ -876,7 +876,7 @@ public sealed partial class PrinterConfigEditorViewModel : ObservableObject
             // await resumes on the calling context.
             await Task.Run(() =>
             {
-                using var grid = TestGridGenerator.Render(config, 300);
+                using var grid = TestGridGenerator.Render(config, TestGridGenerator.DefaultDpi);
                 _printSubmitter.Submit(config, 1, grid, $"SysaVan test grid ({config.Name})");
             });
 

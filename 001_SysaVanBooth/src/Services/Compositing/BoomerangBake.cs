@@ -16,7 +16,7 @@ public sealed record BoomerangRequest(
     double Fps,
     CaptureLook Look,
     FlattenedOverlay? Overlay = null,
-    int GlamStrength = 50,
+    int GlamStrength = CaptureLooks.DefaultGlamStrength,
     bool Brighten = false);
 
 /// <summary>What the finished boomerang clip came out to.</summary>

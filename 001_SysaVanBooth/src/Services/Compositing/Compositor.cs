@@ -489,7 +489,7 @@ public static class Compositor
         // Milliseconds to GIF centiseconds, rounded to the nearest ten. For example, 500 ms gives
         // (500 + 5) / 10 = 50 and 104 ms gives 10, so the clamp keeps every delay between 10 and
         // 200.
-        return (clamped + MaxAnimationShots / 2) / MaxAnimationShots;
+        return (clamped + 5) / 10;
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ public sealed record DesignPrintRequest(
   IReadOnlyList<PrintLayer> Layers,
   IReadOnlyList<string> Shots,
   CaptureLook Look,
-  int GlamStrength = 50);
+  int GlamStrength = CaptureLooks.DefaultGlamStrength);
 
 /// <summary>
 /// The design's backdrop: a colour, or an image path. <see cref="Paper"/> sets neither.

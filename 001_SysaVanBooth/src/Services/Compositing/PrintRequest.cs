@@ -7,7 +7,7 @@ public sealed record PrintRequest(
   LayoutTemplate? Template,
   CaptureLook Look,
   string? LogoPath = null,
-  int GlamStrength = 50);
+  int GlamStrength = CaptureLooks.DefaultGlamStrength);
 
 /// <summary>
 /// What a template print hands back — the layout the booth prints. <see cref="FallbackReason"/>

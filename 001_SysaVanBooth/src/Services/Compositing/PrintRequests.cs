@@ -8,7 +8,7 @@ public sealed record SingleRequest(
     string Shot,
     CaptureLook Look,
     FlattenedOverlay? Overlay = null,
-    int GlamStrength = 50);
+    int GlamStrength = CaptureLooks.DefaultGlamStrength);
 
 /// <summary>Single-shot print result: the pixel size plus an overlay
 /// problem, if any.</summary>
@@ -20,5 +20,5 @@ public sealed record GifRequest(
     IReadOnlyList<string> Shots,
     CaptureLook Look,
     FlattenedOverlay? Overlay = null,
-    int FrameMs = 500,
-    int GlamStrength = 50);
+    int FrameMs = Compositor.DefaultGifFrameMs,
+    int GlamStrength = CaptureLooks.DefaultGlamStrength);

@@ -302,7 +302,7 @@ public sealed class VideoClipComposer : IVideoClipComposer, IDisposable
 
             var path = Path.Combine(
                 _workFolder,
-                $"hald{(int)VideoClipPlan.HaldLevel}-{CaptureLooks.ToWire(look)}.png");
+                $"hald{VideoClipPlan.HaldLevel}-{CaptureLooks.ToWire(look)}.png");
             // A name of its own, rather than a shared .png.tmp, and the file is never read
             // back (ffmpeg gets the finished one).
             var temporary = $"{path}.{Guid.NewGuid():N}.tmp";
@@ -353,12 +353,12 @@ public sealed class VideoClipComposer : IVideoClipComposer, IDisposable
             var (picture, problem) = await LoadAsync(fromVideo, "video overlay", ct).ConfigureAwait(false);
             // The right shape, to a pixel or so.
             var shaped = picture is not null
-                && Math.Abs(picture.Width - (upright ? 1080 : 1920)) <= VideoPictureSlack
-                && Math.Abs(picture.Height - (upright ? 1920 : 1080)) <= VideoPictureSlack;
+                && Math.Abs(picture.Width - (upright ? VideoClipPlan.ShortSide : VideoClipPlan.LongSide)) <= VideoPictureSlack
+                && Math.Abs(picture.Height - (upright ? VideoClipPlan.LongSide : VideoClipPlan.ShortSide)) <= VideoPictureSlack;
             if (picture is not null && !shaped)
             {
                 problem = $"the video overlay image is {picture.Width}x{picture.Height}, "
-                    + $"not {(upright ? 1080 : 1920)}x{(upright ? 1920 : 1080)}";
+                    + $"not {(upright ? VideoClipPlan.ShortSide : VideoClipPlan.LongSide)}x{(upright ? VideoClipPlan.LongSide : VideoClipPlan.ShortSide)}";
                 // A wrong-shaped picture is released here and the photo overlay is tried next; its
                 // reason is only logged unless that also fails.
                 picture.Dispose();

@@ -16,7 +16,7 @@ internal static class SentryPrivacy
     /// Throttle applied to outbound events so an exception flood is capped.
     /// Settable so tests can substitute their own instance.
     /// </summary>
-    internal static SentryEventThrottle Throttle { get; set; } = new(TimeProvider.System, 5, null);
+    internal static SentryEventThrottle Throttle { get; set; } = new(TimeProvider.System, SentryEventThrottle.DefaultMaxPerWindow, null);
 
     /// <summary>
     /// Scrubs an outbound Sentry event.

@@ -856,7 +856,7 @@ public sealed partial class CameraSettingsViewModel : ObservableObject, IDisposa
         // separators. Together with the limit this gives 0 to 500. "-5", "5.0" and a value too
         // large for int all fail.
         var valid = int.TryParse(value.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var ms)
-            && ms <= 500;
+            && ms <= CameraProfile.MaxShutterLeadMs;
         IsLeadInvalid = !valid;
         // A valid lead with no camera shown is checked but not saved, since there is no model to
         // file it under.

@@ -328,8 +328,8 @@ public sealed class StudioScreenView : Panel
     {
         // On a 1080 by 1920 frame the ring is 108 wide with a 27 margin, set 27 in from the top
         // and right edges.
-        var ring = Math.Round(Math.Min(frame.Width, frame.Height) * 0.1);
-        var margin = Math.Round(Math.Min(frame.Width, frame.Height) * 0.025);
+        var ring = Math.Round(Math.Min(frame.Width, frame.Height) * TimeoutRingControl.SizeShare);
+        var margin = Math.Round(Math.Min(frame.Width, frame.Height) * TimeoutRingControl.MarginShare);
         return new ScreenRect(frame.X + frame.Width - margin - ring, frame.Y + margin, ring, ring);
     }
 

@@ -153,7 +153,7 @@ internal sealed class ThumbnailsControl : Panel, IDisposable
         // one loads.
         slot.Photo.ImageSource = null;
         if (path is null) return;
-        var load = _smart.Photos.Load(path, 640, _smart.Shooting.Look);
+        var load = _smart.Photos.Load(path, GuestPhotos.Small, _smart.Shooting.Look);
         if (load.IsCompleted)
         {
             Shown(slot, path, load);

@@ -100,7 +100,7 @@ internal static class PrintEndpoint
         // maxPrintsPerGuest caps the copies of one request.
         if (settings.Print.MaxPrintsPerGuest is { } perGuest && request.Copies > perGuest)
         {
-            return Error("copies exceeds maxPrintsPerGuest", 422);
+            return Error("copies exceeds maxPrintsPerGuest", StatusCodes.Status422UnprocessableEntity);
         }
 
         var enqueuer = new PrintRequestEnqueuer(
