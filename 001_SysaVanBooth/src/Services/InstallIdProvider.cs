@@ -74,10 +74,9 @@ public sealed class InstallIdProvider : IInstallIdProvider, IDisposable
             }
 
             // Generate and persist a fresh ID.
-            Guid newId = Guid.NewGuid();
             // "D" is the 36-character hyphenated form with no braces, which is also what the check
             // above accepts.
-            string fresh = newId.ToString("D");
+            string fresh = Guid.NewGuid().ToString("D");
             var meta = new DeviceMetadata { InstallId = fresh };
             string jsonOut = JsonSerializer.Serialize(meta, _jsonOptions);
             await AtomicFile

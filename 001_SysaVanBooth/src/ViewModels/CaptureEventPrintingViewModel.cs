@@ -147,8 +147,7 @@ public sealed partial class CaptureEventPrintingViewModel : ObservableObject
     {
         get
         {
-            var ticked = Prints ? 1 : 0;
-            return ticked + (Photos ? 1 : 0) + (AiTransforms ? 1 : 0) + (AiPrint ? 1 : 0);
+            return (Prints ? 1 : 0) + (Photos ? 1 : 0) + (AiTransforms ? 1 : 0) + (AiPrint ? 1 : 0);
         }
     }
 

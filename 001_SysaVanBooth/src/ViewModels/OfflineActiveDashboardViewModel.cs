@@ -236,7 +236,7 @@ public sealed partial class OfflineActiveDashboardViewModel : ObservableObject, 
     {
         // Stopped snapshot lifecycle affects ShowStartChrome and the Start command.
         OnPropertyChanged(nameof(ShowStartChrome));
-        ((IRelayCommand)StartEventCommand).NotifyCanExecuteChanged();
+        StartEventCommand.NotifyCanExecuteChanged();
     }
 
     private void OnEventSessionStateChanged(object? sender, EventArgs e)

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -375,7 +374,7 @@ public sealed partial class PrintPhotosViewModel : ObservableObject, IPhotoViewe
     private void Close()
     {
         NewDesignWindow?.Dismiss();
-        ((ICommand)Viewer.CloseCommand).Execute(null);
+        Viewer.CloseCommand.Execute(null);
         IsOpen = false;
         _timer?.Dispose();
         _timer = null;
@@ -839,7 +838,7 @@ public sealed partial class PrintPhotosViewModel : ObservableObject, IPhotoViewe
         // The count is read first so the page asks for every row the folder has.
         var total = _uploads.CountByEventScopedToWatchFolder(eventId, folder);
         var uploads = total == 0
-            ? (IReadOnlyList<UploadQueueRow>)Array.Empty<UploadQueueRow>()
+            ? Array.Empty<UploadQueueRow>()
             : _uploads.ListByEventPagedScopedToWatchFolder(eventId, folder, 0, total);
         var variantByParent = new Dictionary<string, VariantMediaRow>(StringComparer.Ordinal);
         foreach (var row in _variants.ListLatestPerParentByEventScopedToWatchFolder(eventId, folder))

@@ -174,7 +174,7 @@ public sealed partial class SetupGuideViewModel : ObservableObject, IDisposable
         get
         {
             // Without the Pair step, Pin shows as step 2 of 3. With it, Pin shows as step 3 of 4.
-            var number = CurrentStep switch
+            return CurrentStep switch
             {
                 SetupGuideStep.Welcome => 1,
                 SetupGuideStep.Pair => 2,
@@ -182,7 +182,6 @@ public sealed partial class SetupGuideViewModel : ObservableObject, IDisposable
                 SetupGuideStep.Ready => IncludesPairStep ? 4 : 3,
                 _ => 1,
             };
-            return number;
         }
     }
 

@@ -370,7 +370,7 @@ public partial class ActiveEventDashboardView : UserControl
         // alone.
         if (focused is System.Windows.Controls.TextBox box)
         {
-            (box.GetBindingExpression(TextBox.TextProperty) as BindingExpression)?.UpdateSource();
+            box.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
         }
     }
 

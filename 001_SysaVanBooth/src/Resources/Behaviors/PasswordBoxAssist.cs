@@ -86,8 +86,7 @@ public static class PasswordBoxAssist
         SetBoundPassword(box, box.Password);
 
         // Push to the binding source synchronously so it has the latest value right away.
-        BindingExpression? expr = BindingOperations.GetBindingExpression(box, BoundPasswordProperty);
-        expr?.UpdateSource();
+        BindingOperations.GetBindingExpression(box, BoundPasswordProperty)?.UpdateSource();
 
         // Cleared only after the source update, so the round trip through the binding is ignored
         // too.

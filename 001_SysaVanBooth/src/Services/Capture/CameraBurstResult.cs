@@ -54,10 +54,10 @@ public sealed record CameraBurstResult
     /// A recorded burst never carries a code and is never retryable, so Code is null exactly when
     /// Succeeded is true.
     /// </summary>
-    public static CameraBurstResult Recorded(IReadOnlyList<string> frames, double fps, int width, int height) => new CameraBurstResult(frames: frames, fps: fps, width: width, height: height, code: (string?)null, retryable: false);
+    public static CameraBurstResult Recorded(IReadOnlyList<string> frames, double fps, int width, int height) => new CameraBurstResult(frames: frames, fps: fps, width: width, height: height, code: null, retryable: false);
 
     /// <summary>
     /// Fps, width and height are zero on failure and carry no meaning there.
     /// </summary>
-    public static CameraBurstResult Failed(string code, bool retryable = false) => new CameraBurstResult((IReadOnlyList<string>?)null, 0.0, 0, 0, code: code, retryable: retryable);
+    public static CameraBurstResult Failed(string code, bool retryable = false) => new CameraBurstResult(null, 0.0, 0, 0, code: code, retryable: retryable);
 }

@@ -42,11 +42,11 @@ public sealed record CameraCaptureResult
     /// <summary>
     /// ShutterAt is the shutter's instant as the caller passes it, not when this result was built.
     /// </summary>
-    public static CameraCaptureResult Captured(string stagingPath, DateTimeOffset shutterAt) => new CameraCaptureResult(stagingPath, new DateTimeOffset?(shutterAt), (string?)null, retryable: false);
+    public static CameraCaptureResult Captured(string stagingPath, DateTimeOffset shutterAt) => new CameraCaptureResult(stagingPath, shutterAt, null, retryable: false);
 
     /// <summary>
     /// On refusal both the path and the instant stay null, and only Code and Retryable are
     /// meaningful.
     /// </summary>
-    public static CameraCaptureResult Failed(string code, bool retryable = false) => new CameraCaptureResult((string?)null, default(DateTimeOffset?), code, retryable);
+    public static CameraCaptureResult Failed(string code, bool retryable = false) => new CameraCaptureResult(null, null, code, retryable);
 }

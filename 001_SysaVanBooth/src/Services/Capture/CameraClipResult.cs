@@ -45,7 +45,7 @@ public sealed record CameraClipResult
     /// RecordedMs is the length actually recorded, which may differ from the maxMs asked of
     /// RecordAsync.
     /// </summary>
-    public static CameraClipResult Recorded(string stagingPath, long bytes, int recordedMs) => new CameraClipResult(stagingPath, bytes, recordedMs, (string?)null, retryable: false);
+    public static CameraClipResult Recorded(string stagingPath, long bytes, int recordedMs) => new CameraClipResult(stagingPath, bytes, recordedMs, null, retryable: false);
 
-    public static CameraClipResult Failed(string code, bool retryable = false) => new CameraClipResult((string?)null, 0L, 0, code, retryable);
+    public static CameraClipResult Failed(string code, bool retryable = false) => new CameraClipResult(null, 0L, 0, code, retryable);
 }

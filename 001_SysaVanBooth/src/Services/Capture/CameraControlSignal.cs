@@ -76,32 +76,32 @@ public sealed class CameraControlSignal : ICameraControl
     {
         // Queries have no result type to carry a refusal, so with nothing attached they return a
         // faulted task holding a notReady CameraCommandException.
-        return Volatile.Read(ref _supervisor)?.GetPropertiesAsync(cancellationToken) ?? Task.FromException<IReadOnlyList<CameraProperty>>((Exception)NotRunning());
+        return Volatile.Read(ref _supervisor)?.GetPropertiesAsync(cancellationToken) ?? Task.FromException<IReadOnlyList<CameraProperty>>(NotRunning());
     }
 
     public Task<IReadOnlyList<CameraProperty>> SetPropertyAsync(string name, string value, CancellationToken cancellationToken = default(CancellationToken))
     {
-        return Volatile.Read(ref _supervisor)?.SetPropertyAsync(name, value, cancellationToken) ?? Task.FromException<IReadOnlyList<CameraProperty>>((Exception)NotRunning());
+        return Volatile.Read(ref _supervisor)?.SetPropertyAsync(name, value, cancellationToken) ?? Task.FromException<IReadOnlyList<CameraProperty>>(NotRunning());
     }
 
     public Task<CameraEvfCaps> GetEvfCapsAsync(CancellationToken cancellationToken = default(CancellationToken))
     {
-        return Volatile.Read(ref _supervisor)?.GetEvfCapsAsync(cancellationToken) ?? Task.FromException<CameraEvfCaps>((Exception)NotRunning());
+        return Volatile.Read(ref _supervisor)?.GetEvfCapsAsync(cancellationToken) ?? Task.FromException<CameraEvfCaps>(NotRunning());
     }
 
     public Task<CameraEvfState> SetEvfZoomAsync(int zoom, CancellationToken cancellationToken = default(CancellationToken))
     {
-        return Volatile.Read(ref _supervisor)?.SetEvfZoomAsync(zoom, cancellationToken) ?? Task.FromException<CameraEvfState>((Exception)NotRunning());
+        return Volatile.Read(ref _supervisor)?.SetEvfZoomAsync(zoom, cancellationToken) ?? Task.FromException<CameraEvfState>(NotRunning());
     }
 
     public Task<CameraEvfState> SetEvfZoomPositionAsync(int x, int y, CancellationToken cancellationToken = default(CancellationToken))
     {
-        return Volatile.Read(ref _supervisor)?.SetEvfZoomPositionAsync(x, y, cancellationToken) ?? Task.FromException<CameraEvfState>((Exception)NotRunning());
+        return Volatile.Read(ref _supervisor)?.SetEvfZoomPositionAsync(x, y, cancellationToken) ?? Task.FromException<CameraEvfState>(NotRunning());
     }
 
     public Task<CameraEvfState> GetEvfStateAsync(CancellationToken cancellationToken = default(CancellationToken))
     {
-        return Volatile.Read(ref _supervisor)?.GetEvfStateAsync(cancellationToken) ?? Task.FromException<CameraEvfState>((Exception)NotRunning());
+        return Volatile.Read(ref _supervisor)?.GetEvfStateAsync(cancellationToken) ?? Task.FromException<CameraEvfState>(NotRunning());
     }
 
     public Task<CameraPrepareResult> PrepareMovieAsync(string sessionId, string purpose, IReadOnlyDictionary<string, string>? values, CancellationToken cancellationToken = default(CancellationToken))

@@ -63,8 +63,7 @@ public sealed record CaptureChoiceOffer(
         // Items keep their stored order, and an item stays only if its effect id matches a style
         // exactly by ordinal comparison. An AI box can end up empty, and then CanTap reports it as
         // dead.
-        IReadOnlyList<string> items = [.. box.Items.Where(Offers)];
-        return items;
+        return [.. box.Items.Where(Offers)];
     }
 
     /// <summary>Whether a choice set dims under the capture's camera modes.</summary>

@@ -308,8 +308,6 @@ public sealed class FfprobeDimensionExtractor : IFfprobeDimensionExtractor
             Math.Atan2(sinD, cosD) * 180.0 / Math.PI;
         // Example: cos 0 with sin 65536 is +90 degrees counter-clockwise, giving -90; the caller
         // normalizes that to 270 and swaps dims.
-        var clockwise =
-            (int)Math.Round(-counterClockwiseDegrees / 90.0) * 90;
-        return clockwise;
+        return (int)Math.Round(-counterClockwiseDegrees / 90.0) * 90;
     }
 }

@@ -92,8 +92,7 @@ public static class PrintPageRenderer
         var itemWidth = rotate ? imageHeight : imageWidth;
         var itemHeight = rotate ? imageWidth : imageHeight;
 
-        SizeF page = new(printableArea.Width, printableArea.Height);
-        var destRect = LayoutInCell(itemWidth, itemHeight, new RectangleF(0, 0, page.Width, page.Height), config.FitMode);
+        var destRect = LayoutInCell(itemWidth, itemHeight, new RectangleF(0, 0, printableArea.Width, printableArea.Height), config.FitMode);
         return new PrintPagePlan(Rotate: rotate, DestRect: destRect);
     }
 

@@ -67,9 +67,7 @@ public sealed class OfflineWifiPasswordStore : IOfflineWifiPasswordStore, IDispo
                 // Decryption needs both the same Windows user and the same entropy bytes; a change
                 // to either lands in the catch below.
                 var plaintext = ProtectedData.Unprotect(cipher, _entropy, DataProtectionScope.CurrentUser);
-                var password = Encoding.UTF8.GetString(plaintext);
-
-                return password;
+                return Encoding.UTF8.GetString(plaintext);
             }
             catch (CryptographicException ex)
             {

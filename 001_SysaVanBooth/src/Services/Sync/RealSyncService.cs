@@ -308,8 +308,7 @@ public sealed partial class RealSyncService : ISyncService
 
         // Unknown or null content types get ".bin", so for example "image/png" gives "logo.png"
         // while "text/plain" gives "logo.bin".
-        var ext = MapExtension(asset.ContentType);
-        return safe + ext;
+        return safe + MapExtension(asset.ContentType);
     }
 
     private static string MapExtension(string? contentType) => contentType?.ToLowerInvariant() switch

@@ -899,8 +899,7 @@ public sealed class UploadEngineHostedService : IHostedService, IAsyncDisposable
         if (targets.IsEmpty) return Task.CompletedTask;
         _swept = true;
 
-        var eventIds = targets.OrderedEventIds();
-        foreach (var eventId in eventIds)
+        foreach (var eventId in targets.OrderedEventIds())
         {
             try
             {

@@ -274,9 +274,8 @@ ORDER BY created_at ASC, parent_media_id ASC;";
         cmd.CommandText =
 @"SELECT cursor FROM variant_sync_state WHERE event_id = $eventId LIMIT 1;";
         cmd.Parameters.AddWithValue("$eventId", eventId);
-        var result = cmd.ExecuteScalar() as string;
         // Returns null both when no row exists and when the stored cursor is NULL.
-        return result ?? null;
+        return cmd.ExecuteScalar() as string;
     }
 
     public void SetCursor(string eventId, string? cursor, DateTimeOffset now)

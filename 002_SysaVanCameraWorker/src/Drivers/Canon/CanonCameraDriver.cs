@@ -226,8 +226,7 @@ internal sealed partial class CanonCameraDriver : ICameraDriver
         _sdk.SendCommand(ConnectedCamera, EdsCommand.PressShutterButton, (int)EdsShutterButton.Off);
 
         // The file arrives later, through the SDK's transfer request, in the order the shots were taken.
-        var shot = new PendingShot(sessionId, shotIndex, pressedAt);
-        _shots.Enqueue(shot);
+        _shots.Enqueue(new PendingShot(sessionId, shotIndex, pressedAt));
         ShutterPressed?.Invoke(this, new ShutterPressedEvent
         {
             SessionId = sessionId,

@@ -16,13 +16,13 @@ namespace SysaVan.Booth.Services.Capture.Kiosk;
 public sealed record GuestQrState(string? Link, bool Uploading)
 {
     /// <summary>Nothing to show yet: the files' ids aren't known yet.</summary>
-    public static readonly GuestQrState Waiting = new((string?)null, true);
+    public static readonly GuestQrState Waiting = new(null, true);
 
     /// <summary>
     /// Nothing to make the QR from: no output to name, a manifest without a capture block, or a
     /// link the platform declined.
     /// </summary>
-    public static readonly GuestQrState Nothing = new((string?)null, false);
+    public static readonly GuestQrState Nothing = new(null, false);
 }
 
 /// <summary>

@@ -16,7 +16,7 @@ namespace SysaVan.Booth.Services.Capture.Studio;
 public sealed record StudioSessionAi(string? Style, IReadOnlyList<string>? Pick)
 {
     /// <summary>No AI: the overlay art and background are printed exactly as authored.</summary>
-    public static StudioSessionAi Off { get; } = new((string?)null, (IReadOnlyList<string>?)null);
+    public static StudioSessionAi Off { get; } = new(null, null);
 
     /// <summary>No look AI, style lessons still measure from the final overlay.</summary>
     public bool IsOff => Style is null && Pick is null;
@@ -50,7 +50,7 @@ public sealed record StudioButtonPreview(IReadOnlyList<string> AssetIds);
 public sealed record StudioChoiceSets(string? Print, string? Look, string? Ai, string? Mode, string? Video = null)
 {
     /// <summary>Nothing chosen yet: every mini keeps its own defaults.</summary>
-    public static StudioChoiceSets None { get; } = new((string?)null, (string?)null, (string?)null, (string?)null, (string?)null);
+    public static StudioChoiceSets None { get; } = new(null, null, null, null, null);
 
     /// <summary>True when this sat came from an edition that grew a new axis after it.</summary>
     [JsonIgnore]

@@ -69,10 +69,9 @@ internal static class EventEndpoint
             var guestEdit = manifest.Branding.GuestEdit;
             if (guestEdit is not null)
             {
-                var bound = endpointInfo.BoundPort;
                 // Sticker URIs get null host and port when unbound rather than skipping GuestEdit
                 // altogether.
-                var hasAddress = bound is not null && endpointInfo.BoundAddresses.Count > 0;
+                var hasAddress = endpointInfo.BoundPort is not null && endpointInfo.BoundAddresses.Count > 0;
                 var eventDir = manifestStore.GetEventDirectory(eventId);
                 branding = branding with
                 {
