@@ -626,14 +626,13 @@ public sealed partial class NewDesignViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Cancels and resets at once. IsMaking is cleared here because the cancelled run sees a
+    /// Cancels and resets at once. Reset clears IsMaking, because the cancelled run sees a
     /// changed generation and returns before it would clear IsMaking itself.
     /// </summary>
     internal void Dismiss()
     {
         _cancelRun?.Invoke();
         Reset();
-        IsMaking = false;
         IsOpen = false;
     }
 

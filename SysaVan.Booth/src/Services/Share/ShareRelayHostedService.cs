@@ -344,10 +344,8 @@ public sealed class ShareRelayHostedService : IHostedService, IAsyncDisposable
 
     private async Task RunAsync(CancellationToken ct)
     {
-        // Boot recovery: rows left claimed by an interrupted prior session are
-        // requeued before the first tick.
-        await TrySweepAsync(ct).ConfigureAwait(false);
-
+        // Boot recovery happens in the first tick that may drain: rows left claimed by an
+        // interrupted prior session are requeued before any row is claimed.
         while (!ct.IsCancellationRequested)
         {
             try

@@ -283,10 +283,10 @@ public sealed class UploadEngineHostedService : IHostedService, IAsyncDisposable
 
     private async Task RunAsync(CancellationToken ct)
     {
-        // Runs once, before the first tick, so _inFlightIds is empty and every uploading row in
-        // the drain targets counts as interrupted. If the gate allows no drain at startup, the
-        // sweep is tried again before each tick until it runs; rows claimed meanwhile are skipped.
-        await TrySweepAsync(ct).ConfigureAwait(false);
+        // The recovery sweep runs before the first tick, so _inFlightIds is empty and every
+        // uploading row in the drain targets counts as interrupted. If the gate allows no drain at
+        // startup, the sweep is tried again before each tick until it runs; rows claimed meanwhile
+        // are skipped.
         while (!ct.IsCancellationRequested)
         {
             try
